@@ -144,6 +144,7 @@ public class AirbourneStabilizer
         {
 
             Debug.Log(fc + " Disconnecting AirbourneStabilizer beacuse: " + db_shouldBeConnectedReasons);
+            Disconnect();
         }
         if (this.skyhookTarget.JointHasConnectedBody())
         {

@@ -145,4 +145,13 @@ public class AnimationPoserSinTest : IAnimationPoser {
     public float GetAnimStartTime() {
         return 0.0f;
     }
+
+    public void PoseModelAtNormalizedTime(float normalizedTime) {
+        PoseModelAtTime(normalizedTime * GetAnimDuration(), normalizedTime * GetAnimDuration(), false);
+    }
+
+    public float GetAnimNormalizedTime(float rawWorldTime, out int numElapsed) {
+        referenceSampler.timeRemapper.MapTime(rawWorldTime, out numElapsed, out float normalizedTime);
+        return normalizedTime;
+    }
 }

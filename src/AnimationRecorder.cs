@@ -2,9 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 
 using Debug = UnityEngine.Debug;
-using BugAgentGoals;
 using System;
-using Priority_Queue;
 
 [Serializable]
 public class AnimationRecorderSingle

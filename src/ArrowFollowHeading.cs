@@ -1,6 +1,5 @@
 using UnityEngine;
 
-using BugAgentGoals;
 
 /// <summary>
 /// Shows the goal heading and the desired velocity direction and speed as an arrow at the agent's

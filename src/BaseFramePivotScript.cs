@@ -1,4 +1,3 @@
-using System.IO.Abstractions;
 using UnityEngine;
 
 /// <summary>
@@ -17,7 +16,7 @@ public class BaseFramePivotScript : MonoBehaviour {
     /// fixed-direction mode sets it in world space.
     /// </summary>
     public void PreStartRecording(AnimationRecorderSingle rs) {
-        if (rs.baseFrameTrackingType == AnimationRecorderSingle.BaseFrameTrackingType.ForwardTrackAnimVelocity) {
+        if (rs.baseFrameTrackingType == AnimationRecorderSingle.BaseFrameTrackingType.Forward) {
             transform.localRotation = Quaternion.identity;
         } else if (rs.baseFrameTrackingType == AnimationRecorderSingle.BaseFrameTrackingType.ReverseForward) {
             transform.localRotation = Quaternion.Euler(0, 180, 0);

@@ -1,7 +1,6 @@
 using UnityEngine;
 using MLAgents;
 
-using BugAgentGoals;
 using System.Collections.Generic;
 using System;
 

@@ -1,6 +1,4 @@
 using UnityEngine;
-using UnityEngine.Rendering;
-using Unity.Profiling;
 using System;
 
 using Random = UnityEngine.Random;

@@ -5,7 +5,6 @@ using Collider = UnityEngine.Collider;
 
 using MLAgents;
 
-using Unity.Barracuda;
 
 /// <summary>
 /// Per-foot ground probe and contact colouring; Init must run before any ground query, since the

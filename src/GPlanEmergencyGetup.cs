@@ -57,6 +57,9 @@ public class GPlanEmergencyGetup : GPlanLayerBase
     {
         
     }
+    public override void DoSetAnimatorPose_DEPR(GPlanPoseMask.LimbMask[] mask, int frm)
+    {
+    }
 
     public override void StepIKPass(GPlanPoseMask.LimbMask[] mask, int frm)
     {

@@ -1,6 +1,5 @@
 using System;
 using MLAgents;
-using MLAgents.Sensors;
 using UnityEngine;
 
 /// <summary>

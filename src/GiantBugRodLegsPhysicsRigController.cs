@@ -80,7 +80,7 @@ public class GiantBugRodLegsPhysicsRigController : MonoBehaviour {
         aveFootPosWld += leftLegs[i].GetFoot().transform.position;
       } else {
         // use the neutral position which works out to be where the foot should be.
-        aveFootPosWld += leftLegs[i].bodyParts[0].myRodLegController.transform.TransformPoint(
+        aveFootPosWld += leftLegs[i].bodyParts[0].myRodLegController.rootPivot.TransformPoint(
           leftLegs[i].bodyParts[0].myRodLegController.neutralPosition_pivotFrm
           );
       }
@@ -98,7 +98,7 @@ public class GiantBugRodLegsPhysicsRigController : MonoBehaviour {
         aveFootPosWld += rightLegs[i].GetFoot().transform.position;
       } else {
         // use the neutral position which works out to be where the foot should be.
-        aveFootPosWld += rightLegs[i].bodyParts[0].myRodLegController.transform.TransformPoint(
+        aveFootPosWld += rightLegs[i].bodyParts[0].myRodLegController.rootPivot.TransformPoint(
           rightLegs[i].bodyParts[0].myRodLegController.neutralPosition_pivotFrm
           );
       }

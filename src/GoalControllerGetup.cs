@@ -1,6 +1,4 @@
 using UnityEngine;
-using EnergyHandling;
-using SENSORS;
 
 
 /// <summary>

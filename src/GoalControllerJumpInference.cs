@@ -1,9 +1,5 @@
 using UnityEngine;
-using EnergyHandling;
-using SENSORS;
-using Utils.ExtendedFloat;
 
-using ML.Utils;
 
 
 

@@ -1,9 +1,5 @@
 using UnityEngine;
-using EnergyHandling;
-using SENSORS;
-using ML.Utils;
 
-using RootMotion.Demos;
 
 /// <summary>
 /// Turns key presses into a heading, a velocity heading, a ground speed and a turning rate. Without

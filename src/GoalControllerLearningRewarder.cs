@@ -1,6 +1,5 @@
 using UnityEngine;
 using System;
-using GatedContinuousActionHelper;
 
 
 /// <summary>
@@ -155,9 +154,8 @@ public class GoalControllerLearningRewarder : GoalControllerBase
             myGroundSpeed = basedFrm_desiredGroundSpeed;
          }
 
-         // The turning rate is taken from the y component of the same base-frame vector, before
-         // its y was zeroed.
-         originalTurningAngularVelo = perBrainData.baseFrm.TrnsWldDir2BaseFrmDir(prevVelMaxDir_wld * prevVelMaxMag, frm).y;
+         // The turning rate is the base-frame y of the goal's angle axis.
+         originalTurningAngularVelo = perBrainData.baseFrm.TrnsWldDir2BaseFrmDir(angleAxis_wld, frm).y;
       }
 
       // The heading is re-synced to the base frame that was just computed, so the stored heading
@@ -589,7 +587,7 @@ public class GoalControllerRodLegBug: GoalControllerBase
             myGroundSpeed = basedFrm_desiredGroundSpeed;
          }
 
-         originalTurningAngularVelo = perBrainData.baseFrm.TrnsWldDir2BaseFrmDir(prevVelMaxDir_wld * prevVelMaxMag, frm).y;
+         originalTurningAngularVelo = perBrainData.baseFrm.TrnsWldDir2BaseFrmDir(angleAxis_wld, frm).y;
       }
 
       myHeading_wld = perBrainData.baseFrm.GetBaseFrameForward_Wld(frm);

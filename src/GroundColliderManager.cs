@@ -351,7 +351,7 @@ public class GroundColliderManager {
 
         float uniformCapsuleRadius = modelDims.capsuleRadius;
 
-        this.projectilePredictor = new ProjectileCapsulePredictor(jumpPredictionCollisionMaxDist: 1.5f, projectileRadius: hipsColliderMinDimension * .95f, playerCapsuleRadius: uniformCapsuleRadius, playerLocalColliderCenter: uniformCapsuleRadius * 1.5f, playerCapsuleHeight: modelDims.capsuleHeightStand);
+        this.projectilePredictor = new ProjectileCapsulePredictor(1.5f, hipsColliderMinDimension * .95f, uniformCapsuleRadius, uniformCapsuleRadius * 1.5f, modelDims.capsuleHeightStand);
     }
 
     /// <summary>

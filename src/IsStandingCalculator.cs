@@ -1,6 +1,5 @@
 using System.Linq;
 using UnityEngine;
-using UnityEngine.Experimental.Rendering;
 
 public class IsStandingCalculator
 {

@@ -85,8 +85,6 @@ public class MapMultiBodyBaseToRefModel : MonoBehaviour
         rotation_comPelvisFrame = new Quaternion[bodyPartMasses.Length];
         velocity_comPelvisFrame = new Vector3[bodyPartMasses.Length];
         angularVelocity_comPelvisFrame = new Vector3[bodyPartMasses.Length];
-        effectorRot_PelvisFrm = new Quaternion[effectors.Length];
-        effectorDistFromPelvisPivot = new float[effectors.Length];
 
         var effectorList = new List<MultiBodyBodyPartMass>();
         for (int i = 0; i < bodyPartMasses.Length; i++)
@@ -128,6 +126,8 @@ public class MapMultiBodyBaseToRefModel : MonoBehaviour
         }
 
         effectors = effectorList.ToArray();
+        effectorRot_PelvisFrm = new Quaternion[effectors.Length];
+        effectorDistFromPelvisPivot = new float[effectors.Length];
 
         var toolierFeet = GetComponent<BugController>();
         feet = new FootRewardInfo[toolierFeet.feet.Length];
@@ -171,7 +171,7 @@ public class MapMultiBodyBaseToRefModel : MonoBehaviour
                 {
                     var col = (CapsuleCollider)colliders[j];
 
-                    PhysicsCapsuleUtils.CalcHeadAndFoot(col.center, bodyPartMasses[i].transform.position, bodyPartMasses[i].transform.rotation, col.direction, col.radius, col.height, out Vector3 head, out Vector3 foot);
+                    PhysicsCapsuleUtils.CalcHeadAndFoot(col.center, col.transform.position, col.transform.rotation, col.direction, col.radius, col.height, out Vector3 head, out Vector3 foot);
 
                     dbgHead = head;
                     dbgFoot = foot;

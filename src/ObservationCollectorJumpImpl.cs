@@ -1,8 +1,6 @@
 using System;
 using MLAgents;
-using _0_Observation;
 using UnityEngine.Assertions;
-using UnityEngine.SceneManagement;
 using UnityEngine.Serialization;
 using Random = UnityEngine.Random;
 using UnityEngine;
@@ -137,14 +135,14 @@ public class ObservationCollectorJumpImpl : ObservationCollectorSOImpl
             if (airbournePreparingToland)
             {
                 // preparing to land
-                observationsWorld.GetObs("oneHotJumpAirbourne").SetFloatValue(1.0f, frameCounter);
-                observationsWorld.GetObs("oneHotJumpAboutToLand").SetFloatValue(0.0f, frameCounter);
+                observationsWorld.GetObs("oneHotJumpAirbourne").SetFloatValue(0.0f, frameCounter);
+                observationsWorld.GetObs("oneHotJumpAboutToLand").SetFloatValue(1.0f, frameCounter);
             }
             else
             {
                 // airbourne
-                observationsWorld.GetObs("oneHotJumpAirbourne").SetFloatValue(0.0f, frameCounter);
-                observationsWorld.GetObs("oneHotJumpAboutToLand").SetFloatValue(1.0f, frameCounter);
+                observationsWorld.GetObs("oneHotJumpAirbourne").SetFloatValue(1.0f, frameCounter);
+                observationsWorld.GetObs("oneHotJumpAboutToLand").SetFloatValue(0.0f, frameCounter);
             }
 
             observationsWorld.GetObs("jumpProgress")

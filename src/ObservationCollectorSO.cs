@@ -1,5 +1,4 @@
 using MLAgents;
-using MLAgents.Sensors;
 using UnityEngine;
 
 using Assert = UnityEngine.Assertions.Assert;

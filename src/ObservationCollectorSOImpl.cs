@@ -66,7 +66,7 @@ public class ObservationCollectorSOImpl : IObservationCollector
             Debug.Log("Adding observations for all roles because list had none listed");
             foreach (ReferenceBodyPartMass.Role role in System.Enum.GetValues(typeof(ReferenceBodyPartMass.Role)))
             {
-                if (role == ReferenceBodyPartMass.Role.Uninitialized) continue;
+                if (role == ReferenceBodyPartMass.Role.Unknown) continue;
                 rolesWeCollectBodyPartObsFor.Add(role);
             }
         }
@@ -563,7 +563,7 @@ public class ObservationCollectorSOImpl : IObservationCollector
         // observation order.
         logger.ResetCursor();
 
-        BaseGoalController baseGoals = perBrainData.goals;
+        BugAgentGoals baseGoals = perBrainData.goals;
         BugController bugController = sharedData.bugController;
         MapMultiBodyBaseToRefModel physicsRig = sharedData.referenceModelCompare;
         _frameCollectedObs = stepTracker.frameCounter;
@@ -903,9 +903,8 @@ public class ObservationCollectorSOImpl : IObservationCollector
             else
             {
                 // The three hits span a plane, and their cross product gives its normal. The order
-                // of the cross product fixes which way the normal faces, so swapping the two
-                // arguments flips it to point into the ground.
-                calculatedNormal_wld = Vector3.Cross(hitA.hitPoint - hitDown.hitPoint, hitB.hitPoint - hitDown.hitPoint).normalized;
+                // B, A makes the normal point up, out of the ground.
+                calculatedNormal_wld = Vector3.Cross(hitB.hitPoint - hitDown.hitPoint, hitA.hitPoint - hitDown.hitPoint).normalized;
             }
             // When the straight-down ray misses, heightFromGround is not updated and keeps the
             // value from the last frame where it hit.

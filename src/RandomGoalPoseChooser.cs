@@ -97,7 +97,7 @@ velRefRig_BaseFrm = chosenClip.velocity_baseFrm;
 
 // A near-stationary clip gets a unit forward heading and no speed randomization. Otherwise the
 // randomized velocity is split into a speed and a unit direction.
-if (velRefRig_BaseFrm.magnitude < 0.01f) { velRefRig_BaseFrm = Vector3.forward; groundSpeed=velRefRig_BaseFrm.magnitude; if (angularVelocity < 0.01) { angularVelocity = 0;} } else {
+if (velRefRig_BaseFrm.magnitude < 0.01f) { groundSpeed=velRefRig_BaseFrm.magnitude; velRefRig_BaseFrm = Vector3.forward; if (angularVelocity < 0.01) { angularVelocity = 0;} } else {
   srcCl.speedVariationRandomizer.randomizeVelocities(ref angularVelocity, ref velRefRig_BaseFrm);
   groundSpeed=velRefRig_BaseFrm.magnitude;
   

@@ -1,4 +1,3 @@
-using GrpcPy;
 using System;
 using UnityEngine;
 

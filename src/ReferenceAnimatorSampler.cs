@@ -439,8 +439,7 @@ public class ReferenceAnimatorSampler : MonoBehaviour
                 if (Application.isPlaying)
                 {
                     prb.velocity        = ( animRigBasePelvis.TransformDirection(velocity_comPelvisFrm[i]*speedMultiplier)) + groundColliderVelo_wld;
-                    // The ground collider's linear velocity is also added to the angular velocity.
-                    prb.angularVelocity = (animRigBasePelvis.TransformDirection(angularVelocity_comPelvisFrm[i]*speedMultiplierAV)) + groundColliderVelo_wld;
+                    prb.angularVelocity = (animRigBasePelvis.TransformDirection(angularVelocity_comPelvisFrm[i]*speedMultiplierAV));
                 }
                 else
                 {

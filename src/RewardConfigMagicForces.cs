@@ -20,9 +20,9 @@ public class RewardConfigMagicForces : MonoBehaviour
                     switch (bc.extraActionProxies[i].actionType)
                     {
                        
-                        case BrainConfigurationSO.ExtraActionType.COMMagicForce:
+                        case ExtraActionVector.ActionType.magicCOMForce:
                             break;
-                        case BrainConfigurationSO.ExtraActionType.COMMagicTorque:
+                        case ExtraActionVector.ActionType.magicCOMTorque:
                             break;
                         default:
                             break;

@@ -205,9 +205,7 @@ public class RewardStrategyBugRodLegs : RewardStrategy
                 Vector3 legRelRootPos = bodypartData.legControllers[i].rootPivot.position - com_wldFrm;
                 nnOutforce += agentRodLeg.targetsForLegs[i].forceRawNNOutput_baseFrm *agentRodLeg.forceScale;
 
-                // The cross product uses the running force sum, not this leg's force, so earlier
-                // legs' forces are counted again at this leg's arm.
-                nnOutTorque += agentRodLeg.targetsForLegs[i].torqueRawNNOutput_baseFrm * agentRodLeg.torqueScale + Vector3.Cross(legRelRootPos, nnOutforce);
+                nnOutTorque += agentRodLeg.targetsForLegs[i].torqueRawNNOutput_baseFrm * agentRodLeg.torqueScale + Vector3.Cross(legRelRootPos, agentRodLeg.targetsForLegs[i].forceRawNNOutput_baseFrm * agentRodLeg.forceScale);
             }
             db_NNoutForce = nnOutforce;
             db_NNoutTorque = nnOutTorque;

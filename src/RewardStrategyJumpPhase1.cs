@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using Barracuda;
 
 public class RewardStrategyJumpPhase1 : RewardStrategyJumpPhase0 {
     HuntForBestPose huntForBestPose;
@@ -31,7 +30,6 @@ public class RewardStrategyJumpPhase1 : RewardStrategyJumpPhase0 {
     #endregion
 
     public override void Validate(RewarderSimpleComponent.CiriculumStage cs, RewarderSimpleComponent rs) {
-        RewardConfigurationSO.CustomRewardValue custRewVal2 = doPreLaunchMinCompressionEarlyTermination;
 
         for (int i = 0; i < cs.rewardConfigSourceRefClips.sourcReferenceClips.Length; i++)
         {
@@ -274,7 +272,7 @@ public class RewardStrategyJumpPhase1 : RewardStrategyJumpPhase0 {
                             TrnsWldDir2BaseFrmDir(foot1AvgImpulseTmp, rewarder.agent.stepTracker.frameCounter);
 
                         // checking for the yhs of the greatest magntidue is a deprecated idea.
-                        if (foot1AvgImpulseTmp.y > foot0AvgImpulse.y)
+                        if (foot1AvgImpulseTmp.y > foot1AvgImpulse.y)
                         {
                             foot1AvgImpulse = foot1AvgImpulseTmp;
                         }
@@ -295,7 +293,7 @@ public class RewardStrategyJumpPhase1 : RewardStrategyJumpPhase0 {
 
 
                         // checking for the yhs of the greatest magntidue is a deprecated idea.
-                        if (foot1AvgImpulseTmp.y > foot0AvgImpulse.y)
+                        if (foot1AvgImpulseTmp.y > foot1AvgImpulse.y)
                         {
                             foot1AvgImpulse = foot1AvgImpulseTmp;
                         }

@@ -47,8 +47,8 @@ public class RewardStrategyWalk : RewardStrategy
 
         for (int idx = 0; idx < abd.brainConfig.extraActionProxies.Length; idx++)
         {
-            Type t = abd.brainConfig.extraActionProxies[idx].actionType;
-            Type t2 = abd.brainConfig.extraActionProxies[idx].actionType;
+            var t = abd.brainConfig.extraActionProxies[idx].actionType;
+            var t2 = abd.brainConfig.extraActionProxies[idx].actionType;
         }
     }
     public float blendTreeConvertTurnDeltaToBlendTreeCoordSensitivity = 16;

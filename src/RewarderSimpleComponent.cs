@@ -163,9 +163,8 @@ public abstract class RewarderSimpleComponent : MonoBehaviour
                     // are left unchanged.
                     if (goalVelMag > 1e-6f)    // have to check or vel dir is zero
                     {
-                        // The range runs from -simplePercentLinear up to +simplePercentAngular, so
-                        // with the defaults the speed changes by between -70% and +30%.
-                        adder = goalVelMag * UnityEngine.Random.Range(-simplePercentLinear, simplePercentAngular);
+                        // With the defaults the speed changes by between -70% and +70%.
+                        adder = goalVelMag * UnityEngine.Random.Range(-simplePercentLinear, simplePercentLinear);
                         goalVelMag += adder;
                         velRefRig_BaseFrm = velRefRig_BaseFrm.normalized * goalVelMag;
                     }

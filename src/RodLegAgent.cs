@@ -1,6 +1,5 @@
 using MLAgents;
 using UnityEngine;
-using MLAgents.Sensors;
 
 public class RodLegAgent : MLAgents.Agent, MLAgents.IAgentObserver {
   public BugCrawlerAgentRodLegsMaster masterBrain;
@@ -63,7 +62,7 @@ public class RodLegAgent : MLAgents.Agent, MLAgents.IAgentObserver {
     // Uses the master's frame counter, so every leg reads the same frame's data.
     int frame = masterBrain.stepTracker.frameCounter;
     BugCrawlerAgentPerBrainData perBrainData = masterBrain.currentBrainData;
-    BaseFrameData baseFrameData = perBrainData.GetBaseFrame(frame);
+    InertialReferenceFrame baseFrameData = perBrainData.GetBaseFrame(frame);
 
     GiantBugRodLegController legController = GetComponent<GiantBugRodLegController>();
     ObservationsDataSO.ObservationData data = legBrainConfig.observationsCollector.observationsData.data;

@@ -55,7 +55,7 @@ public abstract class SMState
     /// Keeps only the first matching transition for each name in transitionOrder, in that order, so
     /// the order sets transition priority; unmatched names are skipped.
     /// </summary>
-    public void AddTransitions(SMTransition[] ts)
+    public void AddTransitions(params SMTransition[] ts)
     {
         outgoingTransitions.Clear();
         for (int nm = 0; nm < transitionOrder.Length; nm++)
@@ -107,11 +107,11 @@ public abstract class SMState
     public virtual void OnTransitionedToMe(SMTransition t)
     {
         activatedTime = Time.fixedTime;
-        var origBrain = t.a.GetBrain();
+        var origBrain = t.GetOtherState(this).GetBrain();
         BugAgentGoals.GoalData origData = origBrain.goalData;
-        var newBrain = t.b.GetBrain();
+        var newBrain = this.GetBrain();
         BugAgentGoals.GoalData newData = newBrain.goalData;
-        // Goals move from the transition's a brain to its b brain, then a's goals are cleared so
+        // Goals move from the state left to this one, then the old state's goals are cleared so
         // only the active brain holds them.
         origData.CopyTo(newData);
         origData.Reset();

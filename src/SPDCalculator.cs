@@ -130,7 +130,7 @@ public class SPDQuaternionCalculator
         t_instant.x = springTerm.x / (mGeom.x + kd * dt);
         t_instant.y = springTerm.y / (mGeom.y + kd * dt);
         t_instant.z = springTerm.z / (mGeom.z + kd * dt);
-        Vector3 t_Final = springTerm + kd * (t_instant * dt - desiredAngularVelocity);
+        Vector3 t_Final = springTerm - kd * (t_instant * dt - desiredAngularVelocity);
         // Logs every call.
         Debug.Log("Compute torque prop part=" + kp * errAxis * errAngle +
             " damp part=" + -kd * (w + t_instant * dt - desiredAngularVelocity));
@@ -210,7 +210,7 @@ public class SPDQuaternionCalculator
         t_instant.y = springTermInIntertiaFrame.y / (mGeom.y + kd * dt);
         t_instant.z = springTermInIntertiaFrame.z / (mGeom.z + kd * dt);
         t_instant = toTensorFrame * t_instant;
-        Vector3 t_Final = springTerm + kd * (t_instant * dt - desiredAngularVelocity);
+        Vector3 t_Final = springTerm - kd * (t_instant * dt - desiredAngularVelocity);
         t_Final = invRotation * t_Final;
 
         // Scaling by the principal inertias in the tensor frame turns angular acceleration into

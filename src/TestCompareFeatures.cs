@@ -4,17 +4,8 @@
 using System.Diagnostics.Contracts;
 using System.Linq;
 using Google.Protobuf.WellKnownTypes;
-using MyBox;
-using Unity.Barracuda;
-using Unity.Barracuda.ONNX;
-using Unity.MLAgents;
-using Unity.MLAgents.Actuators;
-using Unity.MLAgents.Policies;
-using Unity.MLAgents.Sensors;
 using UnityEngine;
 using UnityEngine.Assertions;
-using UnityEngine.Rendering;
-using UnityEngine.UIElements;
 using static UnityEngine.Debug;
 using Quaternion = UnityEngine.Quaternion;
 

@@ -1,6 +1,4 @@
 using UnityEngine;
-using MBaske.Sensors.Grid;
-using MBaske;
 using System;
 
 /// <summary>
@@ -39,11 +37,11 @@ public class TestPoseMatching : MonoBehaviour
 
     private void Start()
     {
-        animRig.Init();
+        animRig.Init(null);
 
         var bugCtrl = physRig.GetComponent<BugController>();
 
-        physRig.Init();
+        physRig.Init(null,null);
 
         bugCtrl.Init();
 
@@ -65,19 +63,19 @@ public class TestPoseMatching : MonoBehaviour
         //the reference model does the animation.
         //pose it.
 
-        animRig.GetDoAnimation().PoseNormalizedTime(poseTime);
+        animRig.GetDoAnimation().PoseNormalizedTime(poseTime, Time.frameCount);
         animRig.GetDoAnimation().doAnimate = true;
 
         //Using info from animation, setup ref model.
         animRig.CalculateBaseFramePivotAndRotation
-            (groundLayers, Vector3.down);
+            (groundLayers, Vector3.down, Time.frameCount);
 
 
         //we can use data from references anim
-        animRig.CollectAndCalculateFeatures();
+        animRig.CollectAndCalculateFeatures(Time.frameCount);
 
 
-        animRig.SetSameAsTargModelToReference();
+        animRig.SetSameAsTargModelToReference(Time.frameCount, Vector3.zero, 1f, 1f);
 
 
         // The marker starts at the posed pelvis. FixedUpdate adds rootMotionVelo each physics

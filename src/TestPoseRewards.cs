@@ -1,8 +1,6 @@
 using Google.Protobuf.WellKnownTypes;
 using UnityEngine;
-using UnityEngine.Animations;
 using UnityEngine.Assertions;
-using UnityEngine.Rendering;
 using static UnityEngine.Debug;
 
 /// <summary>
