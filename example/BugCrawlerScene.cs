@@ -1,0 +1,193 @@
+using System.Collections.Generic;
+using MLAgents;
+using UnityEngine;
+using static BugObservationsScriptableObject;
+
+/// <summary>
+/// Builds in C#, as Unity's scene loading would leave it, the smallest scene in which a bug crawler agent runs:
+/// a BugCrawlerAcademy, one Gravity, a camera tagged MainCamera, a ground box on the "Ground" layer, and a
+/// three-body rig (hips, a second torso part, one leg joint) under a TrainingPrefabRoot, with one brain.
+/// The rig is built inactive, its fields set, then activated.
+/// </summary>
+public class BugCrawlerScene {
+    public const int GroundLayer = 9;
+    public const int BodyLayer = 8;
+
+    public BugCrawlerAcademy academy;
+    public GameObject ground;
+    public GameObject prefabRoot;
+    public BugCrawlerAgent agent;
+    public Brain brain;
+    public BrainConfigurationSO brainConfig;
+    public ObservationCollectorSO collector;
+    public GoalUpdaterSO goalUpdater;
+    public PoweredRagdollProfileSO ragdollProfile;
+    public MultiBodyBodyPartMass hips;
+    public MultiBodyBodyPartMass torso;
+    public MultiBodyBodyPartMass leg;
+    public readonly List<MultiBodyBodyPartMass> parts = new List<MultiBodyBodyPartMass>();
+
+    /// <summary>The observation names each asset holds (vector observations only).</summary>
+    public static readonly string[] GoalObs = { "goalReferenceHeading:V", "goalReferenceVelocityHeading_BaseFrm:V", "goalDesiredSpeed", "goalTurnSpeed" };
+    public static readonly string[] WorldObs = {
+        "heading:V", "groundNormal_BaseFrm:V", "groundNormalInStepDir_BaseFrm:V", "comVelocityHeadingBaseFrm:V",
+        "comAngularVelocityBaseFrm:V", "jerk:V", "rightFootLandDeltaFromFlatPlane", "leftFootLandDeltaFromFlatPlane",
+        "comSpeed", "apparentGravityStrength", "visualGroundHeightmap:H" };
+    public static readonly string[] PerBodyPartObs = {
+        "gravityUp_hipFrm:V", "baseFrmForward_HipFrm:V", "rbVelocity_hipFrm:V", "rbAngularVelocity_hipFrm:V",
+        "pos_hipFrm:V", "rot_hipFrm:Q", "touchingGround", "motorStrength", "howLongHaveWeHeldThisPose",
+        "-raycastBP_HeightFromGround", "-raycastBP_GroundNormal_BaseFrm:V", "-raycastBP_apparentGravityUp_BaseFrm:V",
+        "-raycastBP_BodyPartLandDeltaFromFlatPlane" };
+
+    public static BugCrawlerScene Build(int maxStep = 100) {
+        var s = new BugCrawlerScene();
+        new GameObject("Main Camera").tag = "MainCamera";
+        new GameObject("Gravity").AddComponent<Gravity>();
+
+        s.ground = new GameObject("Ground");
+        s.ground.layer = GroundLayer;
+        s.ground.transform.position = new Vector3(0, -0.5f, 0);
+        s.ground.AddComponent<BoxCollider>().size = new Vector3(40, 1, 40);
+
+        s.brain = ScriptableObject.CreateInstance<Brain>();
+        s.brain.name = "WalkBrain";
+        s.brain.brainParameters.vectorActionSize = new[] { 10 };
+
+        var academyGo = new GameObject("Academy");
+        s.academy = academyGo.AddComponent<BugCrawlerAcademy>();
+        s.academy.broadcastHub.broadcastingBrains.Add(s.brain);
+
+        s.BuildBrainConfig();
+
+        s.prefabRoot = new GameObject("TrainingPrefab");
+        s.prefabRoot.AddComponent<TrainingPrefabRoot>();
+        var bug = new GameObject("Bug");
+        bug.SetActive(false);
+        bug.transform.SetParent(s.prefabRoot.transform);
+        s.BuildRig(bug, maxStep);
+        bug.SetActive(true);
+        return s;
+    }
+
+    void BuildBrainConfig() {
+        collector = ScriptableObject.CreateInstance<ObservationCollectorSO>();
+        collector.observationCollectorType = ObservationCollectorSO.ObservationsCollectorType.humanoidBasic;
+        collector.observationsGoals = ObservationAsset(GoalObs);
+        collector.observationsWorld = ObservationAsset(WorldObs);
+        collector.observationsPerBodyPart = ObservationAsset(PerBodyPartObs);
+        collector.observationsData = ScriptableObject.CreateInstance<ObservationsDataSO>();
+        var d = collector.observationsData.data;
+        d.ObsMaxSpeed = 3f;
+        d.ObsMaxReverseSpeed = 1f;
+        d.ObsMaxAngularVelocity = 5f;
+        d.ObsMaxModelDim = 1.5f;
+        d.ObsMaxJumpHeight = 1f;
+        d.ObsMaxJumpDistance = 2f;
+
+        goalUpdater = ScriptableObject.CreateInstance<GoalUpdaterSO>();
+        goalUpdater.goalControllerTraining = BugAgentGoals.GoalControllerType.GoalControllerKeyboard;
+        goalUpdater.goalControllerInference = BugAgentGoals.GoalControllerType.GoalControllerKeyboard;
+
+        ragdollProfile = ScriptableObject.CreateInstance<PoweredRagdollProfileSO>();
+        var strengths = new PoweredRagdollProfileSO.JointStrength[3];
+        for (int i = 0; i < strengths.Length; i++) {
+            strengths[i] = new PoweredRagdollProfileSO.JointStrength { name = "j" + i, strengthRot_01 = 1f, strengthTransZ_01 = 1f };
+        }
+        ragdollProfile.jointSets = new[] { new PoweredRagdollProfileSO.JointStrengthSet { name = "all", jnts = strengths } };
+
+        brainConfig = ScriptableObject.CreateInstance<BrainConfigurationSO>();
+        brainConfig.name = "WalkConfig";
+        brainConfig.groundLayers = 1 << GroundLayer;
+        brainConfig.brain = brain;
+        brainConfig.stateName = "walk";
+        brainConfig.stateType = BrainConfigurationSO.BrainStateType.walk;
+        brainConfig.observationsCollector = collector;
+        brainConfig.goalUpdater = goalUpdater;
+        brainConfig.poweredRagdollProfiles = ragdollProfile;
+        brainConfig.locomotionData.maxForward = 2f;
+        brainConfig.locomotionData.minForward = -1f;
+        brainConfig.locomotionData.maxRight = 1f;
+        brainConfig.locomotionData.minRight = -1f;
+        brainConfig.locomotionData.angularVelocity = 1f;
+    }
+
+    /// <summary>An observation asset: "name" is a float, "name:V" a Vector3, "name:Q" a quaternion, "name:H" a heightfield;
+    /// a leading "-" marks an observation the asset holds but does not use.</summary>
+    public static BugObservationsScriptableObject ObservationAsset(IEnumerable<string> names) {
+        var asset = ScriptableObject.CreateInstance<BugObservationsScriptableObject>();
+        var obs = new List<BugObservationsScriptableObject.Observation>();
+        foreach (var n in names) {
+            var parts = n.TrimStart('-').Split(':');
+            var type = DataType.FloatVal;
+            if (parts.Length > 1) {
+                type = parts[1] == "V" ? DataType.Vector3Val : parts[1] == "Q" ? DataType.QuaternionVal : DataType.VisualGroundHeightField;
+            }
+            obs.Add(new BugObservationsScriptableObject.Observation { name = parts[0], dataType = type, useMe = !n.StartsWith("-") });
+        }
+        asset.obs = obs.ToArray();
+        return asset;
+    }
+
+    void BuildRig(GameObject bug, int maxStep) {
+        bug.transform.position = Vector3.zero;
+        var rig = bug.AddComponent<MapMultiBodyBaseToRefModel>();
+        var ctrl = bug.AddComponent<BugController>();
+        bug.AddComponent<BugJointDriveController>();
+
+        hips = Part(bug, "Hips", new Vector3(0, 0.6f, 0), new Vector3(0.4f, 0.2f, 0.6f), null,
+            ReferenceBodyPartMass.Role.Pelvis, MultiBodyBodyPartMass.JointDriveType.noJoint, 0);
+        torso = Part(bug, "Chest", new Vector3(0, 0.6f, 0.45f), new Vector3(0.3f, 0.2f, 0.3f), hips,
+            ReferenceBodyPartMass.Role.Torso, MultiBodyBodyPartMass.JointDriveType.quaternion_3DOF, 3);
+        leg = Part(bug, "Leg", new Vector3(0.3f, 0.3f, 0), new Vector3(0.1f, 0.5f, 0.1f), hips,
+            ReferenceBodyPartMass.Role.Leg1FromFoot, MultiBodyBodyPartMass.JointDriveType.quaternion_3DOF, 3);
+
+        rig.groundLayers = 1 << GroundLayer;
+        rig.phyRigBasePelvis = hips.GetComponent<Rigidbody>();
+        rig.pelvisAxisUp = PhysicsUtils.Axis.up;
+        rig.bodyPartMasses = parts.ToArray();
+
+        var legMotor = leg.gameObject.AddComponent<BugLegMotor>();
+        legMotor.joints = new[] { leg.GetComponent<ConfigurableJoint>() };
+        legMotor.numMotors = new[] { 3 };
+        ctrl.hips = hips;
+        ctrl.torsoBodyParts = new[] { hips, torso };
+        ctrl.legs = new[] { legMotor };
+        ctrl.leftLegs = new[] { legMotor };
+        ctrl.rightLegs = new BugLegMotor[0];
+        ctrl.feet = new MultiBodyBodyPartMass[0];
+        ctrl.toes = new MultiBodyBodyPartMass[0];
+
+        bug.AddComponent<GUserInput>();
+        agent = bug.AddComponent<BugCrawlerAgent>();
+        agent.brain = brain;
+        agent.agentParameters.maxStep = maxStep;
+        agent.allBrains = new[] { new BugCrawlerAgentPerBrainData { brainConfig = brainConfig } };
+    }
+
+    MultiBodyBodyPartMass Part(GameObject bug, string name, Vector3 pos, Vector3 size, MultiBodyBodyPartMass parent,
+        ReferenceBodyPartMass.Role role, MultiBodyBodyPartMass.JointDriveType driveType, int dof) {
+        var go = new GameObject(name);
+        go.layer = BodyLayer;
+        go.transform.SetParent(bug.transform);
+        go.transform.position = pos;
+        go.AddComponent<BoxCollider>().size = size;
+        var rb = go.AddComponent<Rigidbody>();
+        rb.mass = 5f;
+        rb.useGravity = false;
+        if (parent != null) {
+            var joint = go.AddComponent<ConfigurableJoint>();
+            joint.connectedBody = parent.GetComponent<Rigidbody>();
+            joint.lowAngularXLimit = new SoftJointLimit { limit = -40f };
+            joint.highAngularXLimit = new SoftJointLimit { limit = 40f };
+            joint.angularYLimit = new SoftJointLimit { limit = 30f };
+            joint.angularZLimit = new SoftJointLimit { limit = 30f };
+            joint.rotationDriveMode = RotationDriveMode.Slerp;
+        }
+        var part = go.AddComponent<MultiBodyBodyPartMass>();
+        part.role = role;
+        part.jointDriveType = driveType;
+        part.numJntDegreesOfFreedom = dof;
+        parts.Add(part);
+        return part;
+    }
+}
