@@ -3,6 +3,7 @@ using UnityEngine;
 
 using Debug = UnityEngine.Debug;
 using System;
+using System.IO;
 
 [Serializable]
 public class AnimationRecorderSingle
@@ -70,12 +71,12 @@ public class AnimationRecorderSingle
     public class TransformKeyframe
     {
         /// <summary>
-        /// Only the first 13 channels (position and rotation) are filled by the constructor; the
-        /// array is sized from names, which lists 26.
+        /// The first 13 channels: position, rotation, velocity and angular velocity (the root-motion
+        /// channels). The ks array is sized from names, which lists 26.
         /// </summary>
         public const int numChannels = 13;
         /// <summary>
-        /// Entries beyond index 6 stay default Keyframes because the constructor never sets them.
+        /// The constructor sets entries 0-6; AnimationRecorderSingle.WriteRecording sets the rest.
         /// </summary>
         public Keyframe[] ks = new Keyframe[names.Length];
 
@@ -291,6 +292,174 @@ public class AnimationRecorderSingle
         // fixedDeltaTime later.
         elaspsedTime += Time.fixedDeltaTime;
     }
+
+    /// <summary>
+    /// Starts recording: the transforms of refSamp's body parts and their COM helpers, empty key
+    /// lists, and the source Animator playing srcAnimName from its start (or extractSegmentStartTime)
+    /// at playbackSpeed. numExtraFramesPreAndPost frames are recorded before and after the clip so
+    /// that the finite differences have neighbours at both ends. The Animator advances one frame
+    /// before the first key is taken, so it starts that frame earlier too: a key stamped t holds the
+    /// source at start + (t - extra frames) * playbackSpeed.
+    /// </summary>
+    public void StartRecording(float playbackSpeed, bool zeroSourceAnimatorAtStart)
+    {
+        trans = new Transform[refSamp.bodyPartMasses.Length];
+        transCOM = new Transform[trans.Length];
+        keyframes = new List<TransformKeyframe>[trans.Length];
+        for (int i = 0; i < trans.Length; i++)
+        {
+            trans[i] = refSamp.bodyPartMasses[i].transform;
+            transCOM[i] = refSamp.rbCOM[i];
+            keyframes[i] = new List<TransformKeyframe>();
+        }
+        animatorTrans = sourceAnimator.transform;
+        keyframesAnimatorTrans = new List<TransformKeyframe>();
+
+        float extraTime = numExtraFramesPreAndPost * Time.fixedDeltaTime;
+        sourceAnimator.speed = playbackSpeed;
+        if (zeroSourceAnimatorAtStart)
+            sourceAnimator.PlayInFixedTime(srcAnimName, 0, (extractSegment ? extractSegmentStartTime : 0) - (extraTime + Time.fixedDeltaTime) * playbackSpeed);
+        else
+            sourceAnimator.Play(srcAnimName, 0);
+
+        sourceAnimationLength = GetSrcAnimDuration();
+        timeToRecordWithoutPreAndPost = extractSegment ? extractSegmentDuration : sourceAnimationLength;
+        timeToRecordFor = timeToRecordWithoutPreAndPost / playbackSpeed + 2 * extraTime;
+        timeToRecordRawInput = timeToRecordFor * playbackSpeed;
+
+        elaspsedTime = 0;
+        gameTimeStartedRecording = Time.fixedTime;
+        isRecording = true;
+    }
+
+    /// <summary>
+    /// Writes the recording: fills every key's world velocities and channels 7-25 (COM velocity,
+    /// angular velocity, COM position and rotation in the frame of refSamp.animRigBasePelvis, which
+    /// must be one of the body parts; the twin rigidbody's world velocities), then puts the keys of
+    /// the clip itself (extra frames dropped, times from 0) into animationClip, one curve per
+    /// channel at the part's path below refSamp, and the source root's local motion with its
+    /// velocities in the base frame into animationClipRootMotion. Keeps the largest limb angular
+    /// velocity in AnimationRecorder.
+    /// </summary>
+    public void WriteRecording(Quaternion baseFrameRot, float rootMotionVelocityScaleFactor)
+    {
+        var pelvisKeys = keyframes[Array.IndexOf(trans, refSamp.animRigBasePelvis)];
+        for (int i = 0; i < trans.Length; i++)
+        {
+            CalcVelocities(keyframes[i]);
+            for (int f = 0; f < keyframes[i].Count; f++)
+            {
+                var k = keyframes[i][f];
+                var p = pelvisKeys[f];
+                var vel = TransformUtils.InverseTransformDirectionWld2Local(p.rotationWorld, k.velocity);
+                var angVel = TransformUtils.InverseTransformDirectionWld2Local(p.rotationWorld, k.angularVelocity);
+                var pos = TransformUtils.InverseTransformPointWld2Local(p.positionJointWorld, p.rotationWorld, k.positionCOMWorld);
+                var rot = TransformUtils.Get_A_RotIn_B_Frm(k.rotationWorld, p.rotationWorld);
+                var rbVel = k.dbgSrcRbVelocityWld;
+                var rbAngVel = k.dbgSrcRbAngularVelocityWld;
+                SetKeys(k, TransformKeyframe.vx, vel.x, vel.y, vel.z, angVel.x, angVel.y, angVel.z,
+                    pos.x, pos.y, pos.z, rot.x, rot.y, rot.z, rot.w,
+                    rbVel.x, rbVel.y, rbVel.z, rbAngVel.x, rbAngVel.y, rbAngVel.z);
+
+                if (InClip(k) && angVel.magnitude > AnimationRecorder.maxLimbAngularVelocity)
+                {
+                    AnimationRecorder.maxLimbAngularVelocity = angVel.magnitude;
+                    AnimationRecorder.maxLimbAngularVelocityLimb = trans[i].name;
+                }
+            }
+
+            var curves = CurvesOfClip(keyframes[i], TransformKeyframe.names.Length);
+            var path = PathBelowRefSamp(trans[i]);
+            for (int c = 0; c < curves.Length; c++)
+                animationClip.SetCurve(path, TransformKeyframe.types[c], TransformKeyframe.names[c], curves[c]);
+        }
+
+        var rm = animationClipRootMotion;
+        rm.maxSpeed = 0;
+        rm.maxAngularSpeed = 0;
+        CalcVelocities(keyframesAnimatorTrans);
+        foreach (var k in keyframesAnimatorTrans)
+        {
+            var vel = TransformUtils.InverseTransformDirectionWld2Local(baseFrameRot, k.velocity) * rootMotionVelocityScaleFactor;
+            var angVel = TransformUtils.InverseTransformDirectionWld2Local(baseFrameRot, k.angularVelocity);
+            SetKeys(k, TransformKeyframe.vx, vel.x, vel.y, vel.z, angVel.x, angVel.y, angVel.z);
+            if (InClip(k))
+            {
+                rm.maxSpeed = Mathf.Max(rm.maxSpeed, vel.magnitude);
+                rm.maxAngularSpeed = Mathf.Max(rm.maxAngularSpeed, angVel.magnitude);
+            }
+        }
+
+        // The first numChannels channels are the root motion: position, rotation, velocity, angular velocity.
+        var motion = CurvesOfClip(keyframesAnimatorTrans, TransformKeyframe.numChannels);
+        rm.MotionTx = motion[0];
+        rm.MotionTy = motion[1];
+        rm.MotionTz = motion[2];
+        rm.MotionQx = motion[3];
+        rm.MotionQy = motion[4];
+        rm.MotionQz = motion[5];
+        rm.MotionQw = motion[6];
+        rm.VelocityX = motion[7];
+        rm.VelocityY = motion[8];
+        rm.VelocityZ = motion[9];
+        rm.AngularVelocityX = motion[10];
+        rm.AngularVelocityY = motion[11];
+        rm.AngularVelocityZ = motion[12];
+        rm.sampleStart = 0;
+        rm.sampleEnd = timeToRecordFor - 2 * numExtraFramesPreAndPost * Time.fixedDeltaTime;
+    }
+
+    // World velocity of the COM and angular velocity (rad/s) by central differences, one-sided at the ends.
+    static void CalcVelocities(List<TransformKeyframe> kfs)
+    {
+        for (int f = 0; f < kfs.Count; f++)
+        {
+            var a = kfs[Mathf.Max(f - 1, 0)];
+            var b = kfs[Mathf.Min(f + 1, kfs.Count - 1)];
+            float dt = b.ks[0].time - a.ks[0].time;
+            kfs[f].velocity = (b.positionCOMWorld - a.positionCOMWorld) / dt;
+
+            var dq = b.rotationWorld * Quaternion.Inverse(a.rotationWorld);
+            if (dq.w < 0)
+                dq = new Quaternion(-dq.x, -dq.y, -dq.z, -dq.w);
+            dq.ToAngleAxis(out float angle, out Vector3 axis);
+            kfs[f].angularVelocity = axis * (angle * Mathf.Deg2Rad / dt);
+        }
+    }
+
+    static void SetKeys(TransformKeyframe k, int firstChannel, params float[] values)
+    {
+        for (int c = 0; c < values.Length; c++)
+            k.ks[firstChannel + c] = new Keyframe(k.ks[0].time, values[c]);
+    }
+
+    // True for the keys of the clip itself, false for the extra frames before and after it.
+    bool InClip(TransformKeyframe k)
+    {
+        float tm = k.ks[0].time - numExtraFramesPreAndPost * Time.fixedDeltaTime;
+        return tm > -Time.fixedDeltaTime / 2 && tm < timeToRecordFor - (2 * numExtraFramesPreAndPost - 0.5f) * Time.fixedDeltaTime;
+    }
+
+    AnimationCurve[] CurvesOfClip(List<TransformKeyframe> kfs, int numCurves)
+    {
+        var curves = new AnimationCurve[numCurves];
+        for (int c = 0; c < numCurves; c++)
+        {
+            curves[c] = new AnimationCurve();
+            foreach (var k in kfs)
+                if (InClip(k))
+                    curves[c].AddKey(new Keyframe(k.ks[c].time - numExtraFramesPreAndPost * Time.fixedDeltaTime, k.ks[c].value));
+        }
+        return curves;
+    }
+
+    string PathBelowRefSamp(Transform t)
+    {
+        string path = "";
+        for (; t != refSamp.transform; t = t.parent)
+            path = path.Length == 0 ? t.name : t.name + "/" + path;
+        return path;
+    }
 }
 
 
@@ -373,9 +542,42 @@ public class AnimationRecorder : MonoBehaviour
 
     void _StartRecording()
     {
+        // A set repeatClipIdx records that clip every time instead of the cursor's.
+        animRecorderCursor = clips[repeatClipIdx != -1 ? repeatClipIdx : cursorIdx];
+        animRecorderCursor.StartRecording(playbackSpeedOverride, zeroSourceAnimatorAtStart);
+        animRecorderCursor.baseFramePivotScript.PreStartRecording(animRecorderCursor);
+        isRecordingMaster = true;
     }
 
     public void RecordingFixedUpdate2()
     { 
+        // One clip at a time: a step with none recording starts the cursor's clip, each step after
+        // that takes one key, and the step that reaches the clip's end writes and saves it.
+        if (!isRecordingMaster)
+        {
+            recordingComplete = cursorIdx >= clips.Length;
+            if (!recordingComplete)
+                _StartRecording();
+            return;
+        }
+
+        var rs = animRecorderCursor;
+        rs.baseFramePivotScript.DoFixedUpdate(rs);
+        rs.OnFixedUpdate();
+        if (rs.CheckIfEnded())
+        {
+            rs.WriteRecording(rs.baseFramePivotScript.transform.rotation, rootMotionVelocityScaleFactor);
+            if (doSave)
+            {
+                var file = Path.Combine(outputFolder, nameRoot + rs.srcAnimName);
+                File.WriteAllText(file + ".json", JsonUtility.ToJson(rs.animationClip, true));
+                File.WriteAllText(file + "RootMotion.json", JsonUtility.ToJson(rs.animationClipRootMotion, true));
+            }
+            rs.isRecording = false;
+            rs.didRecording = true;
+            isRecordingMaster = false;
+            cursorIdx++;
+            recordingComplete = cursorIdx >= clips.Length;
+        }
     }
 }
