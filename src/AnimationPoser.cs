@@ -24,6 +24,7 @@ public class AnimationPoser : IAnimationPoser {
 
         if (referenceSampler.GetComponent<Animator>() != null) {
             unityAnimComponent = new UnityAnimation_Animator();
+            unityAnimComponent.GetClip(animSampler);
         }
 
     }

@@ -492,7 +492,7 @@ public class BugRodLegsKinematicWalker : MonoBehaviour
             public float CalcScoreForLeg(BugRodLegsKinematicWalkerLeg leg)
             {
                 bool dotScoreIsNegative = false;
-                Vector3 stepScorePivotFrm = leg.rootPivot.InverseTransformDirection(leg.stepScoreDistFromCenter_pivotFrm).normalized;
+                Vector3 stepScorePivotFrm = leg.rootPivot.TransformDirection(leg.stepScoreDistFromCenter_pivotFrm).normalized;
                 if (Vector3.Dot(stepScorePivotFrm, leg.stepScoreReach_wld.normalized) < 0)
                     dotScoreIsNegative = true;
 

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: Joint and ConfigurableJoint with JointDrive and SoftJointLimit (settings kept; not solved).
+// Stand-in for the Unity engine: Joint and ConfigurableJoint with JointDrive and SoftJointLimit (settings kept; not solved, but for a weld to a kinematic body).
 namespace UnityEngine {
     /// <summary>A drive's spring, damper and force cap. new JointDrive() is all zero, as in Unity.</summary>
     public struct JointDrive {
@@ -33,17 +33,40 @@ namespace UnityEngine {
     }
 
     /// <summary>A joint between this body and connectedBody (the world when null). The stand-in does not solve joints:
-    /// the settings are kept and read back, and the joint exerts no force.</summary>
+    /// the settings are kept and read back, and the joint exerts no force. One case is solved, as a weld: a non-kinematic
+    /// body jointed to a kinematic connectedBody keeps the pose relative to it that it had when connectedBody was set
+    /// (the physics step moves it along, Physics.StepSimulation).</summary>
     public class Joint : Component {
         Rigidbody other;
         Vector3 ownAnchor;
         Vector3 otherAnchor;
         bool autoAnchor = true;
         Vector3 primaryAxis = Vector3.right;
+        Vector3 weldPosition;
+        Quaternion weldRotation = Quaternion.identity;
 
         public Rigidbody connectedBody {
             get { return other; }
-            set { other = value; }
+            set {
+                other = value;
+                if (other != null && transform != null) {
+                    Quaternion toOther = Quaternion.Inverse(other.transform.rotation);
+                    weldPosition = toOther * (transform.position - other.transform.position);
+                    weldRotation = toOther * transform.rotation;
+                }
+            }
+        }
+
+        /// <summary>The weld: true when this joint's body is non-kinematic and connectedBody kinematic; then the world
+        /// pose that keeps the body where it was, relative to connectedBody, when connectedBody was set.</summary>
+        internal bool WeldedPose(Rigidbody body, out Vector3 position, out Quaternion rotation) {
+            position = Vector3.zero;
+            rotation = Quaternion.identity;
+            if (body == null || body.isKinematic || other == null || !other.isKinematic) { return false; }
+            Transform t = other.transform;
+            position = t.position + t.rotation * weldPosition;
+            rotation = t.rotation * weldRotation;
+            return true;
         }
 
         /// <summary>The joint's position in this body's local space.</summary>

@@ -245,7 +245,8 @@ namespace UnityEngine {
 
         /// <summary>One physics step (the loop calls it once per fixed step): every non-kinematic Rigidbody of an active
         /// GameObject takes its forces, torques and gravity into its velocities, and its velocities into its Transform.
-        /// There is no collision response and joints are not solved.</summary>
+        /// There is no collision response and joints are not solved, but for the weld of a body jointed to a kinematic
+        /// body (Joint): that body follows it, with the velocities of that move.</summary>
         internal static void StepSimulation(float dt) {
             var moves = new List<(Rigidbody body, int depth, Vector3 position, Quaternion rotation, bool moved)>();
             foreach (var rb in Object.FindObjectsOfType<Rigidbody>()) {
@@ -255,6 +256,10 @@ namespace UnityEngine {
                 }
                 Vector3 p;
                 Quaternion r;
+                if (Welded(rb, dt, out p, out r)) {
+                    moves.Add((rb, Depth(rb.transform), p, r, true));
+                    continue;
+                }
                 bool moved = rb.Integrate(dt, out p, out r);
                 moves.Add((rb, Depth(rb.transform), p, r, moved));
             }
@@ -277,6 +282,25 @@ namespace UnityEngine {
             autoSyncTransforms = false;
             queriesHitTriggers = true;
             ignoredPairs.Clear();
+        }
+
+        /// <summary>A body welded by one of its joints to a kinematic body: its new pose, and the velocities that move
+        /// it there in dt (its forces are dropped).</summary>
+        static bool Welded(Rigidbody rb, float dt, out Vector3 position, out Quaternion rotation) {
+            position = Vector3.zero;
+            rotation = Quaternion.identity;
+            foreach (var joint in rb.GetComponents<Joint>()) {
+                if (!joint.WeldedPose(rb, out position, out rotation)) { continue; }
+                rb.ClearForces();
+                float angle;
+                Vector3 axis;
+                (rotation * Quaternion.Inverse(rb.transform.rotation)).ToAngleAxis(out angle, out axis);
+                if (angle > 180f) { angle -= 360f; }
+                rb.velocity = (position - rb.transform.position) / dt;
+                rb.angularVelocity = angle == 0f ? Vector3.zero : axis * (angle * Mathf.Deg2Rad / dt);
+                return true;
+            }
+            return false;
         }
 
         static int Depth(Transform t) {

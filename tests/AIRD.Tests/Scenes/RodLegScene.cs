@@ -1,0 +1,279 @@
+using System.Collections.Generic;
+using MLAgents;
+using UnityEngine;
+
+/// <summary>
+/// The rod-leg bug crawler's scene, as Unity's scene loading would leave it: a BugCrawlerAcademy, one Gravity, a
+/// camera, a flat ground box, and under a TrainingPrefabRoot a four-legged rod-leg rig (hips, chest, and per leg a
+/// rod with its RodLegAgent and a tip standing on the ground) driven by a BugCrawlerAgentRodLegsMaster, with its
+/// rewarder (RewarderGeneral, one curriculum stage with RewardStrategyBugRodLegs, a reference clip posed by
+/// AnimationPoserBugWalkerRodLegs). Objects are built inactive, their fields set, then activated.
+/// </summary>
+public class RodLegScene {
+    public const int GroundLayer = 9;
+    public const int BodyLayer = 8;
+    public const float HipsHeight = 0.9f, TipHeight = 0.1f;
+
+    public GameObject ground;
+    public BugCrawlerAgentRodLegsMaster master;
+    public GiantBugRodLegsPhysicsRigController rigController;
+    public RewardStrategyBugRodLegs strategy;
+    public RewarderGeneral rewarder;
+    public BrainConfigurationSO legBrainConfig;
+    public readonly List<RodLegAgent> legs = new List<RodLegAgent>();
+    readonly List<MultiBodyBodyPartMass> parts = new List<MultiBodyBodyPartMass>();
+
+    static readonly string[] LegGoalObs = { "goalRodLegForce_BaseFrm:V", "goalRodLegTorque_BaseFrm:V" };
+    static readonly string[] LegPartObs = {
+        "touchingGround", "rbVelocity_hipFrm:V", "rbAngularVelocity_hipFrm:V", "pos_hipFrm:V", "rot_hipFrm:Q", "motorStrength" };
+
+    public static RodLegScene Build(int maxSteps = 20) {
+        var s = new RodLegScene();
+        new GameObject("Main Camera").tag = "MainCamera";
+        new GameObject("Gravity").AddComponent<Gravity>();
+
+        var masterBrain = Brain("MasterBrain", 6 * 4);
+        var legBrain = Brain("LegBrain", 1);
+        new GameObject("Academy").AddComponent<BugCrawlerAcademy>();
+
+        var root = new GameObject("TrainingPrefab");
+        root.AddComponent<TrainingPrefabRoot>();
+        s.ground = new GameObject("Ground");
+        s.ground.layer = GroundLayer;
+        s.ground.transform.SetParent(root.transform);
+        s.ground.transform.position = new Vector3(0, -0.5f, 0);
+        s.ground.AddComponent<BoxCollider>().size = new Vector3(40, 1, 40);
+
+        var bug = Inactive("RodBug", root.transform);
+        var brainData = new BugCrawlerAgentPerBrainData { brainConfig = MasterConfig(masterBrain), keyboardControlled = false };
+        s.legBrainConfig = BrainConfig("LegConfig", legBrain, Asset(LegGoalObs), Asset(new string[0]), Asset(LegPartObs));
+        s.BuildRig(bug, legBrain, brainData);
+
+        var clipParent = new GameObject("RefClips");
+        clipParent.transform.SetParent(root.transform);
+        var clip = Inactive("RodBugWalkClip", clipParent.transform);
+        s.BuildClip(clip);
+
+        var rewarderGo = Inactive("Rewarder", root.transform);
+        s.BuildRewarder(rewarderGo, root.transform, clip.GetComponent<ReferenceAnimatorSampler>(), maxSteps);
+        brainData.rewardComponent = s.rewarder;
+
+        clip.SetActive(true);
+        rewarderGo.SetActive(true);
+        bug.SetActive(true);
+        return s;
+    }
+
+    static GameObject Inactive(string name, Transform parent) {
+        var go = new GameObject(name);
+        go.SetActive(false);
+        go.transform.SetParent(parent);
+        return go;
+    }
+
+    static Brain Brain(string name, int actions) {
+        var brain = ScriptableObject.CreateInstance<Brain>();
+        brain.name = name;
+        brain.brainParameters.vectorActionSize = new[] { actions };
+        return brain;
+    }
+
+    static BugObservationsScriptableObject Asset(IEnumerable<string> names) { return BugCrawlerScene.ObservationAsset(names); }
+
+    static BrainConfigurationSO BrainConfig(string name, Brain brain, BugObservationsScriptableObject goals,
+        BugObservationsScriptableObject world, BugObservationsScriptableObject perPart) {
+        var collector = ScriptableObject.CreateInstance<ObservationCollectorSO>();
+        collector.observationCollectorType = ObservationCollectorSO.ObservationsCollectorType.humanoidBasic;
+        collector.observationsGoals = goals;
+        collector.observationsWorld = world;
+        collector.observationsPerBodyPart = perPart;
+        collector.bodyPartsWeDoRaycastsFor = new[] { ReferenceBodyPartMass.Role.Foot };
+        collector.observationsData = ScriptableObject.CreateInstance<ObservationsDataSO>();
+        var d = collector.observationsData.data;
+        d.ObsMaxSpeed = 3f;
+        d.ObsMaxReverseSpeed = 1f;
+        d.ObsMaxAngularVelocity = 5f;
+        d.ObsMaxModelDim = 1.5f;
+        d.ObsMaxJumpHeight = 1f;
+        d.ObsMaxJumpDistance = 2f;
+        d.idlePoseCOMHeight = HipsHeight - TipHeight;
+
+        var goalUpdater = ScriptableObject.CreateInstance<GoalUpdaterSO>();
+        goalUpdater.goalControllerTraining = BugAgentGoals.GoalControllerType.GoalControllerRodLegBug;
+
+        var ragdoll = ScriptableObject.CreateInstance<PoweredRagdollProfileSO>();
+        var strengths = new PoweredRagdollProfileSO.JointStrength[10];
+        for (int i = 0; i < strengths.Length; i++) {
+            strengths[i] = new PoweredRagdollProfileSO.JointStrength { name = "j" + i, strengthRot_01 = 1f, strengthTransZ_01 = 1f };
+        }
+        ragdoll.jointSets = new[] { new PoweredRagdollProfileSO.JointStrengthSet { name = "all", jnts = strengths } };
+
+        var config = ScriptableObject.CreateInstance<BrainConfigurationSO>();
+        config.name = name;
+        config.groundLayers = 1 << GroundLayer;
+        config.brain = brain;
+        config.stateName = "walk";
+        config.stateType = BrainConfigurationSO.BrainStateType.walk;
+        config.observationsCollector = collector;
+        config.goalUpdater = goalUpdater;
+        config.poweredRagdollProfiles = ragdoll;
+        return config;
+    }
+
+    static BrainConfigurationSO MasterConfig(Brain brain) {
+        return BrainConfig("RodBugConfig", brain, Asset(BugCrawlerScene.GoalObs), Asset(BugCrawlerScene.WorldObs),
+            Asset(BugCrawlerScene.PerBodyPartObs));
+    }
+
+    void BuildRig(GameObject bug, Brain legBrain, BugCrawlerAgentPerBrainData brainData) {
+        var rig = bug.AddComponent<MapMultiBodyBaseToRefModel>();
+        var ctrl = bug.AddComponent<BugController>();
+        bug.AddComponent<BugJointDriveController>();
+        bug.AddComponent<GUserInput>();
+
+        var hips = Part(bug.transform, "Hips", new Vector3(0, HipsHeight, 0), new Vector3(1.2f, 0.2f, 1.4f), null,
+            ReferenceBodyPartMass.Role.Pelvis, MultiBodyBodyPartMass.JointDriveType.noJoint);
+        var chest = Part(bug.transform, "Chest", new Vector3(0, HipsHeight, 0.9f), new Vector3(0.6f, 0.2f, 0.4f), hips,
+            ReferenceBodyPartMass.Role.Torso, MultiBodyBodyPartMass.JointDriveType.quaternion_3DOF);
+
+        // Legs, each front to back: left front, left back, right front, right back.
+        var motors = new List<BugLegMotor>();
+        foreach (var (side, end) in new[] { (-1f, 1f), (-1f, -1f), (1f, 1f), (1f, -1f) }) {
+            string n = (side < 0 ? "L" : "R") + (end > 0 ? "F" : "B");
+            var pivot = new GameObject(n + "Pivot").transform;
+            pivot.SetParent(hips.transform);
+            pivot.position = new Vector3(0.6f * side, HipsHeight, 0.5f * end);
+            var rod = Part(bug.transform, n + "Rod", new Vector3(0.8f * side, 0.55f, 0.5f * end), new Vector3(0.1f, 0.7f, 0.1f), hips,
+                ReferenceBodyPartMass.Role.Leg0FromFoot, MultiBodyBodyPartMass.JointDriveType.rodExt_and_quaternion_3DOF);
+            var tip = Part(bug.transform, n + "Tip", new Vector3(0.8f * side, TipHeight, 0.5f * end), new Vector3(0.2f, 0.2f, 0.2f), rod,
+                ReferenceBodyPartMass.Role.Foot, MultiBodyBodyPartMass.JointDriveType.quaternion_3DOF);
+            tip.isEndEffector = true;
+
+            var motor = rod.gameObject.AddComponent<BugLegMotor>();
+            motor.joints = new[] { rod.GetComponent<ConfigurableJoint>(), tip.GetComponent<ConfigurableJoint>() };
+            motor.numMotors = new[] { 3, 3 };
+            motor.bodyParts = new[] { rod, tip }; // as the editor's Validate leaves it serialized
+            motors.Add(motor);
+
+            rod.gameObject.AddComponent<MeshRenderer>();
+            var legCtrl = rod.gameObject.AddComponent<GiantBugRodLegController>();
+            legCtrl.rootPivot = pivot;
+            legCtrl.rb = rod.GetComponent<Rigidbody>();
+            legCtrl.joint = rod.GetComponent<ConfigurableJoint>();
+            legCtrl.legRenderer = rod.GetComponent<MeshRenderer>();
+
+            var leg = rod.gameObject.AddComponent<RodLegAgent>();
+            leg.brain = legBrain;
+            leg.legBrainConfig = legBrainConfig;
+            leg.rewardComponent = rod.gameObject.AddComponent<RewarderBugRodLeg>();
+            leg.rewardComponent.agent = leg;
+            legs.Add(leg);
+        }
+
+        rig.groundLayers = 1 << GroundLayer;
+        rig.phyRigBasePelvis = hips.GetComponent<Rigidbody>();
+        rig.pelvisAxisUp = PhysicsUtils.Axis.up;
+        rig.bodyPartMasses = parts.ToArray();
+
+        ctrl.hips = hips;
+        ctrl.torsoBodyParts = new[] { hips, chest };
+        ctrl.legs = motors.ToArray();
+        ctrl.leftLegs = new[] { motors[0], motors[1] };
+        ctrl.rightLegs = new[] { motors[2], motors[3] };
+        ctrl.feet = new MultiBodyBodyPartMass[0];
+        ctrl.toes = new MultiBodyBodyPartMass[0];
+
+        master = bug.AddComponent<BugCrawlerAgentRodLegsMaster>();
+        master.brain = brainData.brainConfig.brain;
+        master.allBrains = new[] { brainData };
+        rigController = bug.AddComponent<GiantBugRodLegsPhysicsRigController>();
+        foreach (var leg in legs) {
+            leg.masterBrain = master;
+        }
+    }
+
+    MultiBodyBodyPartMass Part(Transform parent, string name, Vector3 pos, Vector3 size, MultiBodyBodyPartMass connected,
+        ReferenceBodyPartMass.Role role, MultiBodyBodyPartMass.JointDriveType driveType) {
+        var go = new GameObject(name);
+        go.layer = BodyLayer;
+        go.transform.SetParent(parent);
+        go.transform.position = pos;
+        go.AddComponent<BoxCollider>().size = size;
+        var rb = go.AddComponent<Rigidbody>();
+        rb.mass = 5f;
+        rb.useGravity = false; // the stand-in has no collision response: the rig stands without gravity
+        if (connected != null) {
+            var joint = go.AddComponent<ConfigurableJoint>();
+            joint.connectedBody = connected.GetComponent<Rigidbody>();
+            joint.lowAngularXLimit = new SoftJointLimit { limit = -40f };
+            joint.highAngularXLimit = new SoftJointLimit { limit = 40f };
+            joint.angularYLimit = new SoftJointLimit { limit = 30f };
+            joint.angularZLimit = new SoftJointLimit { limit = 30f };
+            joint.rotationDriveMode = RotationDriveMode.Slerp;
+        }
+        var part = go.AddComponent<MultiBodyBodyPartMass>();
+        part.role = role;
+        part.jointDriveType = driveType;
+        part.numJntDegreesOfFreedom = connected != null ? 3 : 0;
+        parts.Add(part);
+        return part;
+    }
+
+    /// <summary>The reference rig: a copy of the physics rig's parts, each a ReferenceBodyPartMass twinned to its part.</summary>
+    void BuildClip(GameObject clip) {
+        var refParts = new List<ReferenceBodyPartMass>();
+        ReferenceBodyPartMass refHips = null;
+        foreach (var p in parts) {
+            var go = new GameObject(p.name);
+            go.transform.SetParent(clip.transform);
+            go.transform.position = p.transform.position;
+            var r = go.AddComponent<ReferenceBodyPartMass>();
+            r.twin = p;
+            r.role = p.role;
+            r.isEndEffector = p.isEndEffector;
+            r.rotation_comPelvisFrm = Quaternion.identity;
+            refParts.Add(r);
+            refHips = refHips ?? r;
+        }
+        var sampler = clip.AddComponent<ReferenceAnimatorSampler>();
+        sampler.rootAnim = clip.transform;
+        sampler.animRigBasePelvis = refHips.transform;
+        sampler.physicsModel = master.GetComponent<MapMultiBodyBaseToRefModel>();
+        sampler.bodyPartMasses = refParts.ToArray();
+        var anim = clip.AddComponent<DoAnimation>();
+        anim.animPoserType = DoAnimation.AnimPoserType.KinematicBugRodLegWalker;
+    }
+
+    void BuildRewarder(GameObject go, Transform root, ReferenceAnimatorSampler clip, int maxSteps) {
+        var groundsGo = new GameObject("RandomGround");
+        groundsGo.transform.SetParent(root);
+        var walls = new GameObject("Walls");
+        walls.transform.SetParent(groundsGo.transform);
+        var randomGround = groundsGo.AddComponent<RandomGround>();
+        randomGround.walls = walls.transform;
+        randomGround.settings.grounds = new[] { new RandomGround.GroundOption { groundMesh = ground } };
+
+        var groundConfig = go.AddComponent<GroundConfig>();
+        groundConfig.config.grounds = new[] { new RandomGround.GroundOption { groundMesh = ground } };
+        strategy = go.AddComponent<RewardStrategyBugRodLegs>();
+        var baseConfig = go.AddComponent<RewardConfigBase>();
+        baseConfig.maxSteps = maxSteps;
+        var sourceClips = go.AddComponent<RewardConfigSourceRefClips>();
+        sourceClips.sourcReferenceClips = new[] { new RewarderSimpleComponent.SrcReferenceClip { clip = clip } };
+        var stage = new RewarderSimpleComponent.CiriculumStage {
+            poseRewardConstants = ScriptableObject.CreateInstance<PoseRewardsExpConstants>(),
+            groundConfig = groundConfig,
+            rewardStrategy = strategy,
+            rewardConfigBase = baseConfig,
+            rewardConfigEarlyTerminate = go.AddComponent<RewardConfigEarlyTerminate>(),
+            rewardConfigStartPoseChooserSettings = go.AddComponent<RewardConfigStartPoseChooserSettings>(),
+            rewardConfigStartPoseClips = go.AddComponent<RewardConfigStartPoseChooserClips>(),
+            rewardConfigSourceRefClips = sourceClips,
+            rewardConfigMagicForces = go.AddComponent<RewardConfigMagicForces>(),
+        };
+        rewarder = go.AddComponent<RewarderGeneral>();
+        rewarder.agent = master;
+        rewarder.config.randomGround = randomGround;
+        rewarder.config.ciriculumStages = new[] { stage };
+    }
+}
