@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using MLAgents;
 using UnityEngine;
@@ -39,7 +40,8 @@ public class BugCrawlerScene {
         "-raycastBP_HeightFromGround", "-raycastBP_GroundNormal_BaseFrm:V", "-raycastBP_apparentGravityUp_BaseFrm:V",
         "-raycastBP_BodyPartLandDeltaFromFlatPlane" };
 
-    public static BugCrawlerScene Build(int maxStep = 100) {
+    /// <summary>Builds the scene; beforeActivate, when given, adds to the rig before it is activated.</summary>
+    public static BugCrawlerScene Build(int maxStep = 100, Action<BugCrawlerScene, GameObject> beforeActivate = null) {
         var s = new BugCrawlerScene();
         new GameObject("Main Camera").tag = "MainCamera";
         new GameObject("Gravity").AddComponent<Gravity>();
@@ -65,6 +67,7 @@ public class BugCrawlerScene {
         bug.SetActive(false);
         bug.transform.SetParent(s.prefabRoot.transform);
         s.BuildRig(bug, maxStep);
+        beforeActivate?.Invoke(s, bug);
         bug.SetActive(true);
         return s;
     }
