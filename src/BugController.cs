@@ -195,7 +195,7 @@ public class BugController : MonoBehaviour
         // among them then ignores each other, so the body does not collide with itself.
         var allParticipants = new List<Collider>();
 
-        allParticipants.AddRange(hips.GetColliders());
+        allParticipants.AddRange(hips.GetComponentsInChildren<Collider>());
         for (int i = 0; i < legs.Length; ++i)
         {
             allParticipants.AddRange(legs[i].joints[0].GetComponentsInChildren<Collider>());

@@ -45,6 +45,8 @@ public class RewardScene {
         /// <summary>One curriculum stage per entry, each with this RewardStrategy (on its own "Stage{i}" child of the
         /// rewarder, with the stage's config components), all over the same source clips.</summary>
         public Type[] Strategies = { typeof(RewardStrategyWalk) };
+        /// <summary>The stages' RewardConfigBase component type (RewarderGetup needs RewardConfigBaseGetup).</summary>
+        public Type ConfigBase = typeof(RewardConfigBase);
         /// <summary>RewardConfigBase.maxSteps (the agent's maxStep) of every stage.</summary>
         public int MaxSteps = 300;
         public bool IsCyclic = true;
@@ -270,7 +272,7 @@ public class RewardScene {
             if (strat is RewardStrategyWalk walk) {
                 walk.waitToStartAgent = waitAgent;    // its Validate reads this before its init finds it
             }
-            var cfgBase = stage.AddComponent<RewardConfigBase>();
+            var cfgBase = (RewardConfigBase)stage.AddComponent(o.ConfigBase);
             cfgBase.maxSteps = o.MaxSteps;
             var groundConfig = stage.AddComponent<GroundConfig>();
             groundConfig.config.grounds = randomGround.settings.grounds;
@@ -290,7 +292,7 @@ public class RewardScene {
     /// <summary>The reference rig mirrors the physics rig (same bones, same order, each twinned to its part). The clip
     /// writes the bones' local rotations and, on their ReferenceBodyPartMass, rotation_comPelvisFrm (the same
     /// rotation: each bone hangs from the pelvis) and velocity_comPelvisFrm (Speed along z, the whole rig alike).</summary>
-    ReferenceClipRig BuildClip(GameObject holders, ClipSpec spec) {
+    public ReferenceClipRig BuildClip(GameObject holders, ClipSpec spec) {
         var holder = Child(holders, spec.Name + "Holder");
         var bones = new List<Bone>();
         foreach (var p in parts) {
