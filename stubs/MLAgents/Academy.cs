@@ -41,8 +41,9 @@ namespace MLAgents {
   /// (2) before the first step and after ForceReset: step count 0, episode count +1, AcademyReset,
   ///     then a full reset (AgentReset) of every agent;
   /// (3) PreAcademyStepFrame(step), AcademyStep;
-  /// (4) each agent in registration order: SetStatus(step), AgentOnDone/AgentReset if it was Done,
-  ///     a decision when due (CollectObservations, the brain decides), AgentAction, Done at maxStep;
+  /// (4) in phases, each for every agent in registration order: SetStatus(step); AgentOnDone/AgentReset
+  ///     if it was Done; a decision when due (CollectObservations, the brain decides); AgentAction and
+  ///     Done once its steps since reset pass maxStep;
   /// (5) step count +1.
   /// </summary>
   [DefaultExecutionOrder(-1000)]
@@ -146,12 +147,13 @@ namespace MLAgents {
       PreAcademyStepFrame?.Invoke(stepCount);
       AcademyStep();
 
-      // (4)
-      foreach (var agent in agents.ToArray()) {
-        if (Live(agent) && agent.initialized) {
-          agent.RunStep(stepCount);
-        }
-      }
+      // (4) each phase for every agent in turn, so that what one agent does in a phase (a Done, a
+      // RequestDecision) reaches the others in the next phase or step.
+      var stepping = agents.FindAll(a => Live(a) && a.initialized);
+      stepping.ForEach(a => a.BeginStep(stepCount));
+      stepping.ForEach(a => ((IAgentTrainie)a).ResetIfDone());
+      stepping.ForEach(a => a.Decide());
+      stepping.ForEach(a => a.Act());
 
       // (5)
       stepCount++;

@@ -9,7 +9,7 @@ namespace MLAgents {
   /// </summary>
   [Serializable]
   public class AgentParameters {
-    /// <summary>Steps after an agent reset at which the agent is Done; 0 means never.</summary>
+    /// <summary>The agent is Done once its steps since reset pass this; 0 means never.</summary>
     public int maxStep;
     /// <summary>After Done: AgentOnDone, then AgentReset when true.</summary>
     public bool resetOnDone = true;
@@ -23,7 +23,8 @@ namespace MLAgents {
   /// <summary>
   /// An agent in the scene. It registers with the scene's Academy when enabled; each Academy step
   /// it gets SetStatus, AgentOnDone/AgentReset after Done, a decision when due (CollectObservations,
-  /// the brain decides) and AgentAction. Without an Academy in the scene it is never stepped.
+  /// the brain decides) and AgentAction, each phase for all agents in turn. Without an Academy in the
+  /// scene it is never stepped.
   /// </summary>
   public abstract class Agent : MonoBehaviour, IAgentObserver, IAgentTrainie, IBrainInputOutputSource {
     public Brain brain;
@@ -154,25 +155,36 @@ namespace MLAgents {
       return info;
     }
 
-    /// <summary>Steps since the agent's last reset.</summary>
+    /// <summary>Steps the agent took since its last reset.</summary>
     public int GetStepCount() {
       return stepCount;
     }
 
-    /// <summary>One environment step of this agent, called by the Academy.</summary>
-    internal void RunStep(int academyStepCount) {
+    // One environment step, in the phases the Academy runs for all its agents in turn.
+
+    /// <summary>Phase 1: the step reward is cleared, then SetStatus.</summary>
+    internal void BeginStep(int academyStepCount) {
       reward = 0f;
-      IAgentTrainie trainie = this;
-      trainie.SetStatus(academyStepCount);
-      trainie.ResetIfDone();
+      ((IAgentTrainie)this).SetStatus(academyStepCount);
+    }
+
+    /// <summary>Phase 3: a decision when due (observations, then the brain decides).</summary>
+    internal void Decide() {
+      decisionThisStep = false;
       if (done) {
         return; // done and not reset on done: idle until the next academy reset
       }
-      trainie.SendInfo();
+      ((IAgentTrainie)this).SendInfo();
       if (decisionThisStep) {
         ((IBrainTrainie)brain).BrainDecideAction();
       }
-      trainie.AgentStep();
+    }
+
+    /// <summary>Phase 4: AgentAction, then the step count and the maxStep check.</summary>
+    internal void Act() {
+      if (!done) {
+        ((IAgentTrainie)this).AgentStep();
+      }
     }
 
     void IAgentTrainie.ResetIfDone() {
@@ -209,10 +221,12 @@ namespace MLAgents {
       if (brain != null && (decisionThisStep || (!agentParameters.onDemandDecision && info.vectorActions != null))) {
         AgentAction(info.vectorActions, info.textActions ?? "");
       }
-      stepCount++;
-      if (agentParameters.maxStep > 0 && stepCount >= agentParameters.maxStep && !done) {
+      // Done once the steps since reset (0 at the first step after a reset, as the project's
+      // LifecycleTracker counts them) pass maxStep: the rule the project's rewarder applies too.
+      if (agentParameters.maxStep > 0 && stepCount > agentParameters.maxStep && !done) {
         Done();
       }
+      stepCount++;
     }
 
     /// <summary>A full reset: done, cumulative reward and step count cleared, then AgentReset.</summary>

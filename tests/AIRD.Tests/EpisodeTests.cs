@@ -61,13 +61,14 @@ public class EpisodeTests : SceneTest {
         var pivot = agent.currentBrainData.baseFrm.GetBaseFramePivot_wld(agent.stepTracker.frameCounter);
         Near(new Vector3(hipsStart.x, 0f, hipsStart.z), pivot);
 
-        // Done at maxStep, then AgentReset puts the parts back at their start pose.
+        // Done once the steps since reset (0 at the first) pass maxStep, then AgentReset puts the parts back at their
+        // start pose.
         int steps = 2;
         while (!agent.IsDone()) {
             PlayerLoop.Step();
             steps++;
         }
-        Assert.Equal(30, steps);
+        Assert.Equal(30 + 2, steps);
         s.hips.transform.position += new Vector3(1f, 0.5f, 0f);
         s.hips.GetComponent<Rigidbody>().velocity = Vector3.one;
         PlayerLoop.Step();

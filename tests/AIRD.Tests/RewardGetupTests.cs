@@ -150,8 +150,9 @@ public class RewardGetupTests : SceneTest {
             }
             Assert.True(r.cycleNormalizedTime > ph.time01_beforeStandingAllowed, $"{r.cycleNormalizedTime}");
 
-            // The rig gets up (put standing, feet on the ground): the walk brain is asked what that is worth, and
-            // from the next step its estimate (over maxWalkValueEstimate) is the walk term.
+            // The rig gets up (put standing, feet on the ground): the walk brain is asked what that is worth; the
+            // EndTransitionAgent decides on the next step, after the getup agent acted, so its estimate (over
+            // maxWalkValueEstimate) is the walk term from the step after that.
             for (int k = 0; k < s.parts.Count; k++) {
                 s.parts[k].transform.position = standingPose[k].Item1;
                 s.parts[k].transform.rotation = standingPose[k].Item2;
@@ -165,18 +166,18 @@ public class RewardGetupTests : SceneTest {
                 // tumbling goals hold completion off before 0.45 of the cycle
                 Assert.Equal(phase0 || r.cycleNormalizedTime >= 0.45f, goals.IsCompleted());
                 Assert.Equal(step + 1, ph.numFramesStanding);
-                Assert.Equal(step + 1, end.bugStepThatIMadeDecision);
+                Assert.Equal(step, end.bugStepThatIMadeDecision);
                 var rd = r.sourcReferenceClips[r.maxRewardClipIdx].clip.rewardData;
                 var a = s.agent.GetAction().vectorActions;
                 float cyc = RewarderGeneral.CalcCycleNormalizedTimeDeltaReward(1f, Mathf.Atan2(a[16], a[15]) / (2f * Mathf.PI) + 0.5f);
-                float walkValue = step == 0 ? 1f : WalkValue / ph.maxWalkValueEstimate;
+                float walkValue = step == 0 ? 1f : step == 1 ? 0f : WalkValue / ph.maxWalkValueEstimate;
                 if (phase0) {
                     Assert.Equal("Stand", r.db.MaxRewardClipName);
                     float overFeet = Mathf.Exp(-2f * RewardStrategyGetupPhase0.DistFromFootbox_01(s.agent, frame));
                     AssertReward(s, ("immitation", 0.3f * (0.75f * c + 0.25f), rd.imitationAgregate),
                         ("noneSpaceFiller", 0.3f * 0.75f * (1f - c), 0f), ("walkValueEstimate", 0.3f, walkValue),
                         ("comOverFeet", 0.3f, overFeet), ("goalCycleNormalizedTime", 0.1f, cyc));
-                    if (step > 0) { Assert.Equal(WalkValue, ph.db_waldValueEstimateRaw); }
+                    if (step > 1) { Assert.Equal(WalkValue, ph.db_waldValueEstimateRaw); }
                 } else {
                     AssertReward(s, ("isStanding", 0.35f, 1f), ("punishForNotStanding", 0f, 0f),
                         ("walkValueEstimate", 0.35f, walkValue), ("immitation", 0.2f, rd.imitationAgregate),

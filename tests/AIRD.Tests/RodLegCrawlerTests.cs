@@ -59,14 +59,16 @@ public class RodLegCrawlerTests : SceneTest {
             PlayerLoop.Step();
         }
 
-        // The rewarder set the agent's maxStep; the episode ends there and the next step starts a new one.
+        // The rewarder set the agent's maxStep; once the steps since reset pass it the rewarder ends the episode
+        // with its reason, and the next step starts a new one.
         Assert.Equal(6, master.agentParameters.maxStep);
         int steps = 5;
         while (!master.IsDone()) {
             PlayerLoop.Step();
             steps++;
         }
-        Assert.Equal(6, steps);
+        Assert.Equal(6 + 2, steps);
+        Assert.Equal("Max steps reached 6", master.data.dbgReasonForDone);
         PlayerLoop.Step();
         Assert.Equal(0, master.stepTracker.stepsSinceAgentReset);
         Assert.Equal(master.GetReward(), master.GetCumulativeReward());
