@@ -12,8 +12,8 @@ namespace MLAgents {
   }
 
   /// <summary>
-  /// The brains the academy broadcasts; a brain is controlled (by a trainer) only when the host
-  /// says so. The stand-in has no trainer, so by default none is.
+  /// The brains the academy broadcasts; a brain is controlled (by a trainer) only when it is in
+  /// _brainsToControl, as set in the inspector. The stand-in has no trainer, so by default none is.
   /// </summary>
   [Serializable]
   public class BroadcastHub {
@@ -23,15 +23,6 @@ namespace MLAgents {
 
     public bool IsControlled(Brain brain) {
       return _brainsToControl.Contains(brain);
-    }
-
-    /// <summary>For the host: marks a brain as controlled by an (absent) trainer, or not.</summary>
-    public void SetControlled(Brain brain, bool controlled) {
-      if (controlled && !_brainsToControl.Contains(brain)) {
-        _brainsToControl.Add(brain);
-      } else if (!controlled) {
-        _brainsToControl.Remove(brain);
-      }
     }
   }
 

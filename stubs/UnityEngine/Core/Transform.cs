@@ -152,10 +152,6 @@ namespace UnityEngine {
 
         public Vector3 InverseTransformDirection(Vector3 d) { return Quaternion.Inverse(rotation) * d; }
 
-        public Vector3 TransformVector(Vector3 v) { return TransformPoint(v) - TransformPoint(Vector3.zero); }
-
-        public Vector3 InverseTransformVector(Vector3 v) { return InverseTransformPoint(v) - InverseTransformPoint(Vector3.zero); }
-
         public void Translate(Vector3 translation) { Translate(translation, Space.Self); }
 
         public void Translate(Vector3 translation, Space relativeTo) {
@@ -174,10 +170,6 @@ namespace UnityEngine {
             Vector3 d = worldPosition - position;
             if (d != Vector3.zero) { rotation = Quaternion.LookRotation(d, worldUp); }
         }
-
-        public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
-
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
         public IEnumerator GetEnumerator() { return new List<Transform>(children).GetEnumerator(); }
     }
