@@ -169,17 +169,28 @@ public class BugCrawlerScene {
 
     MultiBodyBodyPartMass Part(GameObject bug, string name, Vector3 pos, Vector3 size, MultiBodyBodyPartMass parent,
         ReferenceBodyPartMass.Role role, MultiBodyBodyPartMass.JointDriveType driveType, int dof) {
+        var part = BodyPart(bug.transform, name, pos, size, parent, role, driveType, dof);
+        parts.Add(part);
+        return part;
+    }
+
+    /// <summary>A body part of a rig at a local position under its parent: a box collider on the body layer, a
+    /// Rigidbody without gravity (the stand-in has no collision response, so the rig would fall through the ground),
+    /// a ConfigurableJoint to the connected part if any (limits ±40°, 30°, 30°, slerp drive), and its
+    /// MultiBodyBodyPartMass.</summary>
+    public static MultiBodyBodyPartMass BodyPart(Transform parent, string name, Vector3 localPos, Vector3 size,
+        MultiBodyBodyPartMass connected, ReferenceBodyPartMass.Role role, MultiBodyBodyPartMass.JointDriveType driveType, int dof) {
         var go = new GameObject(name);
         go.layer = BodyLayer;
-        go.transform.SetParent(bug.transform);
-        go.transform.position = pos;
+        go.transform.SetParent(parent, false);
+        go.transform.localPosition = localPos;
         go.AddComponent<BoxCollider>().size = size;
         var rb = go.AddComponent<Rigidbody>();
         rb.mass = 5f;
         rb.useGravity = false;
-        if (parent != null) {
+        if (connected != null) {
             var joint = go.AddComponent<ConfigurableJoint>();
-            joint.connectedBody = parent.GetComponent<Rigidbody>();
+            joint.connectedBody = connected.GetComponent<Rigidbody>();
             joint.lowAngularXLimit = new SoftJointLimit { limit = -40f };
             joint.highAngularXLimit = new SoftJointLimit { limit = 40f };
             joint.angularYLimit = new SoftJointLimit { limit = 30f };
@@ -190,7 +201,6 @@ public class BugCrawlerScene {
         part.role = role;
         part.jointDriveType = driveType;
         part.numJntDegreesOfFreedom = dof;
-        parts.Add(part);
         return part;
     }
 }

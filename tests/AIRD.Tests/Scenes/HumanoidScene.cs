@@ -129,28 +129,8 @@ public class HumanoidScene {
 
     MultiBodyBodyPartMass Part(GameObject bug, string name, Vector3 pos, Vector3 size, MultiBodyBodyPartMass parent,
         ReferenceBodyPartMass.Role role) {
-        var go = new GameObject(name);
-        go.layer = BodyLayer;
-        go.transform.SetParent(bug.transform);
-        go.transform.localPosition = pos;
-        go.transform.localRotation = Quaternion.identity;
-        go.AddComponent<BoxCollider>().size = size;
-        var rb = go.AddComponent<Rigidbody>();
-        rb.mass = 5f;
-        rb.useGravity = false;
-        if (parent != null) {
-            var joint = go.AddComponent<ConfigurableJoint>();
-            joint.connectedBody = parent.GetComponent<Rigidbody>();
-            joint.lowAngularXLimit = new SoftJointLimit { limit = -40f };
-            joint.highAngularXLimit = new SoftJointLimit { limit = 40f };
-            joint.angularYLimit = new SoftJointLimit { limit = 30f };
-            joint.angularZLimit = new SoftJointLimit { limit = 30f };
-            joint.rotationDriveMode = RotationDriveMode.Slerp;
-        }
-        var part = go.AddComponent<MultiBodyBodyPartMass>();
-        part.role = role;
-        part.jointDriveType = parent == null ? MultiBodyBodyPartMass.JointDriveType.noJoint : MultiBodyBodyPartMass.JointDriveType.quaternion_3DOF;
-        part.numJntDegreesOfFreedom = parent == null ? 0 : 3;
+        var part = BugCrawlerScene.BodyPart(bug.transform, name, pos, size, parent, role,
+            parent == null ? MultiBodyBodyPartMass.JointDriveType.noJoint : MultiBodyBodyPartMass.JointDriveType.quaternion_3DOF, parent == null ? 0 : 3);
         parts.Add(part);
         return part;
     }

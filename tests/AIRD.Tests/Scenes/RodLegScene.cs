@@ -194,27 +194,7 @@ public class RodLegScene {
 
     MultiBodyBodyPartMass Part(Transform parent, string name, Vector3 pos, Vector3 size, MultiBodyBodyPartMass connected,
         ReferenceBodyPartMass.Role role, MultiBodyBodyPartMass.JointDriveType driveType) {
-        var go = new GameObject(name);
-        go.layer = BodyLayer;
-        go.transform.SetParent(parent);
-        go.transform.position = pos;
-        go.AddComponent<BoxCollider>().size = size;
-        var rb = go.AddComponent<Rigidbody>();
-        rb.mass = 5f;
-        rb.useGravity = false; // the stand-in has no collision response: the rig stands without gravity
-        if (connected != null) {
-            var joint = go.AddComponent<ConfigurableJoint>();
-            joint.connectedBody = connected.GetComponent<Rigidbody>();
-            joint.lowAngularXLimit = new SoftJointLimit { limit = -40f };
-            joint.highAngularXLimit = new SoftJointLimit { limit = 40f };
-            joint.angularYLimit = new SoftJointLimit { limit = 30f };
-            joint.angularZLimit = new SoftJointLimit { limit = 30f };
-            joint.rotationDriveMode = RotationDriveMode.Slerp;
-        }
-        var part = go.AddComponent<MultiBodyBodyPartMass>();
-        part.role = role;
-        part.jointDriveType = driveType;
-        part.numJntDegreesOfFreedom = connected != null ? 3 : 0;
+        var part = BugCrawlerScene.BodyPart(parent, name, pos, size, connected, role, driveType, connected != null ? 3 : 0);
         parts.Add(part);
         return part;
     }
