@@ -73,19 +73,7 @@ public class BugCrawlerScene {
     }
 
     void BuildBrainConfig() {
-        collector = ScriptableObject.CreateInstance<ObservationCollectorSO>();
-        collector.observationCollectorType = ObservationCollectorSO.ObservationsCollectorType.humanoidBasic;
-        collector.observationsGoals = ObservationAsset(GoalObs);
-        collector.observationsWorld = ObservationAsset(WorldObs);
-        collector.observationsPerBodyPart = ObservationAsset(PerBodyPartObs);
-        collector.observationsData = ScriptableObject.CreateInstance<ObservationsDataSO>();
-        var d = collector.observationsData.data;
-        d.ObsMaxSpeed = 3f;
-        d.ObsMaxReverseSpeed = 1f;
-        d.ObsMaxAngularVelocity = 5f;
-        d.ObsMaxModelDim = 1.5f;
-        d.ObsMaxJumpHeight = 1f;
-        d.ObsMaxJumpDistance = 2f;
+        collector = Collector(ObservationAsset(GoalObs), ObservationAsset(WorldObs), ObservationAsset(PerBodyPartObs));
 
         goalUpdater = ScriptableObject.CreateInstance<GoalUpdaterSO>();
         goalUpdater.goalControllerTraining = BugAgentGoals.GoalControllerType.GoalControllerKeyboard;
@@ -112,6 +100,25 @@ public class BugCrawlerScene {
         brainConfig.locomotionData.maxRight = 1f;
         brainConfig.locomotionData.minRight = -1f;
         brainConfig.locomotionData.angularVelocity = 1f;
+    }
+
+    /// <summary>A humanoidBasic observation collector with the three observation assets and the data maxima of the scene.</summary>
+    public static ObservationCollectorSO Collector(BugObservationsScriptableObject goals, BugObservationsScriptableObject world,
+        BugObservationsScriptableObject perPart) {
+        var c = ScriptableObject.CreateInstance<ObservationCollectorSO>();
+        c.observationCollectorType = ObservationCollectorSO.ObservationsCollectorType.humanoidBasic;
+        c.observationsGoals = goals;
+        c.observationsWorld = world;
+        c.observationsPerBodyPart = perPart;
+        c.observationsData = ScriptableObject.CreateInstance<ObservationsDataSO>();
+        var d = c.observationsData.data;
+        d.ObsMaxSpeed = 3f;
+        d.ObsMaxReverseSpeed = 1f;
+        d.ObsMaxAngularVelocity = 5f;
+        d.ObsMaxModelDim = 1.5f;
+        d.ObsMaxJumpHeight = 1f;
+        d.ObsMaxJumpDistance = 2f;
+        return c;
     }
 
     /// <summary>An observation asset: "name" is a float, "name:V" a Vector3, "name:Q" a quaternion, "name:H" a heightfield;

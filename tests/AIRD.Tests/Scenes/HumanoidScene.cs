@@ -197,24 +197,17 @@ public class HumanoidScene {
         brains.Add(brain);
         academy.broadcastHub.broadcastingBrains.Add(brain);
 
-        var collector = ScriptableObject.CreateInstance<ObservationCollectorSO>();
         var world = BugCrawlerScene.WorldObs.ToList();
         if (state == "jump") {
-            collector.observationCollectorType = ObservationCollectorSO.ObservationsCollectorType.humanoidJump;
             world.AddRange(new[] { "oneHotJumpPreLaunch", "oneHotJumpAirbourne", "oneHotJumpAboutToLand", "jumpProgress" });
         }
-        collector.observationsGoals = BugCrawlerScene.ObservationAsset(BugCrawlerScene.GoalObs);
-        collector.observationsWorld = BugCrawlerScene.ObservationAsset(world);
-        collector.observationsPerBodyPart = BugCrawlerScene.ObservationAsset(BugCrawlerScene.PerBodyPartObs);
+        var collector = BugCrawlerScene.Collector(BugCrawlerScene.ObservationAsset(BugCrawlerScene.GoalObs),
+            BugCrawlerScene.ObservationAsset(world), BugCrawlerScene.ObservationAsset(BugCrawlerScene.PerBodyPartObs));
+        if (state == "jump") {
+            collector.observationCollectorType = ObservationCollectorSO.ObservationsCollectorType.humanoidJump;
+        }
         collector.bodyPartsWeDoRaycastsFor = new[] { ReferenceBodyPartMass.Role.Foot };
-        collector.observationsData = ScriptableObject.CreateInstance<ObservationsDataSO>();
         var d = collector.observationsData.data;
-        d.ObsMaxSpeed = 3f;
-        d.ObsMaxReverseSpeed = 1f;
-        d.ObsMaxAngularVelocity = 5f;
-        d.ObsMaxModelDim = 1.5f;
-        d.ObsMaxJumpHeight = 1f;
-        d.ObsMaxJumpDistance = 2f;
 
         var goalType = state == "getup" ? BugAgentGoals.GoalControllerType.GoalControllerGetupInference
             : state == "jump" ? BugAgentGoals.GoalControllerType.GoalControllerJumpInference

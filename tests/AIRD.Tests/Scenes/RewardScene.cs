@@ -128,20 +128,10 @@ public class RewardScene {
     void BuildBrainConfig() {
         brain = ScriptableObject.CreateInstance<Brain>();
         brain.name = "WalkBrain";
-        var collector = ScriptableObject.CreateInstance<ObservationCollectorSO>();
-        collector.observationCollectorType = ObservationCollectorSO.ObservationsCollectorType.humanoidBasic;
-        collector.observationsGoals = BugCrawlerScene.ObservationAsset(BugCrawlerScene.GoalObs);
-        collector.observationsWorld = BugCrawlerScene.ObservationAsset(BugCrawlerScene.WorldObs);
-        collector.observationsPerBodyPart = BugCrawlerScene.ObservationAsset(BugCrawlerScene.PerBodyPartObs);
+        var collector = BugCrawlerScene.Collector(BugCrawlerScene.ObservationAsset(BugCrawlerScene.GoalObs),
+            BugCrawlerScene.ObservationAsset(BugCrawlerScene.WorldObs), BugCrawlerScene.ObservationAsset(BugCrawlerScene.PerBodyPartObs));
         collector.bodyPartsWeDoRaycastsFor = new[] { ReferenceBodyPartMass.Role.Foot };
-        collector.observationsData = ScriptableObject.CreateInstance<ObservationsDataSO>();
         var d = collector.observationsData.data;
-        d.ObsMaxSpeed = 3f;
-        d.ObsMaxReverseSpeed = 1f;
-        d.ObsMaxAngularVelocity = 5f;
-        d.ObsMaxModelDim = 1.5f;
-        d.ObsMaxJumpHeight = 1f;
-        d.ObsMaxJumpDistance = 2f;
         d.maxLegLength = 0.8f;
         d.capsuleHeightStand = 1.4f;
 

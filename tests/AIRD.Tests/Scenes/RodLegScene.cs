@@ -82,20 +82,9 @@ public class RodLegScene {
 
     static BrainConfigurationSO BrainConfig(string name, Brain brain, BugObservationsScriptableObject goals,
         BugObservationsScriptableObject world, BugObservationsScriptableObject perPart) {
-        var collector = ScriptableObject.CreateInstance<ObservationCollectorSO>();
-        collector.observationCollectorType = ObservationCollectorSO.ObservationsCollectorType.humanoidBasic;
-        collector.observationsGoals = goals;
-        collector.observationsWorld = world;
-        collector.observationsPerBodyPart = perPart;
+        var collector = BugCrawlerScene.Collector(goals, world, perPart);
         collector.bodyPartsWeDoRaycastsFor = new[] { ReferenceBodyPartMass.Role.Foot };
-        collector.observationsData = ScriptableObject.CreateInstance<ObservationsDataSO>();
         var d = collector.observationsData.data;
-        d.ObsMaxSpeed = 3f;
-        d.ObsMaxReverseSpeed = 1f;
-        d.ObsMaxAngularVelocity = 5f;
-        d.ObsMaxModelDim = 1.5f;
-        d.ObsMaxJumpHeight = 1f;
-        d.ObsMaxJumpDistance = 2f;
         d.idlePoseCOMHeight = HipsHeight - TipHeight;
 
         var goalUpdater = ScriptableObject.CreateInstance<GoalUpdaterSO>();
