@@ -75,31 +75,42 @@ public class BugCrawlerScene {
     void BuildBrainConfig() {
         collector = Collector(ObservationAsset(GoalObs), ObservationAsset(WorldObs), ObservationAsset(PerBodyPartObs));
 
-        goalUpdater = ScriptableObject.CreateInstance<GoalUpdaterSO>();
-        goalUpdater.goalControllerTraining = BugAgentGoals.GoalControllerType.GoalControllerKeyboard;
-        goalUpdater.goalControllerInference = BugAgentGoals.GoalControllerType.GoalControllerKeyboard;
+        brainConfig = BrainConfig("WalkConfig", brain, collector, BugAgentGoals.GoalControllerType.GoalControllerKeyboard,
+            BugAgentGoals.GoalControllerType.GoalControllerKeyboard, 3);
+        goalUpdater = brainConfig.goalUpdater;
+        ragdollProfile = brainConfig.poweredRagdollProfiles;
+    }
 
-        ragdollProfile = ScriptableObject.CreateInstance<PoweredRagdollProfileSO>();
-        var strengths = new PoweredRagdollProfileSO.JointStrength[3];
+    /// <summary>A walk brain config on the ground layer: its goal updater, a ragdoll profile of the given number of
+    /// joints at full strength, and the locomotion ranges of the scene.</summary>
+    public static BrainConfigurationSO BrainConfig(string name, Brain brain, ObservationCollectorSO collector,
+        BugAgentGoals.GoalControllerType training, BugAgentGoals.GoalControllerType inference, int joints) {
+        var goals = ScriptableObject.CreateInstance<GoalUpdaterSO>();
+        goals.goalControllerTraining = training;
+        goals.goalControllerInference = inference;
+
+        var profile = ScriptableObject.CreateInstance<PoweredRagdollProfileSO>();
+        var strengths = new PoweredRagdollProfileSO.JointStrength[joints];
         for (int i = 0; i < strengths.Length; i++) {
             strengths[i] = new PoweredRagdollProfileSO.JointStrength { name = "j" + i, strengthRot_01 = 1f, strengthTransZ_01 = 1f };
         }
-        ragdollProfile.jointSets = new[] { new PoweredRagdollProfileSO.JointStrengthSet { name = "all", jnts = strengths } };
+        profile.jointSets = new[] { new PoweredRagdollProfileSO.JointStrengthSet { name = "all", jnts = strengths } };
 
-        brainConfig = ScriptableObject.CreateInstance<BrainConfigurationSO>();
-        brainConfig.name = "WalkConfig";
-        brainConfig.groundLayers = 1 << GroundLayer;
-        brainConfig.brain = brain;
-        brainConfig.stateName = "walk";
-        brainConfig.stateType = BrainConfigurationSO.BrainStateType.walk;
-        brainConfig.observationsCollector = collector;
-        brainConfig.goalUpdater = goalUpdater;
-        brainConfig.poweredRagdollProfiles = ragdollProfile;
-        brainConfig.locomotionData.maxForward = 2f;
-        brainConfig.locomotionData.minForward = -1f;
-        brainConfig.locomotionData.maxRight = 1f;
-        brainConfig.locomotionData.minRight = -1f;
-        brainConfig.locomotionData.angularVelocity = 1f;
+        var config = ScriptableObject.CreateInstance<BrainConfigurationSO>();
+        config.name = name;
+        config.groundLayers = 1 << GroundLayer;
+        config.brain = brain;
+        config.stateName = "walk";
+        config.stateType = BrainConfigurationSO.BrainStateType.walk;
+        config.observationsCollector = collector;
+        config.goalUpdater = goals;
+        config.poweredRagdollProfiles = profile;
+        config.locomotionData.maxForward = 2f;
+        config.locomotionData.minForward = -1f;
+        config.locomotionData.maxRight = 1f;
+        config.locomotionData.minRight = -1f;
+        config.locomotionData.angularVelocity = 1f;
+        return config;
     }
 
     /// <summary>A humanoidBasic observation collector with the three observation assets and the data maxima of the scene.</summary>

@@ -103,11 +103,6 @@ namespace MLAgents {
       cumulativeReward += increment;
     }
 
-    public void SetReward(float newReward) {
-      cumulativeReward += newReward - reward;
-      reward = newReward;
-    }
-
     public float GetReward() {
       return reward;
     }

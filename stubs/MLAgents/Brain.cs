@@ -9,10 +9,8 @@ namespace MLAgents {
   /// </summary>
   [Serializable]
   public class BrainParameters {
-    public int vectorObservationSize;
     public int[] vectorActionSize = new int[1];
     public Resolution[] cameraResolutions = new Resolution[0];
-    public SpaceType vectorActionSpaceType = SpaceType.Continuous;
   }
 
   /// <summary>

@@ -71,12 +71,12 @@ namespace UnityEngine
             return m_States.Count;
         }
 
-        /// <summary>Writes every enabled state's clip, at the state's time, into the hierarchy under this GameObject.</summary>
+        /// <summary>Writes every state's clip, at the state's time (wrapped as the clip's wrapMode says), into the
+        /// hierarchy under this GameObject. States are all enabled, as the default clip's is when it plays.</summary>
         public void Sample()
         {
             foreach (AnimationState s in m_States.ToArray()) {
-                if (!s.enabled || s.clip == null || s.weight <= 0f) continue;
-                s.clip.Sample(gameObject, s.clip.WrapTime(s.time, s.wrapMode), s.weight);
+                if (s.clip != null) { s.clip.Sample(gameObject, s.clip.WrapTime(s.time)); }
             }
         }
 

@@ -78,18 +78,14 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>time as wrapMode maps it into the clip (mode Default uses the clip's own wrapMode).</summary>
-        internal float WrapTime(float time, WrapMode mode)
+        /// <summary>time as the clip's wrapMode maps it into the clip.</summary>
+        internal float WrapTime(float time)
         {
-            if (mode == WrapMode.Default) mode = wrapMode;
+            WrapMode mode = wrapMode;
             float len = length;
             if (len <= 0f) return time;
             if (mode == WrapMode.Loop) {
                 return time - MathF.Floor(time / len) * len;
-            }
-            if (mode == WrapMode.PingPong) {
-                float t = time - MathF.Floor(time / (2f * len)) * 2f * len;
-                return t <= len ? t : 2f * len - t;
             }
             return time;
         }

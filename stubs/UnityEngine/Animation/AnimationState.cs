@@ -11,7 +11,7 @@ namespace UnityEngine
 
         internal AnimationState CopyFresh()
         {
-            return new AnimationState(clip, name) { speed = speed, enabled = enabled, weight = weight, wrapMode = wrapMode };
+            return new AnimationState(clip, name) { speed = speed };
         }
 
         public string name { get; set; }
@@ -20,21 +20,6 @@ namespace UnityEngine
         /// <summary>Time in the clip, in seconds; Animation.Sample() poses at this time.</summary>
         public float time { get; set; }
 
-        public float normalizedTime {
-            get { float len = length; return len > 0f ? time / len : 0f; }
-            set { time = value * length; }
-        }
-
         public float speed { get; set; } = 1f;
-        public float length => clip != null ? clip.length : 0f;
-
-        /// <summary>Only enabled states are sampled. States start enabled (as the default clip's is when it plays automatically).</summary>
-        public bool enabled { get; set; } = true;
-
-        /// <summary>1 overwrites the pose; less moves it only part of the way.</summary>
-        public float weight { get; set; } = 1f;
-
-        /// <summary>Default uses the clip's wrapMode.</summary>
-        public WrapMode wrapMode { get; set; }
     }
 }

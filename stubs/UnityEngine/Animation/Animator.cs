@@ -80,16 +80,8 @@ namespace UnityEngine
         public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity)
         {
             AnimationClip clip = FindClip(stateName);
-            if (clip == null) {
-                Debug.LogWarning("Animator.GotoState: State could not be found");
-                return;
-            }
-            Layer l = GetLayer(layer < 0 ? 0 : layer);
-            bool same = l.clip == clip;
-            l.state = stateName;
-            l.clip = clip;
-            if (!float.IsNegativeInfinity(normalizedTime)) l.time = normalizedTime * clip.length;
-            else if (!same) l.time = 0f;
+            bool keepTime = float.IsNegativeInfinity(normalizedTime) || clip == null;
+            PlayInFixedTime(stateName, layer, keepTime ? normalizedTime : normalizedTime * clip.length);
         }
 
         /// <summary>As Play, with the time in seconds.</summary>
@@ -144,9 +136,8 @@ namespace UnityEngine
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
         {
             Layer l = layerIndex >= 0 && layerIndex < m_Layers.Count ? m_Layers[layerIndex] : null;
-            if (l == null || l.clip == null) return new AnimatorStateInfo(null, 0f, 0f);
-            float len = l.clip.length;
-            return new AnimatorStateInfo(l.state, len, len > 0f ? l.time / len : 0f);
+            if (l == null || l.clip == null) return new AnimatorStateInfo(null, 0f);
+            return new AnimatorStateInfo(l.state, l.clip.length);
         }
 
         /// <summary>The clip playing on the layer, or an empty array.</summary>
@@ -177,8 +168,8 @@ namespace UnityEngine
         // Loop clips wrap; others hold their ends.
         private static float SampleTime(Layer l)
         {
-            float t = l.clip.WrapTime(l.time, WrapMode.Default);
-            return l.clip.wrapMode == WrapMode.Loop || l.clip.wrapMode == WrapMode.PingPong ? t : Math.Clamp(t, 0f, l.clip.length);
+            float t = l.clip.WrapTime(l.time);
+            return l.clip.wrapMode == WrapMode.Loop ? t : Math.Clamp(t, 0f, l.clip.length);
         }
 
         private AnimationClip FindClip(string stateName)

@@ -5,20 +5,15 @@ namespace UnityEngine
     {
         private readonly string m_Name;
         private readonly float m_Length;
-        private readonly float m_NormalizedTime;
 
-        internal AnimatorStateInfo(string name, float length, float normalizedTime)
+        internal AnimatorStateInfo(string name, float length)
         {
             m_Name = name;
             m_Length = length;
-            m_NormalizedTime = normalizedTime;
         }
 
         /// <summary>Length of the state's clip, in seconds.</summary>
         public float length => m_Length;
-
-        /// <summary>Time in the state over its length; the integer part counts the loops done.</summary>
-        public float normalizedTime => m_NormalizedTime;
 
         /// <summary>True when the state is called name (or "Layer.name").</summary>
         public bool IsName(string name)

@@ -3,11 +3,10 @@ using System.Collections.Generic;
 
 namespace UnityEngine {
     public struct LayerMask {
-        static readonly Dictionary<int, string> defaultNames = new Dictionary<int, string> {
+        static readonly Dictionary<int, string> names = new Dictionary<int, string> {
             { 0, "Default" }, { 1, "TransparentFX" }, { 2, "Ignore Raycast" }, { 4, "Water" }, { 5, "UI" },
             { 8, "Player" }, { 9, "Ground" }
         };
-        static readonly Dictionary<int, string> names = new Dictionary<int, string>(defaultNames);
 
         int mask;
 
@@ -25,8 +24,5 @@ namespace UnityEngine {
             }
             return -1;
         }
-
-        /// <summary>For the host: names a layer, as the project's tag manager would.</summary>
-        public static void SetLayerName(int layer, string layerName) { names[layer] = layerName; }
     }
 }

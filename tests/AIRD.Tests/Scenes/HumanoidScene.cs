@@ -182,9 +182,10 @@ public class HumanoidScene {
     static AnimationClip Clip(string name, Dictionary<string, float> eulerX) {
         var clip = new AnimationClip { name = name, wrapMode = WrapMode.Loop };
         foreach (var kv in eulerX) {
-            foreach (var axis in new[] { "x", "y", "z" }) {
-                float v = axis == "x" ? kv.Value : 0f;
-                clip.SetCurve(kv.Key, typeof(Transform), "localEulerAngles." + axis, new AnimationCurve(new Keyframe(0, v), new Keyframe(1, v)));
+            var q = Quaternion.Euler(kv.Value, 0f, 0f);
+            var values = new[] { ("x", q.x), ("y", q.y), ("z", q.z), ("w", q.w) };
+            foreach (var (axis, v) in values) {
+                clip.SetCurve(kv.Key, typeof(Transform), "localRotation." + axis, new AnimationCurve(new Keyframe(0, v), new Keyframe(1, v)));
             }
         }
         return clip;
@@ -207,34 +208,14 @@ public class HumanoidScene {
             collector.observationCollectorType = ObservationCollectorSO.ObservationsCollectorType.humanoidJump;
         }
         collector.bodyPartsWeDoRaycastsFor = new[] { ReferenceBodyPartMass.Role.Foot };
-        var d = collector.observationsData.data;
 
         var goalType = state == "getup" ? BugAgentGoals.GoalControllerType.GoalControllerGetupInference
             : state == "jump" ? BugAgentGoals.GoalControllerType.GoalControllerJumpInference
             : state == "tumbling" ? BugAgentGoals.GoalControllerType.GoalControllerTumbling
             : BugAgentGoals.GoalControllerType.GoalControllerKeyboard;
-        var goalUpdater = ScriptableObject.CreateInstance<GoalUpdaterSO>();
-        goalUpdater.goalControllerTraining = goalType;
-        goalUpdater.goalControllerInference = goalType;
-
-        var profile = ScriptableObject.CreateInstance<PoweredRagdollProfileSO>();
-        var strengths = parts.Select(p => new PoweredRagdollProfileSO.JointStrength { name = p.name, strengthRot_01 = 1f, strengthTransZ_01 = 1f }).ToArray();
-        profile.jointSets = new[] { new PoweredRagdollProfileSO.JointStrengthSet { name = "all", jnts = strengths } };
-
-        var config = ScriptableObject.CreateInstance<BrainConfigurationSO>();
-        config.name = state + "Config";
-        config.groundLayers = 1 << GroundLayer;
-        config.brain = brain;
+        var config = BugCrawlerScene.BrainConfig(state + "Config", brain, collector, goalType, goalType, parts.Count);
         config.stateName = state;
         config.stateType = (BrainConfigurationSO.BrainStateType)System.Enum.Parse(typeof(BrainConfigurationSO.BrainStateType), state);
-        config.observationsCollector = collector;
-        config.goalUpdater = goalUpdater;
-        config.poweredRagdollProfiles = profile;
-        config.locomotionData.maxForward = 2f;
-        config.locomotionData.minForward = -1f;
-        config.locomotionData.maxRight = 1f;
-        config.locomotionData.minRight = -1f;
-        config.locomotionData.angularVelocity = 1f;
         if (state == "jump") {
             config.jumpData.isJumpingBrain = true;
             config.extraActionProxies = new[] { new BrainConfigurationSO.ExtraActionProxies {

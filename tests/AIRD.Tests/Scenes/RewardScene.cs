@@ -135,30 +135,10 @@ public class RewardScene {
         d.maxLegLength = 0.8f;
         d.capsuleHeightStand = 1.4f;
 
-        var goalUpdater = ScriptableObject.CreateInstance<GoalUpdaterSO>();
-        goalUpdater.goalControllerTraining = BugAgentGoals.GoalControllerType.GoalControllerLearningRewarder;
-        goalUpdater.goalControllerInference = BugAgentGoals.GoalControllerType.GoalControllerKeyboard;
-
-        var profile = ScriptableObject.CreateInstance<PoweredRagdollProfileSO>();
-        var strengths = Enumerable.Range(0, 4).Select(i => new PoweredRagdollProfileSO.JointStrength { name = "j" + i, strengthRot_01 = 1f, strengthTransZ_01 = 1f }).ToArray();
-        profile.jointSets = new[] { new PoweredRagdollProfileSO.JointStrengthSet { name = "all", jnts = strengths } };
-
-        brainConfig = ScriptableObject.CreateInstance<BrainConfigurationSO>();
-        brainConfig.name = "WalkConfig";
-        brainConfig.groundLayers = 1 << GroundLayer;
-        brainConfig.brain = brain;
-        brainConfig.stateName = "walk";
-        brainConfig.stateType = BrainConfigurationSO.BrainStateType.walk;
-        brainConfig.observationsCollector = collector;
-        brainConfig.goalUpdater = goalUpdater;
-        brainConfig.poweredRagdollProfiles = profile;
+        brainConfig = BugCrawlerScene.BrainConfig("WalkConfig", brain, collector,
+            BugAgentGoals.GoalControllerType.GoalControllerLearningRewarder, BugAgentGoals.GoalControllerType.GoalControllerKeyboard, 4);
         brainConfig.extraActionProxies = new[] { new BrainConfigurationSO.ExtraActionProxies {
             actionType = ExtraActionVector.ActionType.cycleNormalizedTime2D, numVectors = 2 } };
-        brainConfig.locomotionData.maxForward = 2f;
-        brainConfig.locomotionData.minForward = -1f;
-        brainConfig.locomotionData.maxRight = 1f;
-        brainConfig.locomotionData.minRight = -1f;
-        brainConfig.locomotionData.angularVelocity = 1f;
         // three jointed parts of 3 DOF (axis, angle, strength = 5 each) and the cycle-time proxy's 2
         brain.brainParameters.vectorActionSize = new[] { 3 * 5 + 2 };
     }

@@ -87,25 +87,8 @@ public class RodLegScene {
         var d = collector.observationsData.data;
         d.idlePoseCOMHeight = HipsHeight - TipHeight;
 
-        var goalUpdater = ScriptableObject.CreateInstance<GoalUpdaterSO>();
-        goalUpdater.goalControllerTraining = BugAgentGoals.GoalControllerType.GoalControllerRodLegBug;
-
-        var ragdoll = ScriptableObject.CreateInstance<PoweredRagdollProfileSO>();
-        var strengths = new PoweredRagdollProfileSO.JointStrength[10];
-        for (int i = 0; i < strengths.Length; i++) {
-            strengths[i] = new PoweredRagdollProfileSO.JointStrength { name = "j" + i, strengthRot_01 = 1f, strengthTransZ_01 = 1f };
-        }
-        ragdoll.jointSets = new[] { new PoweredRagdollProfileSO.JointStrengthSet { name = "all", jnts = strengths } };
-
-        var config = ScriptableObject.CreateInstance<BrainConfigurationSO>();
-        config.name = name;
-        config.groundLayers = 1 << GroundLayer;
-        config.brain = brain;
-        config.stateName = "walk";
-        config.stateType = BrainConfigurationSO.BrainStateType.walk;
-        config.observationsCollector = collector;
-        config.goalUpdater = goalUpdater;
-        config.poweredRagdollProfiles = ragdoll;
+        var config = BugCrawlerScene.BrainConfig(name, brain, collector, BugAgentGoals.GoalControllerType.GoalControllerRodLegBug,
+            BugAgentGoals.GoalControllerType.UNCONFIGURED, 10);
         return config;
     }
 
