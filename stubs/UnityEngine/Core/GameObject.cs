@@ -23,10 +23,6 @@ namespace UnityEngine {
             Scene.Register(this);
         }
 
-        public GameObject(string name, params Type[] components) : this(name) {
-            foreach (var t in components) { AddComponent(t); }
-        }
-
         public Transform transform => ownTransform;
         public GameObject gameObject => this;
         public bool activeSelf => active;
@@ -85,10 +81,6 @@ namespace UnityEngine {
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) {
             return ComponentsInChildren(typeof(T), includeInactive).Cast<T>().ToArray();
-        }
-
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) {
-            return ComponentsInChildren(type, includeInactive).ToArray();
         }
 
         public T GetComponentInParent<T>() { return (T)(object)GetComponentInParent(typeof(T)); }

@@ -48,10 +48,6 @@ namespace UnityEngine {
             return (T)Scene.Instantiate(original);
         }
 
-        public static Object Instantiate(Object original) {
-            return Scene.Instantiate(original);
-        }
-
         public static T FindObjectOfType<T>() where T : Object {
             return (T)FindObjectOfType(typeof(T));
         }
@@ -62,10 +58,6 @@ namespace UnityEngine {
 
         public static T[] FindObjectsOfType<T>() where T : Object {
             return Scene.FindObjects(typeof(T)).Cast<T>().ToArray();
-        }
-
-        public static Object[] FindObjectsOfType(Type type) {
-            return Scene.FindObjects(type).ToArray();
         }
     }
 }

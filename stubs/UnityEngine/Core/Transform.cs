@@ -3,11 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine {
-    public enum Space {
-        World,
-        Self
-    }
-
     public class Transform : Component, IEnumerable {
         Transform parentTransform;
         readonly List<Transform> children = new List<Transform>();
@@ -53,20 +48,9 @@ namespace UnityEngine {
             set { rotation = Quaternion.Euler(value); }
         }
 
-        public Vector3 localEulerAngles {
-            get { return localRot.eulerAngles; }
-            set { localRot = Quaternion.Euler(value); }
-        }
+        public Vector3 forward => rotation * Vector3.forward;
 
-        public Vector3 forward {
-            get { return rotation * Vector3.forward; }
-            set { rotation = Quaternion.LookRotation(value); }
-        }
-
-        public Vector3 up {
-            get { return rotation * Vector3.up; }
-            set { rotation = Quaternion.FromToRotation(Vector3.up, value); }
-        }
+        public Vector3 up => rotation * Vector3.up;
 
         public Vector3 right {
             get { return rotation * Vector3.right; }
@@ -151,12 +135,6 @@ namespace UnityEngine {
         public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
 
         public Vector3 InverseTransformDirection(Vector3 d) { return Quaternion.Inverse(rotation) * d; }
-
-        public void Translate(Vector3 translation) { Translate(translation, Space.Self); }
-
-        public void Translate(Vector3 translation, Space relativeTo) {
-            position += relativeTo == Space.World ? translation : TransformDirection(translation);
-        }
 
         public void RotateAround(Vector3 point, Vector3 axis, float angle) {
             Quaternion q = Quaternion.AngleAxis(angle, axis);

@@ -24,8 +24,6 @@ namespace UnityEngine {
         const int MaxDepth = 10;
         const BindingFlags DeclaredInstance = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
 
-        public static string ToJson(object obj) { return ToJson(obj, false); }
-
         public static string ToJson(object obj, bool prettyPrint) {
             if (obj == null) { return ""; }
             var options = new JsonWriterOptions {
