@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using MLAgents;
 using UnityEngine;
 using static BugObservationsScriptableObject;
@@ -151,32 +152,13 @@ public class BugCrawlerScene {
 
     void BuildRig(GameObject bug, int maxStep) {
         bug.transform.position = Vector3.zero;
-        var rig = bug.AddComponent<MapMultiBodyBaseToRefModel>();
-        var ctrl = bug.AddComponent<BugController>();
-        bug.AddComponent<BugJointDriveController>();
-
-        hips = Part(bug, "Hips", new Vector3(0, 0.6f, 0), new Vector3(0.4f, 0.2f, 0.6f), null,
-            ReferenceBodyPartMass.Role.Pelvis, MultiBodyBodyPartMass.JointDriveType.noJoint, 0);
-        torso = Part(bug, "Chest", new Vector3(0, 0.6f, 0.45f), new Vector3(0.3f, 0.2f, 0.3f), hips,
-            ReferenceBodyPartMass.Role.Torso, MultiBodyBodyPartMass.JointDriveType.quaternion_3DOF, 3);
-        leg = Part(bug, "Leg", new Vector3(0.3f, 0.3f, 0), new Vector3(0.1f, 0.5f, 0.1f), hips,
-            ReferenceBodyPartMass.Role.Leg1FromFoot, MultiBodyBodyPartMass.JointDriveType.quaternion_3DOF, 3);
-
-        rig.groundLayers = 1 << GroundLayer;
-        rig.phyRigBasePelvis = hips.GetComponent<Rigidbody>();
-        rig.pelvisAxisUp = PhysicsUtils.Axis.up;
-        rig.bodyPartMasses = parts.ToArray();
-
-        var legMotor = leg.gameObject.AddComponent<BugLegMotor>();
-        legMotor.joints = new[] { leg.GetComponent<ConfigurableJoint>() };
-        legMotor.numMotors = new[] { 3 };
-        ctrl.hips = hips;
-        ctrl.torsoBodyParts = new[] { hips, torso };
-        ctrl.legs = new[] { legMotor };
-        ctrl.leftLegs = new[] { legMotor };
-        ctrl.rightLegs = new BugLegMotor[0];
-        ctrl.feet = new MultiBodyBodyPartMass[0];
-        ctrl.toes = new MultiBodyBodyPartMass[0];
+        hips = Part(parts, bug.transform, "Hips", new Vector3(0, 0.6f, 0), new Vector3(0.4f, 0.2f, 0.6f), null,
+            ReferenceBodyPartMass.Role.Pelvis);
+        torso = Part(parts, bug.transform, "Chest", new Vector3(0, 0.6f, 0.45f), new Vector3(0.3f, 0.2f, 0.3f), hips,
+            ReferenceBodyPartMass.Role.Torso);
+        leg = Part(parts, bug.transform, "Leg", new Vector3(0.3f, 0.3f, 0), new Vector3(0.1f, 0.5f, 0.1f), hips,
+            ReferenceBodyPartMass.Role.Leg1FromFoot);
+        Rig(bug, parts, new[] { LegMotor(leg) }, new BugLegMotor[0]);
 
         bug.AddComponent<GUserInput>();
         agent = bug.AddComponent<BugCrawlerAgent>();
@@ -185,19 +167,48 @@ public class BugCrawlerScene {
         agent.allBrains = new[] { new BugCrawlerAgentPerBrainData { brainConfig = brainConfig } };
     }
 
-    MultiBodyBodyPartMass Part(GameObject bug, string name, Vector3 pos, Vector3 size, MultiBodyBodyPartMass parent,
-        ReferenceBodyPartMass.Role role, MultiBodyBodyPartMass.JointDriveType driveType, int dof) {
-        var part = BodyPart(bug.transform, name, pos, size, parent, role, driveType, dof);
-        parts.Add(part);
-        return part;
+    /// <summary>Makes bug the physics rig of parts (the hips, a second torso part, then the legs' parts): its
+    /// MapMultiBodyBaseToRefModel on the ground layer, a BugJointDriveController, and a BugController with those two
+    /// torso parts, the left then the right legs, and the feet, each given its FootRewardInfo (no toes).</summary>
+    public static BugController Rig(GameObject bug, List<MultiBodyBodyPartMass> parts, BugLegMotor[] leftLegs,
+        BugLegMotor[] rightLegs, params MultiBodyBodyPartMass[] feet) {
+        var rig = bug.AddComponent<MapMultiBodyBaseToRefModel>();
+        var ctrl = bug.AddComponent<BugController>();
+        bug.AddComponent<BugJointDriveController>();
+        rig.groundLayers = 1 << GroundLayer;
+        rig.phyRigBasePelvis = parts[0].GetComponent<Rigidbody>();
+        rig.pelvisAxisUp = PhysicsUtils.Axis.up;
+        rig.bodyPartMasses = parts.ToArray();
+
+        ctrl.hips = parts[0];
+        ctrl.torsoBodyParts = new[] { parts[0], parts[1] };
+        ctrl.legs = leftLegs.Concat(rightLegs).ToArray();
+        ctrl.leftLegs = leftLegs;
+        ctrl.rightLegs = rightLegs;
+        ctrl.feet = feet;
+        ctrl.toes = new MultiBodyBodyPartMass[0];
+        foreach (var foot in feet) {
+            var info = foot.gameObject.AddComponent<FootRewardInfo>();
+            info.footParts = new[] { info };
+        }
+        return ctrl;
     }
 
-    /// <summary>A body part of a rig at a local position under its parent: a box collider on the body layer, a
-    /// Rigidbody without gravity (the stand-in has no collision response, so the rig would fall through the ground),
-    /// a ConfigurableJoint to the connected part if any (limits ±40°, 30°, 30°, slerp drive), and its
-    /// MultiBodyBodyPartMass.</summary>
-    public static MultiBodyBodyPartMass BodyPart(Transform parent, string name, Vector3 localPos, Vector3 size,
-        MultiBodyBodyPartMass connected, ReferenceBodyPartMass.Role role, MultiBodyBodyPartMass.JointDriveType driveType, int dof) {
+    /// <summary>A BugLegMotor on the first of a leg's parts, driving each part's joint with three motors.</summary>
+    public static BugLegMotor LegMotor(params MultiBodyBodyPartMass[] legParts) {
+        var motor = legParts[0].gameObject.AddComponent<BugLegMotor>();
+        motor.joints = legParts.Select(p => p.GetComponent<ConfigurableJoint>()).ToArray();
+        motor.numMotors = legParts.Select(p => 3).ToArray();
+        return motor;
+    }
+
+    /// <summary>A body part of a rig, added to parts, at a local position under its parent: a box collider on the
+    /// body layer, a Rigidbody without gravity (the stand-in has no collision response, so the rig would fall through
+    /// the ground), and its MultiBodyBodyPartMass: unjointed (the hips) without a connected part, else of driveType
+    /// with 3 degrees of freedom and a ConfigurableJoint to the connected part (limits ±40°, 30°, 30°, slerp drive).</summary>
+    public static MultiBodyBodyPartMass Part(List<MultiBodyBodyPartMass> parts, Transform parent, string name, Vector3 localPos,
+        Vector3 size, MultiBodyBodyPartMass connected, ReferenceBodyPartMass.Role role,
+        MultiBodyBodyPartMass.JointDriveType driveType = MultiBodyBodyPartMass.JointDriveType.quaternion_3DOF) {
         var go = new GameObject(name);
         go.layer = BodyLayer;
         go.transform.SetParent(parent, false);
@@ -217,8 +228,9 @@ public class BugCrawlerScene {
         }
         var part = go.AddComponent<MultiBodyBodyPartMass>();
         part.role = role;
-        part.jointDriveType = driveType;
-        part.numJntDegreesOfFreedom = dof;
+        part.jointDriveType = connected == null ? MultiBodyBodyPartMass.JointDriveType.noJoint : driveType;
+        part.numJntDegreesOfFreedom = connected == null ? 0 : 3;
+        parts.Add(part);
         return part;
     }
 }

@@ -104,6 +104,7 @@ public class MapMultiBodyBaseToRefModel : MonoBehaviour
         var fingerAngToTouchAngConvMap = new Dictionary<ReferenceBodyPartMass.Role, float>();
 
         //Prepare a range mapping for ragdoll for finger touch mapping to finger angle
+        if (pbd != null)
         for (int j = 0; j < pbd.brainConfig.poweredRagdollProfiles.jointSets.Length; j++)
         {
             // The map is cleared for each joint set, so only the last set's values are left after

@@ -1,15 +1,15 @@
 using System.Linq;
 using System.Reflection;
+using System.Collections.Generic;
 using UnityEngine;
 using Xunit;
+using static BugCrawlerScene;
 using Bone = ReferenceClipRig.Bone;
 
 /// <summary>The debug and test components a developer drops into a scene to look at one mechanism, each run from
 /// its own start (its messages, or its context menu / OnDrawGizmos called as the editor calls them).
 /// ArrowFollowHeading is asserted in StateMachineTests and BuckingRigidBodyTester in PlatformTests.</summary>
 public class DebugComponentTests : SceneTest {
-    const int GroundLayer = 9;
-
     /// <summary>Calls a method as the editor does: a [ContextMenu] item by its name, or a message (OnDrawGizmos).</summary>
     static void Call(object target, string menuOrMessage) {
         var methods = target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
@@ -30,23 +30,20 @@ public class DebugComponentTests : SceneTest {
         return ground;
     }
 
-    /// <summary>A physics rig of one body part per bone (same names, placed at x 5), that bone's twin.</summary>
+    /// <summary>A physics rig of one body part per bone (same names, placed at x 5, jointed to the parent bone's
+    /// part), that bone's twin: the first two the torso, the rest one leg, the Foot-role parts its feet.</summary>
     static MapMultiBodyBaseToRefModel PhysicsRig(Bone[] bones) {
         var rig = new GameObject("PhysRig");
         rig.SetActive(false);
-        var model = rig.AddComponent<MapMultiBodyBaseToRefModel>();
-        model.bodyPartMasses = bones.Select(b => {
-            var go = new GameObject(b.name);
-            go.transform.SetParent(rig.transform);
-            go.transform.position = new Vector3(5f, b.localPosition.y, 0f);
-            go.AddComponent<BoxCollider>().size = new Vector3(0.2f, 0.2f, 0.2f);
-            go.AddComponent<Rigidbody>().useGravity = false;
-            var part = go.AddComponent<MultiBodyBodyPartMass>();
-            part.role = b.role;
-            return b.twin = part;
-        }).ToArray();
+        var parts = new List<MultiBodyBodyPartMass>();
+        foreach (var b in bones) {
+            b.twin = Part(parts, rig.transform, b.name, new Vector3(5f, b.localPosition.y, 0f), new Vector3(0.2f, 0.2f, 0.2f),
+                b.parent < 0 ? null : parts[b.parent], b.role);
+        }
+        Rig(rig, parts, new[] { LegMotor(parts.Skip(2).ToArray()) }, new BugLegMotor[0],
+            parts.Where(p => p.role == ReferenceBodyPartMass.Role.Foot).ToArray());
         rig.SetActive(true);
-        return model;
+        return rig.GetComponent<MapMultiBodyBaseToRefModel>();
     }
 
     [Fact]
@@ -196,15 +193,16 @@ public class DebugComponentTests : SceneTest {
     }
 
     [Fact]
-    public void TestPoseMatchingPosesThePhysicsRigAsTheReferenceAndMovesTheMarkerAtTheRootVelocity() {
+    public void TestPoseMatchingSetsUpTheRigThenPosesItAsTheReferenceAndMovesTheMarkerAtTheRootVelocity() {
         Ground();
         var bones = new[] {
             new Bone { name = "Hips", localPosition = new Vector3(0, 1, 0), role = ReferenceBodyPartMass.Role.Pelvis },
-            new Bone { name = "Leg", parent = 0, localPosition = new Vector3(0, -0.5f, 0), role = ReferenceBodyPartMass.Role.Leg1FromFoot },
+            new Bone { name = "Chest", parent = 0, localPosition = new Vector3(0, 0.4f, 0), role = ReferenceBodyPartMass.Role.Torso },
+            new Bone { name = "Foot", parent = 0, localPosition = new Vector3(0, -0.8f, 0), role = ReferenceBodyPartMass.Role.Foot },
         };
         var physRig = PhysicsRig(bones);
         var clip = new AnimationClip { name = "Walk" };
-        ReferenceClipRig.TurnX(clip, ReferenceClipRig.PathOf(bones, 1), 0f, 0f, 1f, 90f);
+        ReferenceClipRig.TurnX(clip, ReferenceClipRig.PathOf(bones, 2), 0f, 0f, 1f, 90f);
         // Root velocity along z rising from 1 to 3 over the 1 s clip.
         var rootMotion = ReferenceClipRig.RootMotion(0f, 1f, vz: ReferenceClipRig.Line(0f, 1f, 1f, 3f));
         var r = ReferenceClipRig.Build("Ref", null, bones, clip, rootMotion, ReferenceClipRig.Backend.Animation, physRig, doAnimate: false);
@@ -214,13 +212,26 @@ public class DebugComponentTests : SceneTest {
         test.animRig = r.sampler;
         test.physRig = physRig;
 
+        // Start: the rig's init without brain data, then SetUpBodyParts gives each torso part and leg joint, in rig
+        // order, its body part record (its joint index, Rigidbody and joint) with a ground contact on the ground layers.
         PlayerLoop.Step();
+        AssertNoExceptions();
+        var records = physRig.GetComponent<BugJointDriveController>().bodyPartsList;
+        Assert.Equal(physRig.bodyPartMasses, records.Select(bp => bp.rb.GetComponent<MultiBodyBodyPartMass>()));
+        for (int i = 0; i < 3; i++) {
+            var part = physRig.bodyPartMasses[i];
+            Assert.Same(records[i], part.myBodyPart);
+            Assert.Equal(i, records[i].jointIndex);
+            Assert.Equal(part.GetComponent<ConfigurableJoint>(), records[i].joint);
+            Assert.Same(part.GetComponent<MLAgents.GroundContact>(), records[i].groundContact);
+        }
+
         Call(test, "Pose Ref Rig");
-        for (int i = 0; i < 2; i++) {
+        for (int i = 0; i < 3; i++) {
             Near(r.bones[i].position, physRig.bodyPartMasses[i].transform.position);
             Near(r.bones[i].rotation, physRig.bodyPartMasses[i].transform.rotation);
         }
-        Near(ReferenceClipRig.TurnXAt(0f, 0f, 1f, 90f, 0.25f), r.bones[1].localRotation);
+        Near(ReferenceClipRig.TurnXAt(0f, 0f, 1f, 90f, 0.25f), r.bones[2].localRotation);
         var pelvis = r.bones[0].position;
         Near(pelvis, test.rootMotionVeloCheckPos);
 
@@ -228,9 +239,6 @@ public class DebugComponentTests : SceneTest {
         PlayerLoop.Run(5);
         Near(new Vector3(0f, 0f, 1.9f), test.rootMotionVelo);
         Near(pelvis + 5 * 0.02f * new Vector3(0f, 0f, 1.9f), test.rootMotionVeloCheckPos);
-        // The one exception: Start initializes the reference rig, then physRig.Init(null, null) throws (no brain data).
-        var thrown = Assert.Single(log, l => l.type == LogType.Exception).text;
-        Assert.StartsWith("System.NullReferenceException", thrown);
-        Assert.Contains("at MapMultiBodyBaseToRefModel.Init", thrown);
+        AssertNoExceptions();
     }
 }

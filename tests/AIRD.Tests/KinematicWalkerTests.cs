@@ -10,7 +10,6 @@ using StepState = BugRodLegsKinematicWalkerLeg.StepState;
 /// legs' GiantBugRodLegController and the ground layers) is an inactive rig, so only the fields are read.
 /// </summary>
 public class KinematicWalkerScene {
-    public const int GroundLayer = 9;
     public BugRodLegsKinematicWalker walker;
     public ReferenceBodyPartMass torso;
     public BugRodLegsKinematicWalkerLeg[] left, right;
@@ -18,14 +17,14 @@ public class KinematicWalkerScene {
     public static KinematicWalkerScene Build(float groundFrontZ = 20f, float footBounds = 0.25f) {
         var s = new KinematicWalkerScene();
         var ground = new GameObject("Ground");
-        ground.layer = GroundLayer;
+        ground.layer = BugCrawlerScene.GroundLayer;
         ground.transform.position = new Vector3(0f, -0.5f, (groundFrontZ - 20f) / 2f);
         ground.AddComponent<BoxCollider>().size = new Vector3(40f, 1f, groundFrontZ + 20f);
 
         var twinRig = new GameObject("PhysicsTwin");
         twinRig.SetActive(false);
         var twinMap = twinRig.AddComponent<MapMultiBodyBaseToRefModel>();
-        twinMap.groundLayers = 1 << GroundLayer;
+        twinMap.groundLayers = 1 << BugCrawlerScene.GroundLayer;
 
         var root = new GameObject("KinematicBug");
         root.SetActive(false);

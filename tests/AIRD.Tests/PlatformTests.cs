@@ -3,8 +3,6 @@ using Xunit;
 
 /// <summary>Moving ground platforms stepped on the academy's pre-step frame, and the apparent gravity they give.</summary>
 public class PlatformTests : SceneTest {
-    const int GroundLayer = 9;
-
     /// <summary>Gravity, a BugCrawlerAcademy and the stepper, as the scene holds them before any platform.</summary>
     static void Stage() {
         new GameObject("Gravity").AddComponent<Gravity>();
@@ -58,7 +56,7 @@ public class PlatformTests : SceneTest {
         // A ground accelerating at (2,0,0) under the TestInertialFrame's hips tilts its tray to the apparent up
         // (about 11.5 degrees about -z).
         var ground = Platform<TestHarnessRigidBody>(new Vector3(0f, -0.5f, 0f), true, h => h.acc = new Vector3(2f, 0f, 0f));
-        ground.gameObject.layer = GroundLayer;
+        ground.gameObject.layer = BugCrawlerScene.GroundLayer;
         ground.gameObject.AddComponent<BoxCollider>().size = new Vector3(20f, 1f, 20f);
         Near(new Vector3(-2f, -9.81f, 0f), ground.GetApparentGravity(Vector3.up, frm, out _, out var strength, out _, out _));
         Assert.Equal(new Vector3(-2f, -9.81f, 0f).magnitude, strength, 4);
@@ -84,7 +82,7 @@ public class PlatformTests : SceneTest {
         test.hips = hipsPart;
         test.tray = tray;
         test.trayFollow = trayFollow;
-        test.groundLayers = 1 << GroundLayer;
+        test.groundLayers = 1 << BugCrawlerScene.GroundLayer;
         test.castDistance = 1f;
         frame.SetActive(true);
         PlayerLoop.Step();

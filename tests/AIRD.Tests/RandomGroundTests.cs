@@ -27,7 +27,7 @@ public class RandomGroundTests : SceneTest {
     static GameObject Box(RewardScene s, string name) {
         var go = new GameObject(name);
         go.transform.SetParent(s.ground.transform.parent, false);
-        go.layer = RewardScene.GroundLayer;
+        go.layer = BugCrawlerScene.GroundLayer;
         var box = go.AddComponent<BoxCollider>();
         box.size = new Vector3(40, 1, 40);
         box.center = new Vector3(0, -0.5f, 0);

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using MLAgents;
 using UnityEngine;
+using static BugCrawlerScene;
 
 /// <summary>
 /// A humanoid-ish scene built as Unity's scene loading would leave it (the bug crawler scene's way, extended):
@@ -13,8 +14,6 @@ using UnityEngine;
 /// BugCrawlerAgent with the plan mixer complex and the walk brain.
 /// </summary>
 public class HumanoidScene {
-    public const int GroundLayer = 9;
-    public const int BodyLayer = 8;
     public static readonly string[] States = { "walk", "getup", "jump", "idle", "tumbling" };
     /// <summary>Where the rig stands: its base frame (the ground point under the hips, facing the hips' forward).</summary>
     public static readonly Vector3 Place = new Vector3(1f, 0f, 2f);
@@ -85,54 +84,18 @@ public class HumanoidScene {
     }
 
     void BuildRig(GameObject bug, bool fiveBrains) {
-        var rig = bug.AddComponent<MapMultiBodyBaseToRefModel>();
-        var ctrl = bug.AddComponent<BugController>();
-        bug.AddComponent<BugJointDriveController>();
-        hips = Part(bug, "Hips", new Vector3(0, 0.8f, 0), new Vector3(0.4f, 0.2f, 0.25f), null, ReferenceBodyPartMass.Role.Pelvis);
-        head = Part(bug, "Head", new Vector3(0, 1.2f, 0), new Vector3(0.25f, 0.6f, 0.25f), hips, ReferenceBodyPartMass.Role.Head);
-        thighL = Part(bug, "ThighL", new Vector3(-0.15f, 0.4f, 0), new Vector3(0.12f, 0.6f, 0.12f), hips, ReferenceBodyPartMass.Role.Leg0FromFoot);
-        footL = Part(bug, "FootL", new Vector3(-0.15f, 0.05f, 0), new Vector3(0.15f, 0.1f, 0.3f), thighL, ReferenceBodyPartMass.Role.Foot);
-        thighR = Part(bug, "ThighR", new Vector3(0.15f, 0.4f, 0), new Vector3(0.12f, 0.6f, 0.12f), hips, ReferenceBodyPartMass.Role.Leg0FromFoot);
-        footR = Part(bug, "FootR", new Vector3(0.15f, 0.05f, 0), new Vector3(0.15f, 0.1f, 0.3f), thighR, ReferenceBodyPartMass.Role.Foot);
-        foreach (var foot in new[] { footL, footR }) {
-            var info = foot.gameObject.AddComponent<FootRewardInfo>();
-            info.footParts = new[] { info };
-        }
-
-        rig.groundLayers = 1 << GroundLayer;
-        rig.phyRigBasePelvis = hips.GetComponent<Rigidbody>();
-        rig.pelvisAxisUp = PhysicsUtils.Axis.up;
-        rig.bodyPartMasses = parts.ToArray();
-
-        ctrl.hips = hips;
-        ctrl.torsoBodyParts = new[] { hips, head };
-        var legL = Leg(thighL, footL);
-        var legR = Leg(thighR, footR);
-        ctrl.legs = new[] { legL, legR };
-        ctrl.leftLegs = new[] { legL };
-        ctrl.rightLegs = new[] { legR };
-        ctrl.feet = new[] { footL, footR };
-        ctrl.toes = new MultiBodyBodyPartMass[0];
+        hips = Part(parts, bug.transform, "Hips", new Vector3(0, 0.8f, 0), new Vector3(0.4f, 0.2f, 0.25f), null, ReferenceBodyPartMass.Role.Pelvis);
+        head = Part(parts, bug.transform, "Head", new Vector3(0, 1.2f, 0), new Vector3(0.25f, 0.6f, 0.25f), hips, ReferenceBodyPartMass.Role.Head);
+        thighL = Part(parts, bug.transform, "ThighL", new Vector3(-0.15f, 0.4f, 0), new Vector3(0.12f, 0.6f, 0.12f), hips, ReferenceBodyPartMass.Role.Leg0FromFoot);
+        footL = Part(parts, bug.transform, "FootL", new Vector3(-0.15f, 0.05f, 0), new Vector3(0.15f, 0.1f, 0.3f), thighL, ReferenceBodyPartMass.Role.Foot);
+        thighR = Part(parts, bug.transform, "ThighR", new Vector3(0.15f, 0.4f, 0), new Vector3(0.12f, 0.6f, 0.12f), hips, ReferenceBodyPartMass.Role.Leg0FromFoot);
+        footR = Part(parts, bug.transform, "FootR", new Vector3(0.15f, 0.05f, 0), new Vector3(0.15f, 0.1f, 0.3f), thighR, ReferenceBodyPartMass.Role.Foot);
+        Rig(bug, parts, new[] { LegMotor(thighL, footL) }, new[] { LegMotor(thighR, footR) }, footL, footR);
 
         bug.AddComponent<GUserInput>();
         agent = fiveBrains ? bug.AddComponent<BugCrawlerAgentInferenceOnly>() : bug.AddComponent<BugCrawlerAgent>();
         agent.usePlanMixerComplex = true;
         agent.agentParameters.maxStep = 0;
-    }
-
-    static BugLegMotor Leg(MultiBodyBodyPartMass thigh, MultiBodyBodyPartMass foot) {
-        var motor = thigh.gameObject.AddComponent<BugLegMotor>();
-        motor.joints = new[] { thigh.GetComponent<ConfigurableJoint>(), foot.GetComponent<ConfigurableJoint>() };
-        motor.numMotors = new[] { 3, 3 };
-        return motor;
-    }
-
-    MultiBodyBodyPartMass Part(GameObject bug, string name, Vector3 pos, Vector3 size, MultiBodyBodyPartMass parent,
-        ReferenceBodyPartMass.Role role) {
-        var part = BugCrawlerScene.BodyPart(bug.transform, name, pos, size, parent, role,
-            parent == null ? MultiBodyBodyPartMass.JointDriveType.noJoint : MultiBodyBodyPartMass.JointDriveType.quaternion_3DOF, parent == null ? 0 : 3);
-        parts.Add(part);
-        return part;
     }
 
     /// <summary>The anim bones sit where the physics bones do (the rest pose, aligned), under charactorBasePivot at the base frame.</summary>

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using MLAgents;
 using UnityEngine;
+using static BugCrawlerScene;
 using Bone = ReferenceClipRig.Bone;
 
 /// <summary>
@@ -24,9 +25,6 @@ using Bone = ReferenceClipRig.Bone;
 /// change components (another rewarder's parts, start clips, metas) while the scene is still inactive.
 /// </summary>
 public class RewardScene {
-    public const int GroundLayer = 9;
-    public const int BodyLayer = 8;
-
     /// <summary>A source clip: a cycle of Duration seconds walking at Speed (m/s, along z) with the feet swinging
     /// ±SwingDeg about x in opposition; its blend-tree point is (turn 0, Speed, 0).</summary>
     public class ClipSpec {
@@ -145,34 +143,12 @@ public class RewardScene {
 
     void BuildAgent(bool withWaitToStartAgent) {
         var body = Child(prefabRoot, "Humanoid");
-        var rig = body.AddComponent<MapMultiBodyBaseToRefModel>();
-        var ctrl = body.AddComponent<BugController>();
-        body.AddComponent<BugJointDriveController>();
-        hips = Part(body, "Hips", new Vector3(0, 0.8f, 0), new Vector3(0.3f, 0.2f, 0.2f), null, ReferenceBodyPartMass.Role.Pelvis);
-        chest = Part(body, "Chest", new Vector3(0, 1.2f, 0), new Vector3(0.3f, 0.4f, 0.2f), hips, ReferenceBodyPartMass.Role.Torso);
-        footL = Part(body, "FootL", new Vector3(-0.15f, 0.1f, 0), new Vector3(0.12f, 0.1f, 0.25f), hips, ReferenceBodyPartMass.Role.Foot);
-        footR = Part(body, "FootR", new Vector3(0.15f, 0.1f, 0), new Vector3(0.12f, 0.1f, 0.25f), hips, ReferenceBodyPartMass.Role.Foot);
-        var legs = new List<BugLegMotor>();
-        foreach (var foot in new[] { footL, footR }) {
-            foot.isEndEffector = true;
-            var info = foot.gameObject.AddComponent<FootRewardInfo>();
-            info.footParts = new[] { info };
-            var motor = foot.gameObject.AddComponent<BugLegMotor>();
-            motor.joints = new[] { foot.GetComponent<ConfigurableJoint>() };
-            motor.numMotors = new[] { 3 };
-            legs.Add(motor);
-        }
-        rig.groundLayers = 1 << GroundLayer;
-        rig.phyRigBasePelvis = hips.GetComponent<Rigidbody>();
-        rig.pelvisAxisUp = PhysicsUtils.Axis.up;
-        rig.bodyPartMasses = parts.ToArray();
-        ctrl.hips = hips;
-        ctrl.torsoBodyParts = new[] { hips, chest };
-        ctrl.legs = legs.ToArray();
-        ctrl.leftLegs = new[] { legs[0] };
-        ctrl.rightLegs = new[] { legs[1] };
-        ctrl.feet = new[] { footL, footR };
-        ctrl.toes = new MultiBodyBodyPartMass[0];
+        hips = Part(parts, body.transform, "Hips", new Vector3(0, 0.8f, 0), new Vector3(0.3f, 0.2f, 0.2f), null, ReferenceBodyPartMass.Role.Pelvis);
+        chest = Part(parts, body.transform, "Chest", new Vector3(0, 1.2f, 0), new Vector3(0.3f, 0.4f, 0.2f), hips, ReferenceBodyPartMass.Role.Torso);
+        footL = Part(parts, body.transform, "FootL", new Vector3(-0.15f, 0.1f, 0), new Vector3(0.12f, 0.1f, 0.25f), hips, ReferenceBodyPartMass.Role.Foot);
+        footR = Part(parts, body.transform, "FootR", new Vector3(0.15f, 0.1f, 0), new Vector3(0.12f, 0.1f, 0.25f), hips, ReferenceBodyPartMass.Role.Foot);
+        footL.isEndEffector = footR.isEndEffector = true;
+        Rig(body, parts, new[] { LegMotor(footL) }, new[] { LegMotor(footR) }, footL, footR);
 
         body.AddComponent<GUserInput>();
         agent = body.AddComponent<BugCrawlerAgent>();
@@ -182,14 +158,6 @@ public class RewardScene {
             waitAgent = body.AddComponent<WaitToStartAgent>();
             waitAgent.allBrains = new[] { new BugCrawlerAgentPerBrainData { brainConfig = brainConfig } };
         }
-    }
-
-    MultiBodyBodyPartMass Part(GameObject body, string name, Vector3 pos, Vector3 size, MultiBodyBodyPartMass parent,
-        ReferenceBodyPartMass.Role role) {
-        var part = BugCrawlerScene.BodyPart(body.transform, name, pos, size, parent, role,
-            parent == null ? MultiBodyBodyPartMass.JointDriveType.noJoint : MultiBodyBodyPartMass.JointDriveType.quaternion_3DOF, parent == null ? 0 : 3);
-        parts.Add(part);
-        return part;
     }
 
     void BuildRewarder(Options o) {

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using MLAgents;
 using UnityEngine;
+using static BugCrawlerScene;
 
 /// <summary>
 /// The rod-leg bug crawler's scene, as Unity's scene loading would leave it: a BugCrawlerAcademy, one Gravity, a
@@ -10,8 +11,6 @@ using UnityEngine;
 /// AnimationPoserBugWalkerRodLegs). Objects are built inactive, their fields set, then activated.
 /// </summary>
 public class RodLegScene {
-    public const int GroundLayer = 9;
-    public const int BodyLayer = 8;
     public const float HipsHeight = 0.9f, TipHeight = 0.1f;
 
     public GameObject ground;
@@ -98,15 +97,10 @@ public class RodLegScene {
     }
 
     void BuildRig(GameObject bug, Brain legBrain, BugCrawlerAgentPerBrainData brainData) {
-        var rig = bug.AddComponent<MapMultiBodyBaseToRefModel>();
-        var ctrl = bug.AddComponent<BugController>();
-        bug.AddComponent<BugJointDriveController>();
-        bug.AddComponent<GUserInput>();
-
-        var hips = Part(bug.transform, "Hips", new Vector3(0, HipsHeight, 0), new Vector3(1.2f, 0.2f, 1.4f), null,
-            ReferenceBodyPartMass.Role.Pelvis, MultiBodyBodyPartMass.JointDriveType.noJoint);
-        var chest = Part(bug.transform, "Chest", new Vector3(0, HipsHeight, 0.9f), new Vector3(0.6f, 0.2f, 0.4f), hips,
-            ReferenceBodyPartMass.Role.Torso, MultiBodyBodyPartMass.JointDriveType.quaternion_3DOF);
+        var hips = Part(parts, bug.transform, "Hips", new Vector3(0, HipsHeight, 0), new Vector3(1.2f, 0.2f, 1.4f), null,
+            ReferenceBodyPartMass.Role.Pelvis);
+        Part(parts, bug.transform, "Chest", new Vector3(0, HipsHeight, 0.9f), new Vector3(0.6f, 0.2f, 0.4f), hips,
+            ReferenceBodyPartMass.Role.Torso);
 
         // Legs, each front to back: left front, left back, right front, right back.
         var motors = new List<BugLegMotor>();
@@ -115,15 +109,13 @@ public class RodLegScene {
             var pivot = new GameObject(n + "Pivot").transform;
             pivot.SetParent(hips.transform);
             pivot.position = new Vector3(0.6f * side, HipsHeight, 0.5f * end);
-            var rod = Part(bug.transform, n + "Rod", new Vector3(0.8f * side, 0.55f, 0.5f * end), new Vector3(0.1f, 0.7f, 0.1f), hips,
+            var rod = Part(parts, bug.transform, n + "Rod", new Vector3(0.8f * side, 0.55f, 0.5f * end), new Vector3(0.1f, 0.7f, 0.1f), hips,
                 ReferenceBodyPartMass.Role.Leg0FromFoot, MultiBodyBodyPartMass.JointDriveType.rodExt_and_quaternion_3DOF);
-            var tip = Part(bug.transform, n + "Tip", new Vector3(0.8f * side, TipHeight, 0.5f * end), new Vector3(0.2f, 0.2f, 0.2f), rod,
-                ReferenceBodyPartMass.Role.Foot, MultiBodyBodyPartMass.JointDriveType.quaternion_3DOF);
+            var tip = Part(parts, bug.transform, n + "Tip", new Vector3(0.8f * side, TipHeight, 0.5f * end), new Vector3(0.2f, 0.2f, 0.2f), rod,
+                ReferenceBodyPartMass.Role.Foot);
             tip.isEndEffector = true;
 
-            var motor = rod.gameObject.AddComponent<BugLegMotor>();
-            motor.joints = new[] { rod.GetComponent<ConfigurableJoint>(), tip.GetComponent<ConfigurableJoint>() };
-            motor.numMotors = new[] { 3, 3 };
+            var motor = LegMotor(rod, tip);
             motor.bodyParts = new[] { rod, tip }; // as the editor's Validate leaves it serialized
             motors.Add(motor);
 
@@ -142,18 +134,8 @@ public class RodLegScene {
             legs.Add(leg);
         }
 
-        rig.groundLayers = 1 << GroundLayer;
-        rig.phyRigBasePelvis = hips.GetComponent<Rigidbody>();
-        rig.pelvisAxisUp = PhysicsUtils.Axis.up;
-        rig.bodyPartMasses = parts.ToArray();
-
-        ctrl.hips = hips;
-        ctrl.torsoBodyParts = new[] { hips, chest };
-        ctrl.legs = motors.ToArray();
-        ctrl.leftLegs = new[] { motors[0], motors[1] };
-        ctrl.rightLegs = new[] { motors[2], motors[3] };
-        ctrl.feet = new MultiBodyBodyPartMass[0];
-        ctrl.toes = new MultiBodyBodyPartMass[0];
+        Rig(bug, parts, new[] { motors[0], motors[1] }, new[] { motors[2], motors[3] });
+        bug.AddComponent<GUserInput>();
 
         master = bug.AddComponent<BugCrawlerAgentRodLegsMaster>();
         master.brain = brainData.brainConfig.brain;
@@ -162,13 +144,6 @@ public class RodLegScene {
         foreach (var leg in legs) {
             leg.masterBrain = master;
         }
-    }
-
-    MultiBodyBodyPartMass Part(Transform parent, string name, Vector3 pos, Vector3 size, MultiBodyBodyPartMass connected,
-        ReferenceBodyPartMass.Role role, MultiBodyBodyPartMass.JointDriveType driveType) {
-        var part = BugCrawlerScene.BodyPart(parent, name, pos, size, connected, role, driveType, connected != null ? 3 : 0);
-        parts.Add(part);
-        return part;
     }
 
     /// <summary>The reference rig: a copy of the physics rig's parts, each a ReferenceBodyPartMass twinned to its part.</summary>
