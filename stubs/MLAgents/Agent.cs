@@ -32,7 +32,6 @@ namespace MLAgents {
 
     AgentAction info;
     readonly List<float> vectorObservations = new List<float>();
-    float reward;
     float cumulativeReward;
     bool done;
     bool onDoneCalled;
@@ -96,15 +95,9 @@ namespace MLAgents {
       vectorObservations.Add(v.w);
     }
 
-    // Rewards: the step reward is cleared at the start of each agent step (before SetStatus), the
-    // cumulative reward at each agent reset.
+    // Rewards: the cumulative reward is cleared at each agent reset.
     public void AddReward(float increment) {
-      reward += increment;
       cumulativeReward += increment;
-    }
-
-    public float GetReward() {
-      return reward;
     }
 
     public float GetCumulativeReward() {
@@ -150,16 +143,10 @@ namespace MLAgents {
       return info;
     }
 
-    /// <summary>Steps the agent took since its last reset.</summary>
-    public int GetStepCount() {
-      return stepCount;
-    }
-
     // One environment step, in the phases the Academy runs for all its agents in turn.
 
-    /// <summary>Phase 1: the step reward is cleared, then SetStatus.</summary>
+    /// <summary>Phase 1: SetStatus.</summary>
     internal void BeginStep(int academyStepCount) {
-      reward = 0f;
       ((IAgentTrainie)this).SetStatus(academyStepCount);
     }
 

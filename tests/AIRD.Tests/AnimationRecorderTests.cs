@@ -12,7 +12,6 @@ public class AnimationRecorderTests : SceneTest, System.IDisposable {
     GameObject source;
     Transform hips, leg;
     ReferenceAnimatorSampler refSamp;
-    AnimationClip srcClip;
 
     static GameObject Node(string name, Transform parent) {
         var go = new GameObject(name);
@@ -31,7 +30,7 @@ public class AnimationRecorderTests : SceneTest, System.IDisposable {
     /// <summary>Source (Animator, root moving 2/s along z) / Ref (sampler) / Hips (moving 0.5/s along x) / Leg (turning 90° about x);
     /// the physics twins have their COM 0.5 below the joint.</summary>
     AnimationRecorder Build(int repeatClipIdx, params AnimationRecorderSingle[] extra) {
-        srcClip = new AnimationClip { name = "Walk" };
+        var srcClip = new AnimationClip { name = "Walk" };
         srcClip.SetCurve("", typeof(Transform), "localPosition.z", Line(0, 2));
         srcClip.SetCurve("Ref/Hips", typeof(Transform), "localPosition.x", Line(0, .5f));
         srcClip.SetCurve("Ref/Hips", typeof(Transform), "localPosition.y", Line(1, 1));
@@ -91,22 +90,26 @@ public class AnimationRecorderTests : SceneTest, System.IDisposable {
         Assert.True(rs.didRecording);
 
         // Each recorded key holds the source pose at its time; the channels past the pose hold the COM in the hips frame
-        // and its velocity (root 2/s along z, hips 0.5/s along x).
+        // and its velocity (root 2/s along z, hips 0.5/s along x). The source is posed by its Animator, the recording
+        // by the project's legacy-Animation poser with the recorded root motion.
+        refSamp.gameObject.AddComponent<Animation>().clip = rs.animationClip;
+        var recorded = new UnityAnimation_Animation(refSamp, rs.animationClipRootMotion);
         foreach (float t in new[] { 0f, .26f, .5f, 1f }) {
-            srcClip.SampleAnimation(source, t);
+            rs.sourceAnimator.PlayInFixedTime(rs.srcAnimName, 0, t);
+            rs.sourceAnimator.Update(0f);
             Vector3 hipsPos = hips.localPosition, legPos = leg.localPosition;
             Quaternion legRot = leg.localRotation;
             var legCom = hips.InverseTransformPoint(leg.TransformPoint(new Vector3(0, -.5f, 0)));
             hips.localPosition = leg.localPosition = Vector3.zero;
             leg.localRotation = Quaternion.identity;
-            rs.animationClip.SampleAnimation(refSamp.gameObject, t);
+            recorded.PoseModelNormalizedTime(refSamp, t);
             Near(hipsPos, hips.localPosition);
             Near(legPos, leg.localPosition);
             Near(legRot, leg.localRotation);
             Near(legCom, refSamp.bodyPartMasses[1].position_comPelvisFrm);
             Near(Quaternion.Inverse(hips.rotation) * leg.rotation, refSamp.bodyPartMasses[1].rotation_comPelvisFrm);
         }
-        rs.animationClip.SampleAnimation(refSamp.gameObject, .5f);
+        recorded.PoseModelNormalizedTime(refSamp, .5f);
         Near(new Vector3(.5f, 0, 2), refSamp.bodyPartMasses[0].velocity_comPelvisFrm, 1e-3f);
         Assert.Equal(1f, rs.animationClip.length, 3);
 

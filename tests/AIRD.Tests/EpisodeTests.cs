@@ -73,7 +73,7 @@ public class EpisodeTests : SceneTest {
         s.hips.GetComponent<Rigidbody>().velocity = Vector3.one;
         PlayerLoop.Step();
         Assert.False(agent.IsDone());
-        Assert.Equal(1, agent.GetStepCount());
+        Assert.Equal(0, agent.stepTracker.stepsSinceAgentReset);
         Near(hipsStart, s.hips.transform.position);
         Near(Vector3.zero, s.hips.GetComponent<Rigidbody>().velocity);
         Assert.Equal(2, agent.stepTracker.agentResetCount);

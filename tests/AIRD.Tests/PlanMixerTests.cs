@@ -49,7 +49,7 @@ public class PlanMixerTests : SceneTest {
         PlayerLoop.Step();
         Assert.True(Logged("10 ACTIVATE GPlanActionTuck  Tuck button was pressed. "));
         var animator = s.animController.animator;
-        Assert.True(animator.GetCurrentAnimatorStateInfo(1).IsName("tuck"));
+        Assert.Equal("tuck", animator.GetCurrentAnimatorClipInfo(1)[0].clip.name);
         Assert.Equal(1f, animator.GetLayerWeight(1));
         PlayerLoop.Step();
         AssertMasked(s.head, Quaternion.identity);

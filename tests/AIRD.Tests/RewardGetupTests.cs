@@ -84,13 +84,14 @@ public class RewardGetupTests : SceneTest {
             steps++;
             if (!r.waitForRigReady.isWaitForRigReady) { return steps; }
             Assert.InRange(Touching(s), 0, 1);
-            Assert.Equal(0f, s.agent.GetReward());
+            Assert.Equal(0f, s.agent.GetCumulativeReward());
             Assert.Equal(r.randomStartPoseChooser.startTime_01, r.cycleNormalizedTime);
         }
     }
 
-    /// <summary>The step's subtotals are exactly these (name, weight, value), and the reward is their weighted sum.</summary>
-    static void AssertReward(RewardScene s, params (string name, float weight, float value)[] terms) {
+    /// <summary>The step's subtotals are exactly these (name, weight, value), and the step's reward (the cumulative reward
+    /// less before, its value before the step) is their weighted sum.</summary>
+    static void AssertReward(RewardScene s, float before, params (string name, float weight, float value)[] terms) {
         var r = s.rewarder;
         var rd = r.sourcReferenceClips[r.maxRewardClipIdx].clip.rewardData;
         Assert.Equal(terms.Select(t => t.name).OrderBy(n => n), rd.stepSubtotals.Keys.OrderBy(n => n));
@@ -98,7 +99,7 @@ public class RewardGetupTests : SceneTest {
             Assert.Equal(t.weight, rd.stepSubtotals[t.name].weight, 1e-4);
             Assert.Equal(t.value, rd.stepSubtotals[t.name].value01, 1e-4);
         }
-        Assert.Equal(terms.Sum(t => t.weight * t.value), s.agent.GetReward(), 1e-4);
+        Assert.Equal(terms.Sum(t => t.weight * t.value), s.agent.GetCumulativeReward() - before, 1e-4);
     }
 
     [Fact]
@@ -122,14 +123,13 @@ public class RewardGetupTests : SceneTest {
             var goals = s.agent.currentBrainData.goals.goalController;
             Assert.IsType(phase0 ? typeof(GoalControllerGetup) : typeof(GoalControllerTumbling), goals);
 
-            float total = s.agent.GetReward();
             int frame = 0;
             // Lying on the ground, past Phase0's earliest standing time (0.3 of the cycle).
             for (int i = 0; i < 35; i++) {
                 Land(s);
+                float before = s.agent.GetCumulativeReward();
                 PlayerLoop.Step();
                 frame = s.agent.stepTracker.frameCounter;
-                total += s.agent.GetReward();
                 Assert.False(calc.GetIsStanding(frame));
                 Assert.False(goals.IsCompleted());
                 Assert.Equal(0, ph.numFramesStanding);
@@ -142,10 +142,10 @@ public class RewardGetupTests : SceneTest {
                 float cyc = RewarderGeneral.CalcCycleNormalizedTimeDeltaReward(0f, Mathf.Atan2(a[16], a[15]) / (2f * Mathf.PI) + 0.5f);
                 if (phase0) {
                     float c = r.cycleNormalizedTime - Dt / r.cycleDuration[r.maxRewardClipIdx];
-                    AssertReward(s, ("immitation", 0.9f * (0.75f * c + 0.25f), rd.imitationAgregate),
+                    AssertReward(s, before, ("immitation", 0.9f * (0.75f * c + 0.25f), rd.imitationAgregate),
                         ("noneSpaceFiller", 0.9f * 0.75f * (1f - c), 0f), ("goalCycleNormalizedTime", 0.1f, cyc));
                 } else {
-                    AssertReward(s, ("punishForNotStanding", 1f, -0.1f));
+                    AssertReward(s, before, ("punishForNotStanding", 1f, -0.1f));
                 }
             }
             Assert.True(r.cycleNormalizedTime > ph.time01_beforeStandingAllowed, $"{r.cycleNormalizedTime}");
@@ -158,10 +158,9 @@ public class RewardGetupTests : SceneTest {
                 s.parts[k].transform.rotation = standingPose[k].Item2;
             }
             for (int step = 0; step < 3; step++) {
-                float c = r.cycleNormalizedTime;
+                float c = r.cycleNormalizedTime, before = s.agent.GetCumulativeReward();
                 PlayerLoop.Step();
                 frame = s.agent.stepTracker.frameCounter;
-                total += s.agent.GetReward();
                 Assert.True(calc.GetIsStanding(frame));
                 // tumbling goals hold completion off before 0.45 of the cycle
                 Assert.Equal(phase0 || r.cycleNormalizedTime >= 0.45f, goals.IsCompleted());
@@ -174,17 +173,17 @@ public class RewardGetupTests : SceneTest {
                 if (phase0) {
                     Assert.Equal("Stand", r.db.MaxRewardClipName);
                     float overFeet = Mathf.Exp(-2f * RewardStrategyGetupPhase0.DistFromFootbox_01(s.agent, frame));
-                    AssertReward(s, ("immitation", 0.3f * (0.75f * c + 0.25f), rd.imitationAgregate),
+                    AssertReward(s, before, ("immitation", 0.3f * (0.75f * c + 0.25f), rd.imitationAgregate),
                         ("noneSpaceFiller", 0.3f * 0.75f * (1f - c), 0f), ("walkValueEstimate", 0.3f, walkValue),
                         ("comOverFeet", 0.3f, overFeet), ("goalCycleNormalizedTime", 0.1f, cyc));
                     if (step > 1) { Assert.Equal(WalkValue, ph.db_waldValueEstimateRaw); }
                 } else {
-                    AssertReward(s, ("isStanding", 0.35f, 1f), ("punishForNotStanding", 0f, 0f),
+                    AssertReward(s, before, ("isStanding", 0.35f, 1f), ("punishForNotStanding", 0f, 0f),
                         ("walkValueEstimate", 0.35f, walkValue), ("immitation", 0.2f, rd.imitationAgregate),
                         ("goalCycleNormalizedTime", 0.1f, cyc));
                 }
             }
-            Assert.Equal(total, r.db.ephisodeTotalAccum, 3);
+            Assert.Equal(s.agent.GetCumulativeReward(), r.db.ephisodeTotalAccum, 3);
             Assert.False(s.agent.IsDone());
             AssertNoExceptions();
         }

@@ -101,6 +101,7 @@ public class RewardJumpTests : SceneTest {
                 foreach (var rb in rbs) { rb.velocity += new Vector3(0f, 2f, 0f); }    // the whole body rises at 2 m/s
             }
             var hipsAt = s.hips.transform.position;
+            float before = s.agent.GetCumulativeReward();
             PlayerLoop.Step();
             ob = rj.observerJump;    // the agent's collector, handed on at its Init
             states.Add(ob.jumpState);
@@ -138,7 +139,7 @@ public class RewardJumpTests : SceneTest {
                     Assert.Equal(Mathf.Exp(-2f * Mathf.Abs(ob.predictedHorizontalJumpHeightFromLaunch - goalHeight)), rd.stepSubtotals["goalJumpHeight"].value01, 4);
                 }
             }
-            Assert.Equal(reward, s.agent.GetReward(), 5);
+            Assert.Equal(reward, s.agent.GetCumulativeReward() - before, 5);
             total += reward;
             Assert.Equal(total, rj.db.ephisodeTotalAccum, 4);
         }

@@ -35,6 +35,7 @@ public class RewardWalkTests : SceneTest {
         float total = 0f, cycleTime = 0f;
         int steps = 0;
         do {
+            float before = s.agent.GetCumulativeReward();
             PlayerLoop.Step();
             steps++;
             if (steps == 1) {
@@ -61,7 +62,7 @@ public class RewardWalkTests : SceneTest {
                 * (0.15f * sub["goalNotUseMagicForce"].value01 + 0.85f) * 0.85f + 0.15f * sub["goalCycleNormalizedTime"].value01;
             Assert.InRange(reward, 0f, 1f);
             // the end of the clip adds the rewarder's bonus (5)
-            Assert.Equal(reward + (s.agent.IsDone() ? 5f : 0f), s.agent.GetReward(), 4);
+            Assert.Equal(reward + (s.agent.IsDone() ? 5f : 0f), s.agent.GetCumulativeReward() - before, 4);
             total += reward;
             Assert.Equal(total, r.db.ephisodeTotalAccum, 3);
             cycleTime = Mathf.Min(1f, cycleTime + Dt / r.cycleDuration[r.maxRewardClipIdx]);
@@ -72,7 +73,7 @@ public class RewardWalkTests : SceneTest {
 
         // Past the episode end the next one starts from the same start conditions.
         PlayerLoop.Step();
-        Assert.Equal(1, s.agent.GetStepCount());
+        Assert.Equal(0, s.agent.stepTracker.stepsSinceAgentReset);
         AssertRigPosedFromStartClip(s);
         Assert.Equal(total, r.db.lastEphisodeTotalAccum, 3);
         Assert.Equal("NormalizedTime reached 1==duration", r.db.ReasonForDoneLast);
@@ -88,7 +89,7 @@ public class RewardWalkTests : SceneTest {
         float total = 0f;
         int steps = 0;
         do {
-            float cycleTime = r.cycleNormalizedTime;
+            float cycleTime = r.cycleNormalizedTime, before = s.agent.GetCumulativeReward();
             PlayerLoop.Step();
             steps++;
             if (steps == 1) {
@@ -102,7 +103,7 @@ public class RewardWalkTests : SceneTest {
             var rd = r.sourcReferenceClips[r.maxRewardClipIdx].clip.rewardData;
             float reward = rd.imitationAgregate * Mathf.Exp(-2f * idle.db_dist / idle.db_rad);
             Assert.InRange(reward, 0f, 1f);
-            Assert.Equal(reward, s.agent.GetReward(), 5);
+            Assert.Equal(reward, s.agent.GetCumulativeReward() - before, 5);
             total += reward;
             Assert.Equal(total, s.agent.GetCumulativeReward(), 3);
             // HuntForBestPose moves the cycle time a quarter of the way to the best-matching time, then it advances.
@@ -113,7 +114,7 @@ public class RewardWalkTests : SceneTest {
         Assert.Equal("Done because COM is outside foot box.", s.agent.data.dbgReasonForDone);
 
         PlayerLoop.Step();
-        Assert.Equal(1, s.agent.GetStepCount());
+        Assert.Equal(0, s.agent.stepTracker.stepsSinceAgentReset);
         AssertRigPosedFromStartClip(s);
         AssertNoExceptions();
     }
@@ -125,11 +126,13 @@ public class RewardWalkTests : SceneTest {
             c.Offset = new Vector3(100f, 0f, 0f);    // the clips stand off the 40 m ground
         }
         var s = RewardScene.Build(new RewardScene.Options { Clips = clips });
-        PlayerLoop.Run(10);
+        PlayerLoop.Run(9);
+        float before = s.agent.GetCumulativeReward();
+        PlayerLoop.Step();
         // The goal clip's ground pivot is searched below its pelvis: the miss is logged, the pivot falls back to the origin.
         Assert.Contains(log, l => l.type == LogType.Error && l.text.StartsWith(" Could not find ground ") && l.text.Contains("Holder  layers: "));
         Assert.Equal(10, s.agent.data.dbg_AgentActionCount);
-        Assert.InRange(s.agent.GetReward(), 0f, 1f);
+        Assert.InRange(s.agent.GetCumulativeReward() - before, 0f, 1f);
         AssertNoExceptions();
     }
 }

@@ -17,6 +17,7 @@ public class RodLegCrawlerTests : SceneTest {
         Assert.Equal(4, master.targetsForLegs.Length);
         Assert.Equal(new[] { 0, 1, 2, 3 }, s.legs.Select(l => l.legIdx));
         Assert.True(Logged("Created Reward Strategy Rewarder (RewardStrategyBugRodLegs)"));
+        float before = master.GetCumulativeReward();
         PlayerLoop.Step();
 
         for (int step = 2; step <= 4; step++) {
@@ -40,7 +41,7 @@ public class RodLegCrawlerTests : SceneTest {
                 Assert.Equal(0f, obs[0]);
                 Assert.Equal(1f, obs[15]); // contact is seen from the step after GroundContact.Init
                 Near(new Vector3(i < 2 ? -0.2f : 0.2f, -(RodLegScene.HipsHeight - RodLegScene.TipHeight), 0f), V(obs, 22));
-                Assert.Equal(0f, s.legs[i].GetReward());
+                Assert.Equal(0f, s.legs[i].GetCumulativeReward());
             }
 
             // On flat ground the normal from the tips' ground hits is up; their centroid is under the hips.
@@ -51,11 +52,12 @@ public class RodLegCrawlerTests : SceneTest {
             var terms = new[] { strategy.db_rewardVelo_01, strategy.db_rewardFacing_01, strategy.db_rewardHeight_01,
                 strategy.db_rewardForce_01, strategy.db_rewardTorque_01 };
             Assert.All(terms, t => Assert.InRange(t, 1e-6f, 1f));
-            Assert.Equal(terms.Aggregate(1f, (p, t) => p * t), master.GetReward(), 5);
+            Assert.Equal(terms.Aggregate(1f, (p, t) => p * t), master.GetCumulativeReward() - before, 5);
             // Height above the tips' neutral centroid; force and torque summed from the targets (torque: Σ r×F per leg).
             Assert.Equal(RodLegScene.HipsHeight - RodLegScene.TipHeight, strategy.db_physRigHeight, 4);
             Near(force, strategy.db_NNoutForce, 1e-2f);
             Near(torque, strategy.db_NNoutTorque, 0.1f);
+            before = master.GetCumulativeReward();
             PlayerLoop.Step();
         }
 
@@ -71,7 +73,9 @@ public class RodLegCrawlerTests : SceneTest {
         Assert.Equal("Max steps reached 6", master.data.dbgReasonForDone);
         PlayerLoop.Step();
         Assert.Equal(0, master.stepTracker.stepsSinceAgentReset);
-        Assert.Equal(master.GetReward(), master.GetCumulativeReward());
+        // The reset cleared the cumulative reward: it holds this step's reward alone.
+        Assert.Equal(new[] { strategy.db_rewardVelo_01, strategy.db_rewardFacing_01, strategy.db_rewardHeight_01,
+            strategy.db_rewardForce_01, strategy.db_rewardTorque_01 }.Aggregate(1f, (p, t) => p * t), master.GetCumulativeReward(), 5);
         Assert.True(Logged("TODO calculate and apply reward."));
         AssertNoExceptions();
     }

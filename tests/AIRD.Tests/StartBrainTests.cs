@@ -66,7 +66,7 @@ public class StartBrainTests : SceneTest {
         while (!(Time.time - t0 > w.timeOut && s.agent.stepTracker.stepsSinceAgentReset >= w.minNumStepsBeforeIsComplete)) {
             Assert.False(w.hasCompleted);
             Assert.False(s.agent.shouldAutoApplyBrainOutputToPhysicsRig());
-            Assert.Equal(0f, s.agent.GetReward());
+            Assert.Equal(0f, s.agent.GetCumulativeReward());
             Assert.Equal(cycleTime, r.cycleNormalizedTime);
             AssertJointsFollow(s, w.GetAction().vectorActions);
             PlayerLoop.Step();
@@ -78,12 +78,14 @@ public class StartBrainTests : SceneTest {
         Assert.Equal(frm, w.frameStampHasCompleted);
         Assert.True(w.agentParameters.onDemandDecision);
         Assert.True(r.waitForRigReady.DidWaitForStartBrainLoseControlThisFrame(frm));
+        float before = 0f;    // nothing was given while the start brain had control
         for (int i = 0; i < 3; i++) {
-            Assert.InRange(s.agent.GetReward(), 0.01f, 1f);
+            Assert.InRange(s.agent.GetCumulativeReward() - before, 0.01f, 1f);
             Assert.Equal(r.db.ephisodeTotalAccum, s.agent.GetCumulativeReward(), 4);
             cycleTime += Time.fixedDeltaTime / r.cycleDuration[r.maxRewardClipIdx];
             Assert.Equal(cycleTime, r.cycleNormalizedTime, 5);
             AssertJointsFollow(s, s.agent.GetAction().vectorActions);
+            before = s.agent.GetCumulativeReward();
             PlayerLoop.Step();
         }
         Assert.False(Logged("agentBrain != currentBrainDataBrain"));
@@ -102,13 +104,13 @@ public class StartBrainTests : SceneTest {
             var standing = w.currentBrainData.observationCollector.GetIsStandingCalculator();
             Assert.True(standing.GetIsStanding(frm));
             Assert.False(w.hasCompleted);
-            Assert.Equal(0f, s.agent.GetReward());
+            Assert.Equal(0f, s.agent.GetCumulativeReward());
         }
         PlayerLoop.Step();
         Assert.Equal(4, s.agent.stepTracker.stepsSinceAgentReset);
         Assert.True(w.hasCompleted);
         Assert.Equal(4, w.frameStampHasCompleted);
-        Assert.True(s.agent.GetReward() > 0f);
+        Assert.True(s.agent.GetCumulativeReward() > 0f);
         AssertNoExceptions();
     }
 }

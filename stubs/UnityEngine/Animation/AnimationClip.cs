@@ -8,7 +8,7 @@ namespace UnityEngine
     {
         private readonly List<AnimationBinding> m_Bindings = new List<AnimationBinding>();
 
-        /// <summary>How time past the clip's end is treated (Loop repeats, PingPong bounces, others hold the ends).</summary>
+        /// <summary>How time past the clip's end is treated (Loop repeats, others hold the ends).</summary>
         public WrapMode wrapMode { get; set; }
 
         /// <summary>The last key time over all curves, in seconds.</summary>
@@ -37,12 +37,6 @@ namespace UnityEngine
             if (curve != null) {
                 m_Bindings.Add(new AnimationBinding(relativePath, type, propertyName, curve));
             }
-        }
-
-        /// <summary>Writes every curve's value at time into the hierarchy under go.</summary>
-        public void SampleAnimation(GameObject go, float time)
-        {
-            Sample(go, time, 1f);
         }
 
         /// <summary>

@@ -15,7 +15,6 @@ namespace UnityEngine
     {
         private sealed class Layer
         {
-            public string state;
             public AnimationClip clip;
             public float time;
             public float weight;
@@ -57,7 +56,6 @@ namespace UnityEngine
             set {
                 m_Controller = value;
                 foreach (Layer l in m_Layers) {
-                    l.state = null;
                     l.clip = null;
                     l.time = 0f;
                 }
@@ -70,7 +68,6 @@ namespace UnityEngine
             AnimationClip[] clips = m_Controller != null ? m_Controller.animationClips : null;
             if (clips != null && clips.Length > 0 && clips[0] != null) {
                 Layer l0 = GetLayer(0);
-                l0.state = clips[0].name;
                 l0.clip = clips[0];
                 l0.time = 0f;
             }
@@ -94,7 +91,6 @@ namespace UnityEngine
             }
             Layer l = GetLayer(layer < 0 ? 0 : layer);
             bool same = l.clip == clip;
-            l.state = stateName;
             l.clip = clip;
             if (!float.IsNegativeInfinity(fixedTime)) l.time = fixedTime;
             else if (!same) l.time = 0f;
@@ -136,8 +132,8 @@ namespace UnityEngine
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
         {
             Layer l = layerIndex >= 0 && layerIndex < m_Layers.Count ? m_Layers[layerIndex] : null;
-            if (l == null || l.clip == null) return new AnimatorStateInfo(null, 0f);
-            return new AnimatorStateInfo(l.state, l.clip.length);
+            if (l == null || l.clip == null) return new AnimatorStateInfo(0f);
+            return new AnimatorStateInfo(l.clip.length);
         }
 
         /// <summary>The clip playing on the layer, or an empty array.</summary>

@@ -23,8 +23,6 @@ namespace UnityEngine {
             set { owner.tag = value; }
         }
 
-        public bool CompareTag(string t) { return owner.CompareTag(t); }
-
         public T GetComponent<T>() { return owner.GetComponent<T>(); }
         public Component GetComponent(Type type) { return owner.GetComponent(type); }
         public T[] GetComponents<T>() { return owner.GetComponents<T>(); }
@@ -55,6 +53,5 @@ namespace UnityEngine {
     }
 
     public class MonoBehaviour : Behaviour {
-        public static void print(object message) { Debug.Log(message); }
     }
 }

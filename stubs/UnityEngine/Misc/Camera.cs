@@ -2,23 +2,17 @@
 namespace UnityEngine {
     [System.Flags]
     public enum DepthTextureMode {
-        None = 0,
-        Depth = 1,
-        DepthNormals = 2,
-        MotionVectors = 4
+        Depth = 1
     }
 
     public enum CameraClearFlags {
-        Skybox = 1,
         Color = 2,
-        SolidColor = 2,
-        Depth = 3,
         Nothing = 4
     }
 
     public class Camera : Behaviour {
-        public DepthTextureMode depthTextureMode { get; set; } = DepthTextureMode.None;
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+        public DepthTextureMode depthTextureMode { get; set; }
+        public CameraClearFlags clearFlags { get; set; }
         public int cullingMask { get; set; } = -1;
 
         /// <summary>How many times RenderWithShader has rendered this camera. Not Unity's: no picture is made, so

@@ -1,26 +1,10 @@
-// Stand-in for the Unity engine: the physics enums (force modes, constraints, trigger queries, joint motions and drive modes).
-using System;
-
+// Stand-in for the Unity engine: the physics enums (force modes, trigger queries, joint motions and drive modes).
 namespace UnityEngine {
     public enum ForceMode {
         Force = 0,
         Impulse = 1,
         VelocityChange = 2,
         Acceleration = 5
-    }
-
-    [Flags]
-    public enum RigidbodyConstraints {
-        None = 0,
-        FreezePositionX = 2,
-        FreezePositionY = 4,
-        FreezePositionZ = 8,
-        FreezeRotationX = 16,
-        FreezeRotationY = 32,
-        FreezeRotationZ = 64,
-        FreezePosition = 14,
-        FreezeRotation = 112,
-        FreezeAll = 126
     }
 
     public enum QueryTriggerInteraction {

@@ -12,7 +12,7 @@ namespace UnityEngine {
         float maxSpin = 7f;
         int? iterations;
         int? velocityIterations;
-        RigidbodyConstraints frozen;
+        bool rotationFrozen;
 
         bool comSet;
         Vector3 com;
@@ -68,16 +68,10 @@ namespace UnityEngine {
             set { velocityIterations = value; }
         }
 
-        public RigidbodyConstraints constraints {
-            get { return frozen; }
-            set { frozen = value; }
-        }
-
+        /// <summary>A body with its rotation frozen does not spin in the step.</summary>
         public bool freezeRotation {
-            get { return (frozen & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation; }
-            set {
-                frozen = value ? frozen | RigidbodyConstraints.FreezeRotation : frozen & ~RigidbodyConstraints.FreezeRotation;
-            }
+            get { return rotationFrozen; }
+            set { rotationFrozen = value; }
         }
 
         /// <summary>The world position of the body: its Transform's.</summary>
@@ -228,10 +222,7 @@ namespace UnityEngine {
                 + angularAcceleration * dt + angularVelocityChange;
             ClearForces();
 
-            linearVelocity = Freeze(linearVelocity, RigidbodyConstraints.FreezePositionX, RigidbodyConstraints.FreezePositionY,
-                RigidbodyConstraints.FreezePositionZ);
-            spin = Freeze(spin, RigidbodyConstraints.FreezeRotationX, RigidbodyConstraints.FreezeRotationY,
-                RigidbodyConstraints.FreezeRotationZ);
+            if (rotationFrozen) { spin = Vector3.zero; }
             float w = spin.magnitude;
             if (w > maxSpin && w > 0f) {
                 spin = spin * (maxSpin / w);
@@ -258,10 +249,6 @@ namespace UnityEngine {
                 inertia.x > 0f ? v.x / inertia.x : 0f,
                 inertia.y > 0f ? v.y / inertia.y : 0f,
                 inertia.z > 0f ? v.z / inertia.z : 0f);
-        }
-
-        Vector3 Freeze(Vector3 v, RigidbodyConstraints x, RigidbodyConstraints y, RigidbodyConstraints z) {
-            return new Vector3((frozen & x) != 0 ? 0f : v.x, (frozen & y) != 0 ? 0f : v.y, (frozen & z) != 0 ? 0f : v.z);
         }
 
         static Quaternion Normalized(Quaternion q) {
