@@ -170,7 +170,7 @@ public class BugCrawlerScene {
     /// <summary>Makes bug the physics rig of parts (the hips, a second torso part, then the legs' parts): its
     /// MapMultiBodyBaseToRefModel on the ground layer, a BugJointDriveController, and a BugController with those two
     /// torso parts, the left then the right legs, and the feet, each given its FootRewardInfo (no toes).</summary>
-    public static BugController Rig(GameObject bug, List<MultiBodyBodyPartMass> parts, BugLegMotor[] leftLegs,
+    public static void Rig(GameObject bug, List<MultiBodyBodyPartMass> parts, BugLegMotor[] leftLegs,
         BugLegMotor[] rightLegs, params MultiBodyBodyPartMass[] feet) {
         var rig = bug.AddComponent<MapMultiBodyBaseToRefModel>();
         var ctrl = bug.AddComponent<BugController>();
@@ -191,7 +191,6 @@ public class BugCrawlerScene {
             var info = foot.gameObject.AddComponent<FootRewardInfo>();
             info.footParts = new[] { info };
         }
-        return ctrl;
     }
 
     /// <summary>A BugLegMotor on the first of a leg's parts, driving each part's joint with three motors.</summary>
