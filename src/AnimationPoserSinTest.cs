@@ -4,6 +4,8 @@ public class AnimationPoserSinTest : IAnimationPoser {
 
     private ReferenceAnimatorSampler referenceSampler;
     private int _numCycles = -1;
+    // Cycle displacement currently applied on top of the pelvis local position.
+    private Vector3 _appliedCycleOffset = Vector3.zero;
 
     public float freq = 1f;
     /// <summary>
@@ -128,10 +130,12 @@ public class AnimationPoserSinTest : IAnimationPoser {
                     }
 
 
-                    referenceSampler.myBones[i].transform.localPosition = localPos + anim_runningTimeNoOffset;
+                    referenceSampler.myBones[i].transform.localPosition = localPos - _appliedCycleOffset + anim_runningTimeNoOffset;
+                    _appliedCycleOffset = anim_runningTimeNoOffset;
 
                 } else {
-                    referenceSampler.myBones[i].transform.localPosition = localPos;
+                    referenceSampler.myBones[i].transform.localPosition = localPos - _appliedCycleOffset;
+                    _appliedCycleOffset = Vector3.zero;
                 }
 
             } else {
