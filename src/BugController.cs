@@ -86,9 +86,9 @@ public class BugController : MonoBehaviour
         // assert below requires it to be empty.
         leftLegs.IntersectWith(rightLegs);
 
-        Debug.Assert(everyLeg.Count == this.leftLegs.Length,
+        Debug.Assert(new HashSet<BugLegMotor>(this.leftLegs).Count == this.leftLegs.Length,
                 "leftLegs must have unique references to BugLegMotor objects. Found repeated array entry.");
-        Debug.Assert(everyLeg.Count == this.rightLegs.Length,
+        Debug.Assert(rightLegs.Count == this.rightLegs.Length,
                 "leftLegs must have unique references to BugLegMotor objects. Found repeated array entry.");
         Debug.Assert(allInL_R_Set.Count == everyLeg.Count);
         Debug.Assert(leftLegs.Count == 0);

@@ -374,15 +374,14 @@ public class SetupMenuTests : SceneTest {
         }
     }
 
-    /// <summary>What Validate logs on a good rig: the left/right count asserts (GAPS §7, meant) and, in edit mode,
-    /// one per foot, as only MultiBodyBodyPartMass.Init sets myFootRewardInfo.</summary>
-    static readonly string[] GoodRigAsserts = Enumerable.Repeat(
-            "leftLegs must have unique references to BugLegMotor objects. Found repeated array entry.", 2)
-        .Concat(Enumerable.Range(0, 8).Select(i => "foot indexed in slot " + i + " requires a FoodRewardInfoPhysxController attatched to do the foot placement reward calculation."))
+    /// <summary>What Validate logs on a good rig in edit mode: one assert per foot, as only MultiBodyBodyPartMass.Init
+    /// sets myFootRewardInfo.</summary>
+    static readonly string[] GoodRigAsserts = Enumerable.Range(0, 8)
+        .Select(i => "foot indexed in slot " + i + " requires a FoodRewardInfoPhysxController attatched to do the foot placement reward calculation.")
         .ToArray();
 
     [Fact]
-    public void BugControllerValidateOnAGoodRigLogsOnlyTheSideCountAndFootAsserts() {
+    public void BugControllerValidateOnAGoodRigLogsOnlyTheFootAsserts() {
         var b = new Bug();
         Menu(b.ctrl, "Validate");
         Assert.Equal(GoodRigAsserts, Asserts());
