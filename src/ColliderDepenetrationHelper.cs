@@ -37,7 +37,7 @@ public class ColliderDepenetrationHelper
         // The half-diagonal of the bounds encloses the whole box, e.g. extents (1,1,1) give a
         // radius of about 1.73.
         float boundsRadius = _targetCollider.bounds.extents.magnitude;
-        Vector3 boundsCenter = _targetCollider.bounds.center;
+        Vector3 boundsCenter = startPosition + startRotation * (Quaternion.Inverse(_targetCollider.transform.rotation) * (_targetCollider.bounds.center - _targetCollider.transform.position));
 
         bool depenetratationSuccesful = false;
 
@@ -45,6 +45,14 @@ public class ColliderDepenetrationHelper
         for(int iteration = 0; iteration < Iterations; iteration++)
         {
             var collidersLength = Physics.OverlapSphereNonAlloc(boundsCenter, boundsRadius, _colliders, layerMask.value);
+            for(int i = 0; i < collidersLength; i++)
+            {
+                if(_colliders[i] == _targetCollider)
+                {
+                    _colliders[i] = _colliders[--collidersLength];
+                    break;
+                }
+            }
                 
             // No collider left inside the query sphere counts as success.
             if(collidersLength <= 0)
@@ -60,6 +68,7 @@ public class ColliderDepenetrationHelper
             }
 
             Vector3 normalizedDepenetration = Vector3.zero;
+            bool anyPush = false;
 
             for(int i = 0; i < collidersLength; i++)
             {
@@ -74,6 +83,7 @@ public class ColliderDepenetrationHelper
                     out var distance);
 
                 _depenetrationVectors[i] = direction * distance;
+                if(distance > 0f) anyPush = true;
                 normalizedDepenetration += _depenetrationVectors[i];
             }
 
@@ -93,11 +103,11 @@ public class ColliderDepenetrationHelper
                 depenetration = normalizedDepenetration * distance;
             }
 
-            // A zero push means no candidate reported a separation, so there is nothing left to
-            // resolve and it counts as success.
+            // A zero push with no candidate reporting a separation leaves nothing to resolve and
+            // counts as success; opposing pushes that cancel out count as failure.
             if(depenetration.sqrMagnitude == 0.0f)
             {
-                depenetratationSuccesful = true;
+                depenetratationSuccesful = !anyPush;
                 break;
             }
 
