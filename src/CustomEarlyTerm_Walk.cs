@@ -188,7 +188,7 @@ public class CustomEarlyTerm_Walk : MonoBehaviour, ICustomAgentScript {
     } else {
       // Decays at half the rate it grows, so short repeated touches still add up to the 0.3 s
       // limit.
-      this.badBodyPartTouchingGroundTimer -= Time.fixedDeltaTime * 0.5f;
+      this.badBodyPartTouchingGroundTimer = Mathf.Max(0f, this.badBodyPartTouchingGroundTimer - Time.fixedDeltaTime * 0.5f);
     }
     if (this.badBodyPartTouchingGroundTimer > 0.3f) {
       this.agent.DoneWithReason("A body part mass other than the feet was touching the ground.");

@@ -1,3 +1,4 @@
+using MLAgents;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -78,6 +79,25 @@ public class RewardWalkTests : SceneTest {
         Assert.Equal(total, r.db.lastEphisodeTotalAccum, 3);
         Assert.Equal("NormalizedTime reached 1==duration", r.db.ReasonForDoneLast);
         Assert.Equal(r.randomStartPoseChooser.startTime_01 + Dt, r.cycleNormalizedTime, 4);
+        AssertNoExceptions();
+    }
+
+    [Fact]
+    public void AfterCleanWalkingTheChestOnTheGroundEndsTheEpisodeWithinAThirdOfASecond() {
+        var s = RewardScene.Build(new RewardScene.Options());
+        PlayerLoop.Run(60);
+        Assert.False(s.agent.IsDone(), s.agent.data.dbgReasonForDone);
+        // The chest touches the ground from here on (its contact is left as set: no ground layers to test).
+        var chest = s.chest.GetComponent<GroundContact>();
+        chest.Init(s.agent, 0);
+        chest.touchingGround = true;
+        int steps = 0;
+        do {
+            PlayerLoop.Step();
+            steps++;
+        } while (!s.agent.IsDone() && steps < 100);
+        Assert.Equal("A body part mass other than the feet was touching the ground.", s.agent.data.dbgReasonForDone);
+        Assert.Equal(16, steps);    // the timer passes 0.3 s on the 16th step of contact
         AssertNoExceptions();
     }
 
