@@ -108,17 +108,17 @@ public class GPlanMixerHumanoidComplex : GPlanMixer
             }
         }
         /// <summary>
-        /// A current plan that still wants the layer but is not first after sorting is marked to
+        /// A current plan that is not first after sorting is marked to
         /// deactivate, so the higher plan can take over in Activate.
         /// </summary>
         public void ResolveActivationDeactivationConflicts()
         {
-            if (plansWantingActivation.Count > 1)   //num plans wanting activation.
+            if (plansWantingActivation.Count > 0)   //num plans wanting activation.
             {
                 plansWantingActivation.Sort(planSorter);  //higher priority plans come out first.
                 
                 //if the plan that we are going to use is not the current plan (ie the current one is not highest priority then we force deactivate)
-                if (plan != null && plansWantingActivation.Contains(plan) && plansWantingActivation[0] != plan)  //if this body part layer is active, see if others want to replace this guy with their plan
+                if (plan != null && plansWantingActivation[0] != plan)  //if this body part layer is active, see if others want to replace this guy with their plan
                 {                    
                     shouldDeactivatePlan = true;
                     deactivationReason = " forced deactivation, replacing plan with " + plansWantingActivation[0].GetName();
