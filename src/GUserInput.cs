@@ -274,9 +274,11 @@ public class GUserInput : MonoBehaviour
             state.btnMoveRight.ReleaseButton();
         }
 
-        // GetButtonDown is true for a single render frame only. Any later poll without it releases
-        // jump, so a FixedUpdate that does not coincide with that frame sees no jump.
-        if(Input.GetButtonDown("Jump"))
+        // GetButtonDown is true for a single render frame only, so the press is latched in
+        // jumpTriggered until the next physics step has polled it.
+        if (Input.GetButtonDown("Jump"))
+            jumpTriggered = true;
+        if(jumpTriggered)
         {
             state.btnJump.PressButton(agent.stepTracker.frameCounter);
         }
@@ -310,6 +312,7 @@ public class GUserInput : MonoBehaviour
         state.isStrafing = Input.GetKey(KeyCode.X);
 
         _ProcessKekpresses();
+        jumpTriggered = false;
 
         // convert the raw axes into a world space movement vector
 
