@@ -103,8 +103,12 @@ public class GiantBugRodLegsPhysicsRigController : MonoBehaviour {
           );
       }
     }
-    // With no ground hits this divides by zero and centerP becomes NaN.
-    centerP /= (float)groundHits.Count;
+    // With no ground hits the last centroid is kept.
+    if (groundHits.Count > 0) {
+      centerP /= (float)groundHits.Count;
+    } else {
+      centerP = footCentroidCenterOfGroundHits_wld;
+    }
     aveFootPosWld /= (float)(leftLegs.Length + rightLegs.Length);
 
     Vector3 accumulateN = Vector3.zero;
@@ -118,6 +122,9 @@ public class GiantBugRodLegsPhysicsRigController : MonoBehaviour {
     // The division has no effect on direction, since the sum is normalized next.
     accumulateN /= (groundHits.Count - 1);
     accumulateN.Normalize();
+    if (groundHits.Count < 3) {
+      accumulateN = footCentroidNormal_wld;
+    }
     db_norm = accumulateN;
     db_groundHitCentroid = centerP;
     this.footCentroidCenterOfGroundHits_wld = centerP;
