@@ -361,7 +361,9 @@ public class GoalControllerLearningRewarder : GoalControllerBase
 
          // At turningPhase 0 this is middle + amplitude * sin(phaseShift), which equals
          // resetAngularVelocity in all three branches of AcademyReset.
-         return middleAngularVelocity + turningRandomizeMagnitudeOfDeviation * Mathf.Sin((turningPhase + phase) * turningRandomizePhaseFactorB + phaseShift);
+         float angularVelocity = middleAngularVelocity + turningRandomizeMagnitudeOfDeviation * Mathf.Sin((turningPhase + phase) * turningRandomizePhaseFactorB + phaseShift);
+         turningPhase += Time.fixedDeltaTime;
+         return angularVelocity;
       }
    }
 }
@@ -397,9 +399,9 @@ public class GoalControllerLearningRewarderJump : GoalControllerLearningRewarder
 
       // The NaN vector marks a position with no value yet. The same jump goals go into both the
       // live and the episode-initial data, so an agent reset restores them.
-      perBrainData.goalData.SetJumpGoalData(true, jumpHeight, jumpDistance, Time.fixedTime, new Vector3(float.NaN, float.NaN, float.NaN), rewarder, frm);
+      perBrainData.goalData.SetJumpGoalData(true, jumpHeight, jumpDistance, Time.fixedTime, new Vector3(float.NaN, float.NaN, float.NaN), rewarderJump, frm);
 
-      perBrainData.goalDataInitialForEphisode.SetJumpGoalData(true, jumpHeight, jumpDistance, Time.fixedTime, new Vector3(float.NaN, float.NaN, float.NaN), rewarder, frm);
+      perBrainData.goalDataInitialForEphisode.SetJumpGoalData(true, jumpHeight, jumpDistance, Time.fixedTime, new Vector3(float.NaN, float.NaN, float.NaN), rewarderJump, frm);
    }
 
 
