@@ -61,11 +61,11 @@ public class MouseOrbitImproved : MonoBehaviour {
             distance = Mathf.Clamp(distance - Input.GetAxis("Mouse ScrollWheel") * 5, distanceMin, distanceMax);
  
             RaycastHit hit;
-            // If something lies between target and camera, distance is reduced by the hit
+            // If something lies between target and camera, distance is set to the hit
             // distance. This happens after the clamp and carries into the next frame.
             if (Physics.Linecast (target.position, transform.position, out hit))
             {
-                distance -= hit.distance;
+                distance = hit.distance;
             }
             Vector3 negDistance = new Vector3(0.0f, 0.0f, -distance);
             Vector3 position = rotation * negDistance + target.position;

@@ -39,17 +39,17 @@ public class CameraTests : SceneTest {
         Near(rot, orbit.transform.rotation);
         Near(T + rot * new Vector3(0, 0, -5), orbit.transform.position);
 
-        // A wall 1.9..2.1 behind the target: the line from the target meets it at 1.9/cos12°, and distance drops by that
-        // each frame it is hit, until the camera is in front of the wall.
+        // A wall 1.9..2.1 behind the target: the line from the target meets it at 1.9/cos12°, and the camera moves to
+        // that distance, in front of the wall, and stays there.
         var wall = new GameObject("Wall");
         wall.transform.position = T + new Vector3(0, 0, -2);
         wall.AddComponent<BoxCollider>().size = new Vector3(10, 10, 0.2f);
         float hit = 1.9f / Mathf.Cos(12f * Mathf.Deg2Rad);
         PlayerLoop.Step();
-        Assert.Equal(5f - hit, orbit.distance, 4);
+        Assert.Equal(hit, orbit.distance, 4);
         PlayerLoop.Run(2);
-        Assert.Equal(5f - 2 * hit, orbit.distance, 4);
-        Near(T + rot * new Vector3(0, 0, -(5f - 2 * hit)), orbit.transform.position);
+        Assert.Equal(hit, orbit.distance, 4);
+        Near(T + rot * new Vector3(0, 0, -hit), orbit.transform.position);
         AssertNoExceptions();
     }
 
