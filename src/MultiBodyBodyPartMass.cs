@@ -167,15 +167,16 @@ public class MultiBodyBodyPartMass : MonoBehaviour
         {
             ConfigurableJoint physJ = myJoint;
             int numDOF = GetNumRotDOFForJointType();
-            // Sized by the rotational DOF of the drive type, so index 0 is written without a
-            // check; a noJoint part that still has a ConfigurableJoint gets a zero-length array
-            // here.
+            // Sized by the rotational DOF of the drive type; a noJoint part that still has a
+            // ConfigurableJoint gets a zero-length array here, so index 0 is written only when
+            // numDOF > 0.
             jointLimits = new BugLegMotor.Limit[numDOF];
             BugLegMotor.Limit limit;
             limit = new BugLegMotor.Limit();
             limit.low = physJ.lowAngularXLimit.limit;
             limit.high = physJ.highAngularXLimit.limit;
-            jointLimits[0] = limit;
+            if (numDOF > 0)
+                jointLimits[0] = limit;
 
             if (numDOF > 1)
             {
