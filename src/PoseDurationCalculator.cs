@@ -161,10 +161,10 @@ public class PoseDurationCalculator
             sum_sqErrorPelvis += distDif * distDif * mwt;
         }
 
-        // Zero difference gives 1-e^0 = 0. With negative expConst the result falls below 0 as the
-        // difference grows, toward 1-e^(-∞)... so check the sign convention of expConst before
+        // Zero difference gives e^0 = 1. With negative expConst the result falls toward 0 as the
+        // difference grows, toward e^(-∞)... so check the sign convention of expConst before
         // using it as a 0..1 value.
-        float attempt = 1f - Mathf.Exp(expConst *  (sum_sqErrorRot + sum_sqErrorPelvis));
+        float attempt = Mathf.Exp(expConst *  (sum_sqErrorRot + sum_sqErrorPelvis));
 
         return (attempt);            
     }
