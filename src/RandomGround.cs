@@ -98,7 +98,8 @@ public class RandomGround : MonoBehaviour
         float total = 0f;
         for (int i = 0; i < settings.grounds.Length; ++i)
         {
-            total += settings.grounds[i].weight;
+            if (settings.grounds[i].enabled)
+                total += settings.grounds[i].weight;
         }
 
         int idx = -1;
@@ -108,6 +109,8 @@ public class RandomGround : MonoBehaviour
         float r = Random.Range(0f, total);
         for (int i = 0; i < settings.grounds.Length; ++i)
         {
+            if (settings.grounds[i].enabled == false)
+                continue;
             if (r >= cumSum && r < cumSum + settings.grounds[i].weight)
             {
                 idx = i;
@@ -120,6 +123,14 @@ public class RandomGround : MonoBehaviour
         if (idx == -1)
         {
             idx = 0;
+            for (int i = 0; i < settings.grounds.Length; ++i)
+            {
+                if (settings.grounds[i].enabled)
+                {
+                    idx = i;
+                    break;
+                }
+            }
         }
 
         // level the chosen board and recall it's start conditions

@@ -82,6 +82,11 @@ public class RandomGroundTests : SceneTest {
             Assert.Same(meshes[2], s.randomGround.currentGround.gameObject);
             AssertPick(s, 2f);
         }
+        // With C disabled no board has weight, and the first enabled one, A, is picked.
+        stages[1].groundConfig.config.grounds[2].enabled = false;
+        s.academy.ForceReset();
+        PlayerLoop.Step();
+        Assert.Same(meshes[0], s.randomGround.currentGround.gameObject);
         Assert.False(Logged("Sets not equal."));
         AssertNoExceptions();
     }
