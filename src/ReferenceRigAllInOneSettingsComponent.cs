@@ -33,10 +33,10 @@ public class ReferenceRigAllInOneSettingsComponent : MonoBehaviour
         DoAnimation doAnimation = this.GetComponent<DoAnimation>();
         refAnimSamp.physicsModel = settings.physicsRig;
         doAnimation.rootMotionCurves = settings.rootMotionCurves;
-        // Removes the default clip each time; this stops only once the clip count reaches zero.
+        // Removes one registered clip each time; this stops only once the clip count reaches zero.
         while (animComp.GetClipCount() > 0)
         {
-            animComp.RemoveClip(animComp.clip);
+            foreach (AnimationState state in animComp) { animComp.RemoveClip(state.clip); break; }
         }
 
         animComp.clip = settings.animationClip;
