@@ -186,8 +186,8 @@ public class RewardStrategyWalk : RewardStrategy
         rd_Old.stepSubtotals[SUB_IMMITATION].valueWeighted = rd_Old.stepSubtotals[SUB_IMMITATION].value01 * wgtMult_immitation + (1 - wgtMult_immitation);
         rd_Old.stepSubtotals[SUB_GOAL_HEADING].valueWeighted = rd_Old.stepSubtotals[SUB_GOAL_HEADING].value01 * wgtMult_goalHeading + (1 - wgtMult_goalHeading);
         rd_Old.stepSubtotals[SUB_GOAL_VELO].valueWeighted = rd_Old.stepSubtotals[SUB_GOAL_VELO].value01 * wgtMult_goalVelocity + (1 - wgtMult_goalVelocity);
-        // This is fed the average assist usage in 0..1. With w = 0.15, usage 0 gives 0.85 and
-        // usage 1 gives 1.0.
+        // This is fed one minus the average assist usage in 0..1. With w = 0.15, usage 0 gives 1.0 and
+        // usage 1 gives 0.85.
         rd_Old.stepSubtotals[SUB_GOAl_NOT_USE_MAGIC_FORCE].valueWeighted = rd_Old.stepSubtotals[SUB_GOAl_NOT_USE_MAGIC_FORCE].value01 * wgtMult_notUseMagicForce + (1 - wgtMult_notUseMagicForce);
         // The cycle term is purely additive. It is scaled by w alone, with no (1 - w) floor.
         rd_Old.stepSubtotals[SUB_CYCLE_NORMALIZED_TIME].valueWeighted = rd_Old.stepSubtotals[SUB_CYCLE_NORMALIZED_TIME].value01 * wgtAdd_cycleNormalizedTime;
@@ -444,8 +444,8 @@ public class RewardStrategyWalk : RewardStrategy
         {
             magicTorqueUse = magicTorqueCOM.GetUsedForce01();
         }
-        // This averages force and torque usage. A missing action vector counts as 0 usage.
-        return (magicTorqueUse + magicForceUse) * 0.5f;
+        // This returns one minus the average of force and torque usage. A missing action vector counts as 0 usage.
+        return 1 - (magicTorqueUse + magicForceUse) * 0.5f;
     }
 
     public const string SUB_IMMITATION = "immitation";

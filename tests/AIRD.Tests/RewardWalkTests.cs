@@ -52,7 +52,7 @@ public class RewardWalkTests : SceneTest {
                 + constants.wgtEndEffector * rd.effectorReward01 + constants.wgtCOM * rd.comReward01, rd.imitationAgregate, 5);
             Assert.Equal(rd.speedReward * rd.veloHeadingReward, sub["goalVelocity"].value01);
             Assert.Equal(rd.facingReward, sub["goalHeading"].value01);
-            Assert.Equal(0f, sub["goalNotUseMagicForce"].value01);    // no magic-force proxies
+            Assert.Equal(1f, sub["goalNotUseMagicForce"].value01);    // no magic-force proxies, so no use
             // The cycle-time proxy reads the two actions after the 15 joint actions as an angle, compared on the
             // circle with the rewarder's cycle time before it advances.
             var a = s.agent.GetAction().vectorActions;
