@@ -672,9 +672,11 @@ public abstract class RewarderSimpleComponent : MonoBehaviour
         randomGoalPoseChooser.Init(this);
         randomStartPoseChooser.Init(this);
 
+        cycleDuration = new float[sourcReferenceClips.Length];
         for (int i = 0; i < sourcReferenceClips.Length; i++)
         {
             sourcReferenceClips[i].clip.Init(this);
+            cycleDuration[i] = sourcReferenceClips[i].clip.GetDoAnimation().GetCycleDuration();
         }
 
         this.HideAllReferenceRigs();
