@@ -74,11 +74,11 @@ public class RodLegAgent : MLAgents.Agent, MLAgents.IAgentObserver {
     // sits near ground level under the hip.
     Vector3 torsoPivotPosition_wld = legController.rootPivot.position - footNormalUp_wld * legController.defaultHeight;
     Vector3 torsoForwardDir_WLD = Vector3.ProjectOnPlane(legController.rootPivot.transform.forward, footNormalUp_wld);
-    // Rotation taking the foot-plane normal onto gravity up. Applying its inverse to the flattened
+    // Rotation taking the foot-plane normal onto gravity up. Applying it to the flattened
     // forward and zeroing y gives a yaw-only heading. Combined, the two give a ground-aligned
     // frame.
     Quaternion footPlaneUp2gravUp_wld = Quaternion.FromToRotation(footNormalUp_wld, Gravity.up);
-    Vector3 frameForward_gravUpPlane = Quaternion.Inverse(footPlaneUp2gravUp_wld) * torsoForwardDir_WLD;
+    Vector3 frameForward_gravUpPlane = footPlaneUp2gravUp_wld * torsoForwardDir_WLD;
     // Clearing y leaves a zero vector if forward is parallel to the normal, and LookRotation then
     // gives an undefined heading.
     frameForward_gravUpPlane.y = 0f;
