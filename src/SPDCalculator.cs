@@ -67,6 +67,7 @@ public class SPDQuaternionCalculator
         float angle;
 
         Quaternion errorProduct = desiredRotation * Quaternion.Inverse(transform.rotation);
+        if (errorProduct.w < 0) errorProduct = new Quaternion(-errorProduct.x, -errorProduct.y, -errorProduct.z, -errorProduct.w);
 
         errorProduct.ToAngleAxis(out angle, out axis);
 
@@ -79,7 +80,7 @@ public class SPDQuaternionCalculator
         Vector3 torque = kp * axis * angle - kd * rigidbody.angularVelocity;
 
         // transform a torque in the global frame of reference into this frame of reference.
-        Quaternion iRotation = (rigidbody.inertiaTensorRotation * transform.rotation);
+        Quaternion iRotation = (transform.rotation * rigidbody.inertiaTensorRotation);
         torque = Quaternion.Inverse(iRotation) * torque;
         // multiply the torque by the inenrtia relative
         torque.Scale(rigidbody.inertiaTensor);
@@ -115,6 +116,7 @@ public class SPDQuaternionCalculator
         }
 
         Quaternion diffQ = (desiredRotation * Quaternion.Inverse(currentRotation));
+        if (diffQ.w < 0) diffQ = new Quaternion(-diffQ.x, -diffQ.y, -diffQ.z, -diffQ.w);
         float errAngle;
         Vector3 errAxis;
         diffQ.ToAngleAxis(out errAngle, out errAxis);
@@ -201,7 +203,7 @@ public class SPDQuaternionCalculator
         // inertia tensor locally as we apply the torque.
         // So we compute this spring term in a frame of reference that is aligned with
         // the inertia tensor at the current rotation.
-        Quaternion toTensorFrame = inertiaTensorRot * currentRotation;
+        Quaternion toTensorFrame = currentRotation * inertiaTensorRot;
         Quaternion invRotation = Quaternion.Inverse(toTensorFrame);
         Vector3 t_instant;
         Vector3 springTermInIntertiaFrame = invRotation * (springTerm + externalTorques);
