@@ -80,9 +80,8 @@ public class TestCompareFeatures : MonoBehaviour
 		// grows one bounds box over every penetration found.
 		while (startTime <= endTime)
 		{
-			// The pose time here is always 0 rather than startTime, so every iteration samples the
-			// same pose.
-			doAnimate.PoseNormalizedTime(0, -1);
+			// startTime is in seconds; it is posed at its normalized place in the clip.
+			doAnimate.PoseNormalizedTime((startTime - B.timeRemapper.startTime) / B.timeRemapper.duration, -1);
 			B.SetSameAsTargModelToReference(1, Vector3.zero, 1.0f, 1.0f);
 
 			Bounds pen;
