@@ -79,9 +79,8 @@ public class VelocityUtils{
             }
             //If our platform is kinematic we can't rely on the component. 
             if (rb.isKinematic){
-                // Looks on the collider itself, not its parents, unlike the Rigidbody lookup
-                // above.
-                IKinematicRigidbodyVelocityProvider kinematicPlatform = (IKinematicRigidbodyVelocityProvider) collider.GetComponent(typeof(IKinematicRigidbodyVelocityProvider));
+                // Looks on the Rigidbody's object, which may be a parent of the collider.
+                IKinematicRigidbodyVelocityProvider kinematicPlatform = (IKinematicRigidbodyVelocityProvider) rb.GetComponent(typeof(IKinematicRigidbodyVelocityProvider));
                 if (kinematicPlatform == null){
                     Debug.LogError("There was a kinematic rigidbody that did not have a component that implements IKinematicRigidbodyVelocityProvider");
                     // Pauses the editor so the missing provider is noticed, then returns zero
