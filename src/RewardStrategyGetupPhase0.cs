@@ -190,8 +190,8 @@ public class RewardStrategyGetupPhase0 : RewardStrategy
 
 
         int frm = rewarder.agent.stepTracker.frameCounter;
-        // Negated apparent gravity up; this is passed to the posers as up.
-        Vector3 upWorld = -rewarder.agent.currentBrainData.GetBaseFrame(frm).GetApparentGravityUpWld(frm);
+        // Negated apparent gravity up, that is apparent gravity down, as the posers take it.
+        Vector3 apparentGravityDown_wld = -rewarder.agent.currentBrainData.GetBaseFrame(frm).GetApparentGravityUpWld(frm);
 
         if (!isStanding)
         {
@@ -227,7 +227,7 @@ public class RewardStrategyGetupPhase0 : RewardStrategy
             huntForBestPose.ChooseBestClipToImitateAndCalcReward(
                 initClips, rewarder.cycleNormalizedTime,
                 rewarder.agent.data.bugController.hips.transform, rewarder.agent.currentBrainData.goals.GetReferenceHeading_wld_2D(),
-                upWorld,
+                apparentGravityDown_wld,
                 rewarder.agent.currentBrainData.brainConfig.groundLayers,
                 stepTracker.frameCounter, out chosenClip, out rewarder.cycleNormalizedTime);
             chosenCycleNormalizedTime = rewarder.cycleNormalizedTime;
@@ -256,7 +256,7 @@ public class RewardStrategyGetupPhase0 : RewardStrategy
                     endClipPoser.ChooseBestClipToImitateAndCalcReward(
                     initClips, 0,
                     rewarder.agent.data.bugController.hips.transform, rewarder.agent.currentBrainData.goals.GetReferenceHeading_wld_2D(),
-                    upWorld,
+                    apparentGravityDown_wld,
                     rewarder.agent.currentBrainData.brainConfig.groundLayers,
                     stepTracker.frameCounter, out chosenClip, out selectedEndPoseCycleNormalizedTime);
                     chosenCycleNormalizedTime = selectedEndPoseCycleNormalizedTime;
@@ -272,7 +272,7 @@ public class RewardStrategyGetupPhase0 : RewardStrategy
         }
         {
             chosenClip.PoseRefClipAndCalcImitationReward(rewarder.rewardConstants.GetConstSet(), chosenCycleNormalizedTime,
-                agent.data.bugController.hips.transform, agent.currentBrainData.goals.GetReferenceHeading_wld_2D(), upWorld,
+                agent.data.bugController.hips.transform, agent.currentBrainData.goals.GetReferenceHeading_wld_2D(), apparentGravityDown_wld,
                 (int)agent.currentBrainData.brainConfig.groundLayers,
                 stepTracker.frameCounter, true);
         }
