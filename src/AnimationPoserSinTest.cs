@@ -11,7 +11,7 @@ public class AnimationPoserSinTest : IAnimationPoser {
     /// <summary>
     /// Swing amplitude in radians: π/4 is 45° about local x.
     /// </summary>
-    public float kkk = Mathf.PI * 0.25f;
+    public float swingAmplitude = Mathf.PI * 0.25f;
     public Vector3[] angVel;
     public Vector3[] velocity;
 
@@ -75,15 +75,15 @@ public class AnimationPoserSinTest : IAnimationPoser {
         for (int i = 1; i < referenceSampler.myBones.Length; i++) {
 
 
-            var nowRot = Quaternion.AngleAxis(Mathf.Sin(t * freq) * kkk * Mathf.Rad2Deg, Vector3.right);
-            // Analytic derivative of kkk·sin(freq·t). At t = 0 with the defaults this is π/4
+            var nowRot = Quaternion.AngleAxis(Mathf.Sin(t * freq) * swingAmplitude * Mathf.Rad2Deg, Vector3.right);
+            // Analytic derivative of swingAmplitude·sin(freq·t). At t = 0 with the defaults this is π/4
             // rad/s.
-            var vel = Mathf.Cos(t * freq) * kkk * freq;
+            var vel = Mathf.Cos(t * freq) * swingAmplitude * freq;
 
             var time1 = t - 0.01f;
             var time2 = t + 0.01f;
-            var angle1 = Mathf.Sin(time1 * freq) * kkk;
-            var angle2 = Mathf.Sin(time2 * freq) * kkk;
+            var angle1 = Mathf.Sin(time1 * freq) * swingAmplitude;
+            var angle2 = Mathf.Sin(time2 * freq) * swingAmplitude;
             var quat1 = Quaternion.AngleAxis(angle1 * Mathf.Rad2Deg, Vector3.right);
             var quat2 = Quaternion.AngleAxis(angle2 * Mathf.Rad2Deg, Vector3.right);
 

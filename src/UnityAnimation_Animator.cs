@@ -25,9 +25,9 @@ public class UnityAnimation_Animator : UnityAnimation {
         // Fraction of the clip length, e.g. tRemapped 0.5 s on a 2 s clip gives 0.25.
         var normalizedTime = tRemapped / clip.length;
 
-        var fixfix = Time.fixedDeltaTime;
-        anim.Play(clip.name, 0, normalizedTime - fixfix / clip.length);
-        anim.Update(fixfix);
+        var dt = Time.fixedDeltaTime;
+        anim.Play(clip.name, 0, normalizedTime - dt / clip.length);
+        anim.Update(dt);
     }
 
     public void PoseModelNormalizedTime(ReferenceAnimatorSampler referenceSampler, float normalizedTime) {
