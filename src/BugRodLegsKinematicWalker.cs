@@ -127,14 +127,15 @@ public class BugRodLegsKinematicWalker : MonoBehaviour
                 centroid += rightLegs[i].raycastDown.point;
             }
         }
-        // Divides by the hit count; with no ground hits this yields NaN and the frame orientation
-        // breaks.
+        // Divides by the hit count; with no ground hits this yields NaN, which only the debug
+        // centroid keeps.
         centroid /= groundHits.Count;
 
         Vector3 norm = Vector3.zero;
         // Summing cross products of consecutive hits around the centroid gives an averaged plane
         // normal. Left legs go front to back and right legs back to front, so the hits circle the
-        // body in one direction and the normal keeps a consistent sign. Needs at least two hits.
+        // body in one direction and the normal keeps a consistent sign. Needs at least three hits;
+        // with fewer the frame keeps its last up.
         for (int i = 1; i < groundHits.Count; i++)
         {
             var prev = (groundHits[i] - centroid).normalized;
@@ -143,6 +144,8 @@ public class BugRodLegsKinematicWalker : MonoBehaviour
         }
         norm /= (groundHits.Count - 1);
         norm.Normalize();
+        if (groundHits.Count < 3)
+            norm = baseFrame.up;
 
         db_norm = norm;
         db_groundHitCentroid = centroid;
