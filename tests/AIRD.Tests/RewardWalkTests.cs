@@ -1,5 +1,5 @@
-using MLAgents;
 using System.Linq;
+using MLAgents;
 using UnityEngine;
 using Xunit;
 using Spec = RewardScene.ClipSpec;
