@@ -66,7 +66,8 @@ public class ReferenceAnimatorSampler : MonoBehaviour
     public Quaternion baseFrmRot;
     /// <summary>
     /// _Init returns early once this is set, so effectors, the per-part arrays and the COM
-    /// transforms are built only once per instance.
+    /// transforms are built only once per instance, unless a rewarder comes after an Init
+    /// without one.
     /// </summary>
     bool initialized;
     public float maxVelDist;
@@ -91,8 +92,8 @@ public class ReferenceAnimatorSampler : MonoBehaviour
 
     public void Start()
     {
-        // Init is passed a null rewarder here, so poseRewards is not created on this path and must
-        // come from a later Init call with a rewarder.
+        // Init is passed a null rewarder here, so poseRewards is not created on this path; a later
+        // Init call with a rewarder creates it.
         if (_doAnimation.doAnimate)
         {
             Init(null);
@@ -143,7 +144,7 @@ public class ReferenceAnimatorSampler : MonoBehaviour
     /// </summary>
     public      void _Init(RewarderSimpleComponent rewarder)
     {
-        if (initialized)
+        if (initialized && (rewarder == null || poseRewards != null))
         {
             return;
         }
@@ -278,7 +279,7 @@ public class ReferenceAnimatorSampler : MonoBehaviour
         }
         // The whole root is shifted by the pelvis offset so the rest of the rig moves with the
         // pelvis rather than stretching away from it.
-        var      dist       = targetRig.position - animRigBasePelvis.position;
+        var      dist       = tgrRigPos - animRigBasePelvis.position;
         rootAnim.position += dist;
         
      
@@ -297,7 +298,7 @@ public class ReferenceAnimatorSampler : MonoBehaviour
         }
         else
         {
-            animRigBasePelvis.position = targetRig.position;
+            animRigBasePelvis.position = tgrRigPos;
         }
         
 
@@ -619,8 +620,8 @@ public class ReferenceAnimatorSampler : MonoBehaviour
         }
     }
     /// <summary>
-    /// Mass-weighted average of the COM helpers: e.g. masses 1 and 3 at x=0 and x=4 give x=3. Every
-    /// entry needs a twin with a Rigidbody, and a total mass of zero yields NaN.
+    /// Mass-weighted average of the COM helpers: e.g. masses 1 and 3 at x=0 and x=4 give x=3. Parts
+    /// with no twin have no helper and are left out; a total mass of zero yields NaN.
     /// </summary>
     Vector3 _CalcCenterOfMass()
     {
@@ -629,6 +630,7 @@ public class ReferenceAnimatorSampler : MonoBehaviour
         // Iterates rbCOM's length but indexes bodyPartMasses, so both arrays need the same length.
         for (int i = 0; i < rbCOM.Length; i++)
         {
+            if (rbCOM[i] == null) continue;
             var rb = bodyPartMasses[i].twin.GetComponent<Rigidbody>();
             //centerOfMass_wldFrm is in global space
 

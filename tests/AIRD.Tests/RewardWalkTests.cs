@@ -140,6 +140,25 @@ public class RewardWalkTests : SceneTest {
     }
 
     [Fact]
+    public void ClipsThatAnimateOnTheirOwnOrHoldAnUntwinnedBoneAreStillScored() {
+        // An animating clip is initialized by its own Start, before the rewarder's Init; a bone with no physics twin
+        // gets no COM helper and stays out of the clip's centre of mass.
+        var s = RewardScene.Build(new RewardScene.Options { BeforeActivate = sc => {
+            foreach (var c in sc.clips) {
+                c.doAnimation.doAnimate = true;
+                var extra = new GameObject("Untwinned").AddComponent<ReferenceBodyPartMass>();
+                extra.transform.SetParent(c.bones[0], false);
+                c.sampler.bodyPartMasses = c.sampler.bodyPartMasses.Append(extra).ToArray();
+            }
+        } });
+        PlayerLoop.Run(3);
+        var sampler = s.rewarder.sourcReferenceClips[s.rewarder.maxRewardClipIdx].clip;
+        Assert.Equal(s.agent.stepTracker.frameCounter, sampler.frameCalculateImitationRewardWasCalled);
+        Assert.InRange(sampler.rewardData.imitationAgregate, 0.01f, 1f);
+        AssertNoExceptions();
+    }
+
+    [Fact]
     public void AClipOverNoGroundIsLoggedAndTheRunGoesOn() {
         var clips = RewardScene.DefaultClips();
         foreach (var c in clips) {
