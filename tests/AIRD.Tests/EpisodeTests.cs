@@ -57,6 +57,8 @@ public class EpisodeTests : SceneTest {
         Assert.Equal(2, s.academy.GetStepCount());
         Assert.Equal(1, agent.stepTracker.frameCounter);
 
+        // The three ground rays span the flat ground, so its normal points up.
+        Near(Vector3.up, s.collector.observationsWorld.GetObs("groundNormalInStepDir_BaseFrm").GetVector3Value(agent.stepTracker.frameCounter));
         // The base frame stands on the ground below the hips' centre.
         var pivot = agent.currentBrainData.baseFrm.GetBaseFramePivot_wld(agent.stepTracker.frameCounter);
         Near(new Vector3(hipsStart.x, 0f, hipsStart.z), pivot);
