@@ -224,8 +224,8 @@ public class CopyAnimatedTransforms : MonoBehaviour
     void FindTPTransformsUnderSrcRoot()
     {
         List<Transform> trs = new List<Transform>();
-        // Depth first order puts parents before children; the reverse leaves children before
-        // parents.
+        // Each TP_ is the last child of its bone (the menus append it), so depth first reaches it
+        // after the TP_s below that bone; the reverse puts parents before children.
         _Add_TP_TransToListRecursive(trs, srcHips);
         trs.Reverse();
         this.TP_Src_transforms = trs.ToArray();
